@@ -1,0 +1,9 @@
+namespace CyreNia.Behaviour
+{
+    public enum ConnectionDragKind
+    {
+        None,
+        Axis,
+        Motor
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+namespace CyreNia.View
+{
+	/// <summary>
+	/// Interaction logic for ChartDisplayView.xaml
+	/// </summary>
+	public partial class ChartDisplayView : UserControl
+	{
+		public ChartDisplayView()
+		{
+			InitializeComponent();
+		}
+
+	}
+}
