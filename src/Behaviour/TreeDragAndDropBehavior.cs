@@ -1,6 +1,6 @@
 using System.Linq;
 using CyreNia.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace CyreNia.Behaviour
 {

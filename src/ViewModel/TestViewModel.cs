@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CyreNia.Model;
 using CyreNia.Services;
 using CyreNia.ViewModel.Import;

@@ -12,7 +12,7 @@ using CyreNia.Services;
 using CyreNia.View;
 using CyreNia.ViewModel;
 using GalaSoft.MvvmLight.Ioc;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using IO = System.IO;
 using log4net;
 

@@ -2,7 +2,7 @@ using CyreNia.Helpers;
 using CyreNia.Model;
 using CyreNia.Services;
 using CyreNia.ViewModel;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Linq;
 using System.Windows;

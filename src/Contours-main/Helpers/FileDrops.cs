@@ -2,7 +2,7 @@ using CyreNia.Model;
 using CyreNia.Properties;
 using CyreNia.ViewModel;
 using CyreNia.ViewModel.Import;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;

@@ -1,6 +1,6 @@
 using CyreNia.Localization;
 using CyreNia.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -89,7 +89,7 @@ namespace CyreNia.ViewModel
         public bool IsLightTheme { get { return AppTheme.IsLight; } }
 
         public RelayCommand UpdateCommand { get; private set; }
-        private static UpdateService Updates { get { return Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<UpdateService>(); } }
+        private static UpdateService Updates { get { return CommonServiceLocator.ServiceLocator.Current.GetInstance<UpdateService>(); } }
 
         // Runs once the window is actually on screen: the startup check must
         // never delay the window appearing, and a failure in it may not stop
@@ -581,7 +581,7 @@ namespace CyreNia.ViewModel
             }
 
             // An unsaved take is asked about rather than lost.
-            var record = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<MainViewModel>().RecordViewModel;
+            var record = CommonServiceLocator.ServiceLocator.Current.GetInstance<MainViewModel>().RecordViewModel;
             bool unsavedTake = record != null && record.HasUnsavedTake;
             if (!unsavedTake && !HasUnsavedChanges())
             {
@@ -630,7 +630,7 @@ namespace CyreNia.ViewModel
             {
                 // Color settings may have changed, so re-apply this user's saved colors
                 // to all existing profiles.
-                var testViewModel = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<TestViewModel>();
+                var testViewModel = CommonServiceLocator.ServiceLocator.Current.GetInstance<TestViewModel>();
                 if (testViewModel?.Profiles != null)
                 {
                     foreach (var profile in testViewModel.Profiles)

@@ -9,7 +9,7 @@ using CoolMuscle.Joysticks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using log4net;
 using CyreNia.Localization;
 using CyreNia.Model;

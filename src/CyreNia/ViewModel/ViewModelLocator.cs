@@ -1,6 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using GalaSoft.MvvmLight.Ioc;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CyreNia.Push;
 using CyreNia.Services;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using GalaSoft.MvvmLight.Ioc;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CyreNia.Localization;
 using CyreNia.Model;
 using CyreNia.ViewModel;
@@ -25,7 +25,7 @@ namespace CyreNia.Services
 			}
 			catch (Exception ex)
 			{
-				Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IDialogService>().ErrorDialog(CyreNia.Localization.ErrorStrings.ProfileFIImportInvalidFile);
+				CommonServiceLocator.ServiceLocator.Current.GetInstance<IDialogService>().ErrorDialog(CyreNia.Localization.ErrorStrings.ProfileFIImportInvalidFile);
 				Log.Error(string.Format("Error Loading File {0}", path), ex);
 				return null;
 			}

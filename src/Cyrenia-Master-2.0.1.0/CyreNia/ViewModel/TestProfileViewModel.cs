@@ -17,7 +17,7 @@ using System.Linq;
 using CyreNia.ViewModel;
 using CyreNia.Model;
 using CyreNia.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CyreNia.Localization;
 using log4net;
 

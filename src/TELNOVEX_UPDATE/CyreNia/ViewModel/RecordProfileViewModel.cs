@@ -10,7 +10,7 @@ using CoolMuscle.Communication;
 using GalaSoft.MvvmLight;
 using log4net;
 using LightningChartLib.WPF.Charting.SeriesXY;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CyreNia.Localization;
 using CyreNia.Model;
 using CyreNia.Services;

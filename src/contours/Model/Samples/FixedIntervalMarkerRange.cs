@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Ioc;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CyreNia.Services;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Windows;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Layout;
+
+namespace CyreNia
+{
+    /// <summary>
+    /// The program's start: the log first, then the main window; at exit, the work that must not be cut off.
+    /// </summary>
+    public partial class App : Application
+    {
+        private static readonly ILog Log = LogManager.GetLogger(typeof(App));
+
+        private void Application_Startup(object sender, StartupEventArgs e)
+        {
+            ConfigureLog();
+            Log.Info("Contours starting");
+        }
+
+        private void Application_Exit(object sender, ExitEventArgs e)
+        {
+            ExitWork.Finish(ExitWork.Limit);
+            Log.Info("Contours closed");
+        }
+
+        /// <summary>A rolling log file under the user's local application data.</summary>
+        private static void ConfigureLog()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Contours");
+            Directory.CreateDirectory(folder);
+            var layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
+            layout.ActivateOptions();
+            var file = new RollingFileAppender
+            {
+                File = Path.Combine(folder, "Contours.log"),
+                AppendToFile = true,
+                RollingStyle = RollingFileAppender.RollingMode.Size,
+                MaxSizeRollBackups = 3,
+                MaximumFileSize = "5MB",
+                Layout = layout
+            };
+            file.ActivateOptions();
+            BasicConfigurator.Configure(LogManager.GetRepository(typeof(App).Assembly), file);
+        }
+    }
+}
