@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.Model
 {

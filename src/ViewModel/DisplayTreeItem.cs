@@ -1,4 +1,5 @@
 using CyreNia.Model;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.ViewModel
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CyreNia.Generate;
 using CyreNia.Localization;
 using CyreNia.Model;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.ViewModel
 {

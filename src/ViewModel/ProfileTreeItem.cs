@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CyreNia.Model;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.ViewModel
 {

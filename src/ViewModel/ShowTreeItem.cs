@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using CyreNia.Model;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.ViewModel
 {

@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.Serialization;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.Model
 {

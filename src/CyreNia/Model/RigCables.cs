@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.Model
 {

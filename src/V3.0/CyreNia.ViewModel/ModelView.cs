@@ -5,6 +5,7 @@ using System.Windows;
 using System.Xml.Linq;
 using GalaSoft.MvvmLight.CommandWpf;
 using CyreNia.Model;
+using GalaSoft.MvvmLight;
 using Application = System.Windows.Application;
 using Path = System.IO.Path;
 

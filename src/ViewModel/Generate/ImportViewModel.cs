@@ -9,6 +9,7 @@ using CyreNia.Model;
 using CyreNia.Properties;
 using CyreNia.Import;
 using CyreNia.Localization;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.ViewModel.Import
 {

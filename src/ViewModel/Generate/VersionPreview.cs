@@ -12,6 +12,7 @@ using CyreNia.Model;
 using CyreNia.Properties;
 using CyreNia.ViewModel.Import;
 using CyreNia.Localization;
+using GalaSoft.MvvmLight;
 
 namespace CyreNia.ViewModel.Generate
 {

@@ -1,0 +1,61 @@
+using System.Threading;
+using CyreNia.Import;
+using Xunit;
+
+namespace CyreNia.Tests
+{
+    public class ImportParserTests
+    {
+        [Fact]
+        public void SemicolonFileWithHeaderAndDecimalCommaReadsItsNumbers()
+        {
+            const string text = "Time;Head;Jaw\n0;0,5;1\n0,1;0,75;2\n0,2;1,25;3\n";
+            var format = MotionFileParser.DetectText(text, ',');
+            Assert.Equal(';', format.Delimiter);
+            Assert.True(format.DecimalComma);
+            Assert.Equal(1, format.HeaderRows);
+
+            var table = MotionFileParser.ParseText(text, "take", format, CancellationToken.None);
+            Assert.Equal(3, table.ColumnCount);
+            Assert.Equal(3, table.RowCount);
+            Assert.Equal(new[] { 0.5, 0.75, 1.25 }, table.Columns[1]);
+            Assert.Empty(table.Errors);
+        }
+
+        [Fact]
+        public void TextWithNoNumbersGivesNoRowsOfData()
+        {
+            const string text = "name,colour\nhead,red\njaw,blue\n";
+            var format = MotionFileParser.DetectText(text, ',');
+            var table = MotionFileParser.ParseText(text, null, format, CancellationToken.None);
+            Assert.Equal(MotionFileParser.PastedName, table.Name);
+            Assert.All(table.Columns, column => Assert.All(column, value => Assert.True(double.IsNaN(value))));
+            Assert.Contains(table.Errors, e => e.Kind == ImportErrorKind.NotANumber && e.Text == "red");
+        }
+
+        [Fact]
+        public void BadAndMissingCellsAreReportedWhereTheyStand()
+        {
+            var format = new MotionFormat { Delimiter = ',', HeaderRows = 1 };
+            var table = MotionFileParser.ParseText("t,a,b\n0,1,2\n0.1,x\n", "take", format, CancellationToken.None);
+            Assert.Equal(2, table.RowCount);
+            Assert.True(double.IsNaN(table.Columns[1][1]));
+            Assert.Contains(table.Errors, e => e.Kind == ImportErrorKind.NotANumber && e.Row == 3 && e.Column == 2);
+            Assert.Contains(table.Errors, e => e.Kind == ImportErrorKind.Missing && e.Row == 3 && e.Column == 3);
+            Assert.Equal(1, table.ErrorCounts[2]);
+        }
+
+        [Theory]
+        [InlineData("0.45", false, true, 0.45)]
+        [InlineData("0,45", true, true, 0.45)]
+        [InlineData("0.45", true, false, 0)]
+        [InlineData("1.285.43", false, false, 0)]
+        [InlineData("NaN", false, false, 0)]
+        public void NumbersFollowTheDecimalMark(string cell, bool decimalComma, bool parses, double expected)
+        {
+            double value;
+            Assert.Equal(parses, MotionFileParser.TryParseNumber(cell, decimalComma, out value));
+            if (parses) Assert.Equal(expected, value);
+        }
+    }
+}
