@@ -1,10 +1,11 @@
+using System.Linq;
 using System.Threading;
 using CyreNia.Import;
 using Xunit;
 
 namespace CyreNia.Tests
 {
-    public class ImportParserTests
+    public class ImportTests
     {
         [Fact]
         public void SemicolonFileWithHeaderAndDecimalCommaReadsItsNumbers()
@@ -56,6 +57,30 @@ namespace CyreNia.Tests
             double value;
             Assert.Equal(parses, MotionFileParser.TryParseNumber(cell, decimalComma, out value));
             if (parses) Assert.Equal(expected, value);
+        }
+
+        [Fact]
+        public void ColumnsMatchAxesByNameThenByEndingThenByPlace()
+        {
+            var matches = ColumnMatcher.Match(new[] { "Time", "left_jaw", "HEAD", "extra" }, new[] { "Head", "Jaw", "Eye" });
+            Assert.Equal(MatchKind.ByPosition, matches[0].Value);
+            Assert.Equal(2, matches[0].Key);
+            Assert.Equal(new System.Collections.Generic.KeyValuePair<int, MatchKind>(1, MatchKind.ByName), matches[1]);
+            Assert.Equal(new System.Collections.Generic.KeyValuePair<int, MatchKind>(0, MatchKind.ByName), matches[2]);
+            Assert.Equal(MatchKind.Skip, matches[3].Value);
+            Assert.Equal(3, matches.Where(m => m.Key >= 0).Select(m => m.Key).Distinct().Count());
+        }
+
+        [Fact]
+        public void AColumnFasterThanTheMotorIsFoundWhereItJumps()
+        {
+            double? limit = ImportChecks.SpeedLimit(50000);
+            Assert.Equal(4000.0 / 60.0, limit.Value, 9);
+            Assert.Null(ImportChecks.SpeedLimit(0));
+            Assert.Null(ImportChecks.TooFastAtMs(new[] { 0.0, 0.5, 1.0 }, 10, limit));
+            Assert.Equal(20.0, ImportChecks.TooFastAtMs(new[] { 0.0, 0.5, 2.0 }, 10, limit));
+            Assert.True(ImportChecks.EndAtDifferentTimes(new[] { 1000.0, 1100.0 }, new[] { 10, 50 }));
+            Assert.False(ImportChecks.EndAtDifferentTimes(new[] { 1000.0, 1040.0 }, new[] { 10, 50 }));
         }
     }
 }
