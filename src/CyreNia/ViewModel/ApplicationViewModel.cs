@@ -621,7 +621,7 @@ namespace CyreNia.ViewModel
 
         private void Weldeto()
         {
-            Process.Start("http://www.motion-maker.example");
+            Process.Start(new ProcessStartInfo("http://www.motion-maker.example") { UseShellExecute = true });
         }
         public void ShowUserSettings()
         {

@@ -295,7 +295,7 @@ namespace CyreNia.ViewModel
 
             try
             {
-                System.Diagnostics.Process.Start(Manifest.Notes);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Manifest.Notes) { UseShellExecute = true });
             }
             catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is InvalidOperationException)
             {

@@ -54,7 +54,7 @@ namespace CyreNia.Services
                     switch (key)
                     {
                         case "lastCheck":
-                            if (DateTime.TryParse(text, CultureInfo.InvariantCulture, CyreNia.RoundtripKind, out var when))
+                            if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var when))
                                 lastCheckUtc = when.ToUniversalTime();
                             break;
                         case "skipped": skipped = text; break;

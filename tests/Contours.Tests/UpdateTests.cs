@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using CyreNia.Updates;
+using Xunit;
+
+namespace CyreNia.Tests
+{
+    public class UpdateTests
+    {
+        private const string Hash = "ABCDEF0123456789abcdef0123456789ABCDEF0123456789abcdef0123456789";
+
+        private static string Manifest(string product = "Contours", string version = "2.1.0.7", string url = "https://example.org/Contours.msi", long size = 1024, string sha = Hash)
+        {
+            return "{\"product\":\"" + product + "\",\"version\":\"" + version + "\",\"notes\":\"http://example.org/notes\","
+                + "\"installer\":{\"url\":\"" + url + "\",\"size\":" + size + ",\"sha256\":\"" + sha + "\"}}";
+        }
+
+        [Fact]
+        public void AGoodManifestReadsWithItsVersionAndHash()
+        {
+            string problem;
+            var manifest = UpdateManifest.Parse(UpdateSignature.Bytes(Manifest()), out problem);
+            Assert.Null(problem);
+            Assert.Equal(new System.Version(2, 1, 0, 7), manifest.Version);
+            Assert.Equal(Hash.ToLowerInvariant(), manifest.Installer.Sha256);
+            Assert.Null(manifest.Notes);
+        }
+
+        [Theory]
+        [InlineData("Other", "2.1.0.7", "https://example.org/a.msi", 1024, Hash)]
+        [InlineData("Contours", "2.1", "https://example.org/a.msi", 1024, Hash)]
+        [InlineData("Contours", "2.1.0.7", "http://example.org/a.msi", 1024, Hash)]
+        [InlineData("Contours", "2.1.0.7", "https://example.org/a.msi", 0, Hash)]
+        [InlineData("Contours", "2.1.0.7", "https://example.org/a.msi", 1024, "abc")]
+        public void AManifestThatCannotBeTrustedIsRefused(string product, string version, string url, long size, string sha)
+        {
+            string problem;
+            Assert.Null(UpdateManifest.Parse(UpdateSignature.Bytes(Manifest(product, version, url, size, sha)), out problem));
+            Assert.NotNull(problem);
+        }
+
+        [Fact]
+        public void BrokenJsonIsAProblemNotAnException()
+        {
+            string problem;
+            Assert.Null(UpdateManifest.Parse(UpdateSignature.Bytes("{\"product\":"), out problem));
+            Assert.StartsWith("the update information couldn't be read", problem);
+        }
+
+        [Fact]
+        public void AMissingOrUnreadableSignatureNeverVerifies()
+        {
+            var bytes = UpdateSignature.Bytes(Manifest());
+            Assert.False(UpdateSignature.Verify(bytes, "", "<RSAKeyValue/>"));
+            Assert.False(UpdateSignature.Verify(bytes, "not base64 !", "<RSAKeyValue/>"));
+            Assert.False(UpdateSignature.Verify(null, "AAAA", "<RSAKeyValue/>"));
+        }
+
+        [Fact]
+        public async Task TheInstallerIsKeptOnlyWhenItsSizeAndHashMatch()
+        {
+            var installer = new byte[3000];
+            new Random(7).NextBytes(installer);
+            string hash = UpdateManifest.Hex(SHA256.HashData(installer));
+            string folder = Path.Combine(Path.GetTempPath(), "contours-update-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var client = new HttpClient(new Serving(installer)))
+                {
+                    var good = ManifestFor(installer.Length, hash);
+                    string kept = await UpdateDownload.GetAsync(client, good, folder, null, CancellationToken.None);
+                    Assert.Equal(installer, File.ReadAllBytes(kept));
+
+                    var otherHash = ManifestFor(installer.Length, new string('0', 64), "2.2.0.0");
+                    var wrongSize = ManifestFor(installer.Length - 1, hash, "2.3.0.0");
+                    await Assert.ThrowsAsync<UpdateHttpException>(() => UpdateDownload.GetAsync(client, otherHash, folder, null, CancellationToken.None));
+                    await Assert.ThrowsAsync<UpdateHttpException>(() => UpdateDownload.GetAsync(client, wrongSize, folder, null, CancellationToken.None));
+                    Assert.Empty(Directory.GetFiles(folder, "Contours-Setup-2.[23]*"));
+                    Assert.Empty(Directory.GetFiles(folder, "*.part"));
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void TheUpdatersResultFileReadsBack()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllLines(file, new[] { "version=2.1.0.7", "code=1603", "installed=false", "note=", "log=C:\\Temp\\install.log" });
+                var result = UpdaterProtocol.ReadResult(file);
+                Assert.Equal("2.1.0.7", result.Version);
+                Assert.Equal(1603, result.Code);
+                Assert.False(result.Installed);
+                Assert.Equal("C:\\Temp\\install.log", result.InstallerLog);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            Assert.Null(UpdaterProtocol.ReadResult(file));
+        }
+
+        [Theory]
+        [InlineData("C:\\Program Files\\Contours", "\"C:\\Program Files\\Contours\"")]
+        [InlineData("C:\\Updates\\", "\"C:\\Updates\\\\\"")]
+        [InlineData("say \"hi\"", "\"say \\\"hi\\\"\"")]
+        public void ArgumentsAreQuotedSoWindowsReadsThemWhole(string value, string quoted)
+        {
+            Assert.Equal(quoted, UpdaterProtocol.Quote(value));
+        }
+
+        private static UpdateManifest ManifestFor(long size, string sha, string version = "2.1.0.7")
+        {
+            string problem;
+            return UpdateManifest.Parse(UpdateSignature.Bytes(Manifest(version: version, size: size, sha: sha)), out problem);
+        }
+
+        private sealed class Serving : HttpMessageHandler
+        {
+            private readonly byte[] body;
+
+            public Serving(byte[] body)
+            {
+                this.body = body;
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
+            }
+        }
+    }
+}
