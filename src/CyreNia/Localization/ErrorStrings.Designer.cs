@@ -84,7 +84,7 @@ namespace CyreNia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to There are no positions to run..
+        ///   Looks up a localized string similar to {0}: there are no positions to run..
         /// </summary>
         internal static string TestRunNoData {
             get {
@@ -231,7 +231,7 @@ namespace CyreNia.Localization {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to An error occurred while recording: {0}.
+        ///   Looks up a localized string similar to An error occurred while recording. The recording was stopped and the data gathered so far was kept..
         /// </summary>
         internal static string RecordingError {
             get {
@@ -258,7 +258,7 @@ namespace CyreNia.Localization {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Motor is not connected..
+        ///   Looks up a localized string similar to {0}: motor is not connected..
         /// </summary>
         internal static string TestRunMotorNotConnected {
             get {
@@ -294,7 +294,8 @@ namespace CyreNia.Localization {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The range can not be greater than the Showfile&apos;s 1000 degreeses..
+        ///   Looks up a localized string similar to The range can not be greater than the controller can reach:
+        ///{0}.
         /// </summary>
         internal static string RecordRangeTooLarge {
             get {
@@ -303,7 +304,7 @@ namespace CyreNia.Localization {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Axis {0}: The range can not be greater than the Showfile&apos;s 1000 degreeses..
+        ///   Looks up a localized string similar to Axis {0}: the range of {1} {2} can not be greater than the {3} {2} that {4} can reach..
         /// </summary>
         internal static string RecordRangeTooLargeLine {
             get {
@@ -312,7 +313,8 @@ namespace CyreNia.Localization {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to start recording; if this problem persists then configure Epos in the Showfile or make sure no other software is using it..
+        ///   Looks up a localized string similar to Unable to start recording: {0}
+        ///If this problem persists then make sure no other software is using the motor..
         /// </summary>
         internal static string RecordStartError {
             get {
@@ -330,7 +332,7 @@ namespace CyreNia.Localization {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to start editing; if this problem persists then configure Epos in the Showfile or make sure no other software is using it..
+        ///   Looks up a localized string similar to Unable to start editing; if this problem persists then make sure no other software is using the motor..
         /// </summary>
         internal static string EditStartError {
             get {
@@ -349,7 +351,7 @@ namespace CyreNia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to The Showfile's motor was unplugged mid-recording. The data gathered so far was kept..
+        ///   Looks up a localized string similar to The motor was unplugged mid-recording. The data gathered so far was kept..
         /// </summary>
         internal static string RecordMotorLost {
             get {
@@ -358,7 +360,7 @@ namespace CyreNia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to The Showfile didn't start recording a test move..
+        ///   Looks up a localized string similar to The loop was stopped after waiting {1} s for {0}..
         /// </summary>
         internal static string TestLoopStartTimeout {
             get {
@@ -385,11 +387,29 @@ namespace CyreNia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to The Showfile's speed use counts can't change while it's recording..
+        ///   Looks up a localized string similar to The motor&apos;s speed use counts can&apos;t change while it&apos;s recording..
         /// </summary>
         internal static string LoadMotorShowShare {
             get {
                 return ResourceManager.GetString("LoadMotorShowShare", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The marker interval must be greater than zero..
+        /// </summary>
+        internal static string MarkerIntervalLessThanZero {
+            get {
+                return ResourceManager.GetString("MarkerIntervalLessThanZero", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to import the file because it is not a valid profile file. It needs a time column and at least two rows of values..
+        /// </summary>
+        internal static string ProfileFIImportInvalidFile {
+            get {
+                return ResourceManager.GetString("ProfileFIImportInvalidFile", resourceCulture);
             }
         }
     }
