@@ -136,7 +136,7 @@ namespace CyreNia.Generate
     {
       List<MessageParam> messages = new List<MessageParam>
       {
-        new MessageParam { Role = Role.User, Content = Content(text, uploads) }
+        new UserMessageParam { Content = Content(text, uploads) }
       };
       return Run(system, messages, null, progress, fileSaved, tools, token);
     }
@@ -151,8 +151,8 @@ namespace CyreNia.Generate
         throw new ArgumentException("The turn wasn't made by this model.", nameof(previous));
       }
       MessageParam extra = uploads != null && uploads.Count > 0
-        ? new MessageParam { Role = Role.User, Content = Content(text, uploads) }
-        : new MessageParam { Role = Role.User, Content = text };
+        ? new UserMessageParam { Content = Content(text, uploads) }
+        : new UserMessageParam { Content = text };
       List<MessageParam> messages = new List<MessageParam>(conversation.Messages) { extra };
       return Run(conversation.System, messages, previous.ContainerId, progress, fileSaved, tools, token);
     }
@@ -269,7 +269,7 @@ namespace CyreNia.Generate
         }
 
         blocks.AddRange(message.Content);
-        messages.Add(new MessageParam { Role = Role.Assistant, Content = ToParams(message.Content) });
+        messages.Add(new AssistantMessageParam { Content = ToParams(message.Content) });
 
         // A client tool's call: its result has to go back in the next request. After
         // MaxToolRounds rounds, calls are answered without being run.
@@ -324,7 +324,7 @@ namespace CyreNia.Generate
               Content = result ?? ""
             }));
           }
-          messages.Add(new MessageParam { Role = Role.User, Content = results });
+          messages.Add(new UserMessageParam { Content = results });
           continue;
         }
 

@@ -7,7 +7,6 @@ using log4net;
 using CyreNia.Import;
 using CyreNia.Localization;
 using CyreNia.Model;
-using CyreNia.Plot;
 
 namespace CyreNia.Generate
 {

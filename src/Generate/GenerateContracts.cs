@@ -39,6 +39,8 @@ namespace CyreNia.Generate
         Thinking,
         WritingCode,
         RunningCode,
+        Viewing,
+        EditingFiles,
         ReadingFile,
         Replying,
         Fetching,

@@ -139,7 +139,7 @@ namespace CyreNia.ViewModel
 
         /// <summary>The generated version behind this card, set after the card
         /// is built.</summary>
-        public ModelBuilder.ModelVersion Made { get; internal set; }
+        public CyreNia.Generate.ModelBuilder.ModelVersion Made { get; internal set; }
 
         public bool HasVersion { get { return Rig != null; } }
 

@@ -942,7 +942,7 @@ namespace CyreNia.ViewModel.Generate
             var setup = new ConversationSetup(Axes.Select(r => r.ToGenerateAxis(model)).ToList(), scope.IntervalMs)
             {
                 ShowName = scope.Show != null ? scope.Show.Name : null,
-                Model = model == null ? (IList<string>)null : model.Section
+                Model = model == null ? (string)null : model.Section
             };
             modelKey = model == null ? null : model.Key;
             if (startTakes != null)

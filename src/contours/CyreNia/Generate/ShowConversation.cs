@@ -136,7 +136,7 @@ namespace CyreNia.Generate
                 if (fileIds.Contains(id)) return;
                 fileIds.Add(id);
             }
-            if (janitor != null) janitor.Remember(id);
+            if (janitor != null) janitor.Remember(new[] { id });
         }
 
         // The one way to ask for a change. The request goes "on the previous version", so the
