@@ -18,6 +18,25 @@ namespace CyreNia.Import
         Skip,
         ByName,
         ByPosition,
-        Chosen
+        Chosen,
+        None = Skip,
+        Matched = Chosen
+    }
+
+    // How a file's time column counts; Seconds is what a file reads as until its header says otherwise.
+    public enum TimeUnits
+    {
+        Seconds,
+        Milliseconds,
+        Frames
+    }
+
+    public enum TimeProblem
+    {
+        None,
+        TooFewRows,
+        Missing,
+        NotIncreasing,
+        Uneven
     }
 }

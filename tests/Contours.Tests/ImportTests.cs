@@ -60,6 +60,51 @@ namespace CyreNia.Tests
         }
 
         [Fact]
+        public void AMillisecondTimeColumnIsResampledToTheChosenInterval()
+        {
+            const string text = "time_ms;Pan\n0;0\n40;1,0\n80;3,0\n";
+            var format = MotionFileParser.DetectText(text, ',');
+            var table = MotionFileParser.ParseText(text, "take", format, CancellationToken.None);
+            var timing = new FileTiming { TimeColumn = 0 };
+            timing.Units = ImportTiming.UnitsFromHeader(ImportTiming.HeaderCells(table, 0), TimeUnits.Seconds);
+            Assert.Equal(TimeUnits.Milliseconds, timing.Units);
+
+            var times = ImportTiming.Times(table, timing);
+            Assert.True(times.IsValid);
+            Assert.Equal(40.0, times.StepMs);
+            var values = ImportTiming.Resample(times.TimesMs, table.Columns[1], new Placement(0, times.LastMs), 20, CancellationToken.None);
+            Assert.Equal(new[] { 0.0, 0.5, 1.0, 2.0, 3.0 }, values);
+        }
+
+        [Fact]
+        public void AnUnevenTimeColumnIsFoundAtItsRow()
+        {
+            const string text = "t,a\n0,1\n0.1,2\n0.2,3\n0.45,4\n0.5,5\n";
+            var table = MotionFileParser.ParseText(text, "take", MotionFileParser.DetectText(text, ','), CancellationToken.None);
+            var times = ImportTiming.Times(table, new FileTiming { TimeColumn = 0, Units = TimeUnits.Seconds });
+            Assert.Equal(TimeProblem.Uneven, times.Problem);
+            Assert.Equal(5, times.ProblemRow);
+        }
+
+        [Fact]
+        public void AFileThatIsNotUtf8IsReadAsWindows1252()
+        {
+            string path = System.IO.Path.GetTempFileName();
+            try
+            {
+                System.IO.File.WriteAllBytes(path, new byte[] { (byte)'T', (byte)'\xE9', (byte)'t', (byte)'e', (byte)',', (byte)'a', 10, (byte)'0', (byte)',', (byte)'1', 10 });
+                var format = MotionFileParser.DetectFile(path, ',');
+                var table = MotionFileParser.ParseFile(path, format, CancellationToken.None, null);
+                Assert.Equal("T\u00e9te", table.HeaderName(0));
+                Assert.Equal(1252, table.Format.Encoding.CodePage);
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void ColumnsMatchAxesByNameThenByEndingThenByPlace()
         {
             var matches = ColumnMatcher.Match(new[] { "Time", "left_jaw", "HEAD", "extra" }, new[] { "Head", "Jaw", "Eye" });

@@ -781,7 +781,7 @@ namespace CyreNia.ViewModel.Import
       if (field == TiedField.TimeColumn || field == TiedField.Units)
         file.SetImportAt(Suggestion(file));
       if (sameForAll && Files.Count > 1 && file == Files[0] && field != TiedField.None)
-        CopyLeader(field == TiedField.ImportAt ? TiedField.ImportAt : TiedField.FrameRate);
+        CopyLeader(field);
       if (field == TiedField.TimeColumn)
         RebuildColumns();
       if (file == SelectedFile)

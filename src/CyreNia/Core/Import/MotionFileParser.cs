@@ -24,6 +24,13 @@ namespace CyreNia.Import
         public const string PastedName = "Pasted data";
         const int RowsPerCheck = 4096;
 
+        // Windows-1252, the fallback for files that are not UTF-8, is a code page .NET offers only
+        // once its provider is registered.
+        static MotionFileParser()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         // --------------------------------------------------------------------------------------
         // Layout detection, from the first fifty lines, which must never be most of a large file.
 

@@ -71,6 +71,7 @@ namespace CyreNia.ViewModel.Import
 
         public Choice<bool> Decimal
         {
+            get { return DecimalChoiceList.First(c => c.Value == table.Format.DecimalComma); }
             set
             {
                 if (value == null || value.Value == table.Format.DecimalComma) { return; }
