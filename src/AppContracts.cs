@@ -84,6 +84,7 @@ namespace CyreNia
     public enum MateShape
     {
         Point = 0,
+        V = 0,
         Line = 1,
         Circle = 2,
         Plane = 3,

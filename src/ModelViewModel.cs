@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using GalaSoft.MvvmLight.CommandWpf;
-using Kinematics;
 using log4net;
 using CyreNia.Model;
 
@@ -665,7 +664,7 @@ namespace CyreNia.ViewModel
         }
 
         /// <summary>The box round some parts</summary>
-        private static Rect3D Box(IEnumerable<Kinematics.ModelPart> parts)
+        private static Rect3D Box(IEnumerable<ModelPart> parts)
         {
             var box = Rect3D.Empty;
             foreach (var p in parts)

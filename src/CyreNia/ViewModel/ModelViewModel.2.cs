@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using CyreNia.Ai;
 using CyreNia.Model;
 using ContoursUpdater;
-using CyreNia.Model.MotionEngine;
 using log4net;
 
 namespace CyreNia.ViewModel
@@ -197,7 +196,7 @@ namespace CyreNia.ViewModel
             {
                 var j = pickingAxisFor;
                 if (j == null) return string.Empty;
-                var name = DriveName(CyreNia.ViewModel.RigConstraints.JointKey(j.Id));
+                var name = DriveName(RigConstraints.JointKey(j.Id));
                 var thisJoint = name.Length > 0 ? name + "'s" : "the";
                 if (pickingSecond)
                 {
