@@ -8,7 +8,9 @@ using System.Runtime.Serialization;
 
 namespace GalaSoft.MvvmLight
 {
-    [DataContract]
+    // The namespace is the one the serializer would work out; said here, it need not read this assembly's
+    // attributes, whose XAML ones do not load where there is no WPF.
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/GalaSoft.MvvmLight")]
     public class ObservableObject : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
+using CyreNia.Model;
 using Xunit;
 
 namespace CyreNia.Tests
@@ -137,6 +140,91 @@ namespace CyreNia.Tests
             Assert.Equal(@"C:\m\Arm.step.glb", StepConverter.CachePathFor(@"C:\m\Arm.step"));
             Assert.Equal("-I -B \"T\\step2glb.py\" \"in put.step\" \"out.glb\"",
                 StepConverter.Arguments("T\\step2glb.py", "in put.step", "out.glb"));
+        }
+
+        /// <summary>A rig with a little of everything the project file keeps of it.</summary>
+        private static ModelRig SmallRig(out RigJoint hinge, out RigJoint follower)
+        {
+            var axis = Guid.NewGuid();
+            var rig = new ModelRig { ModelFile = "Arm.glb", LengthUnit = ModelLengthUnit.Millimetres, Up = ModelUp.Z, UseMates = true };
+            var arm = new RigBody("Arm");
+            arm.Parts.Add("Assembly/Arm-1");
+            var jaw = new RigBody("Jaw");
+            jaw.Parts.Add("Assembly/Jaw-1");
+            rig.Bodies.Add(arm);
+            rig.Bodies.Add(jaw);
+            hinge = new RigJoint("Shoulder") { ChildBody = arm.Id, Type = RigJointType.Revolute, AxisId = axis, Scale = 2, Offset = 10, Minimum = -45, Maximum = 90 };
+            hinge.Place(1, 2, 3, 0, 0, 1);
+            hinge.Drives.Add(new RigDrive { AxisId = Guid.NewGuid(), Scale = 0.5 });
+            follower = new RigJoint("Jaw") { ChildBody = jaw.Id, ParentBody = arm.Id, Type = RigJointType.Screw, Lead = 4, FollowsJoint = hinge.Id, FollowRatio = -1 };
+            rig.Joints.Add(hinge);
+            rig.Joints.Add(follower);
+            rig.MateDrives.Add(new MateDrive("Lid-1/LimitAngle1") { AxisId = axis, Scale = 3, Offset = 1 });
+            rig.MateOverrides.Add(new MateOverride("Concentric1", 1, false) { Off = true, ByBuild = true });
+            rig.MateOverrides.Add(new MateOverride("LimitDistance1", 5, true) { Flip = true, Maximum = 45 });
+            rig.AddModel("Clamp.glb", "Clamp");
+            rig.SetPartName("Assembly/Arm-1", "Upper arm");
+            return rig;
+        }
+
+        [Fact]
+        public void RigComesBackFromTheProjectFileAsItWent()
+        {
+            var rig = SmallRig(out var hinge, out _);
+            var serializer = new DataContractSerializer(typeof(ModelRig));
+            ModelRig back;
+            using (var stream = new MemoryStream())
+            {
+                serializer.WriteObject(stream, rig);
+                stream.Position = 0;
+                back = (ModelRig)serializer.ReadObject(stream);
+            }
+
+            Assert.True(rig.CreateMemento().Equals(back.CreateMemento()));
+            var shoulder = back.Joint(hinge.Id);
+            Assert.Equal(RigJointType.Revolute, shoulder.Type);
+            Assert.Equal(90, shoulder.Maximum);
+            Assert.Equal(0.5, shoulder.Drives.Single().Scale);
+            Assert.Equal(RigJointType.Screw, back.Joints[1].Type);
+            Assert.Equal(RigJointKind.Slide, back.Joints[1].Kind);
+            Assert.True(back.MateOverride("LimitDistance1").Flip);
+            Assert.True(back.MateOverride("Concentric1").ByBuild);
+            Assert.Equal("Upper arm", back.PartNameOf("Assembly/Arm-1"));
+            Assert.Equal(ModelUp.Z, back.Up);
+
+            back.Joints[1].FollowRatio = 2;
+            Assert.False(rig.CreateMemento().Equals(back.CreateMemento()));
+        }
+
+        [Fact]
+        public void JointsDriveFreeOrFollowAsTheSolverTakesThem()
+        {
+            var rig = SmallRig(out var hinge, out var follower);
+
+            // value = offset + scale × its axis + each drive's scale × its axis, clamped to the limits; degrees here.
+            Assert.Equal(10 + 2 * 20 + 0.5 * 8, hinge.ValueAt(id => id == hinge.AxisId ? 20 : 8));
+            Assert.Equal(90, hinge.ValueAt(100.0));
+            hinge.Invert = true;
+            Assert.Equal(-45, hinge.ValueAt(100.0));
+            Assert.True(hinge.ValueIsAngle);
+            Assert.False(follower.ValueIsAngle);
+
+            // A follower is not passive, and is left to follow; a ball is always passive and has no value.
+            Assert.True(follower.IsFollowing);
+            Assert.False(follower.IsPassive);
+            Assert.True(rig.WouldLoop(hinge, follower.Id));
+            Assert.False(rig.WouldLoop(follower, hinge.Id));
+            follower.Type = RigJointType.Ball;
+            Assert.False(follower.HasValue);
+            Assert.False(follower.IsFollowing);
+            Assert.True(follower.IsPassive);
+
+            // The body tree comes from the joints: a loop in a file leaves its bodies floating.
+            Assert.Equal(rig.Bodies[0].Id, RigTree.ParentOf(rig, rig.Bodies[1].Id));
+            Assert.True(RigTree.IsUnder(rig, rig.Bodies[1].Id, rig.Bodies[0].Id));
+            Assert.DoesNotContain(rig.Bodies[1], RigTree.ParentChoices(rig, rig.Bodies[0]));
+            hinge.ParentBody = rig.Bodies[1].Id;
+            Assert.Equal(Guid.Empty, RigTree.ParentOf(rig, rig.Bodies[1].Id));
         }
     }
 }
