@@ -97,6 +97,11 @@ namespace CyreNia.Services
             OnUiThread(() => ShowMessageDialog(message, kind, UIStrings.DialogOk, null, null));
         }
 
+        public void ErrorDialog(string message)
+        {
+            MessageDialog(message, MessageKind.Error);
+        }
+
         /// <summary>Asks for the speed of a move; null when cancelled.</summary>
         public int? MoveSpeedDialog(string message, int speedPercent)
         {

@@ -2,9 +2,9 @@ namespace CyreNia.Properties
 {
     /// <summary>
     /// The user's settings, kept in user.config between runs: window places, the theme, the AI
-    /// choices and key, chart ranges, import choices, widths and folds of panels, the update check
-    /// and where the live block sits. Each is read and written through <see cref="Default"/>, and
-    /// kept by <c>Save()</c>.
+    /// choices and key, chart ranges, import choices, widths and folds of panels, the update check,
+    /// where the live block sits, and the project folder and recent projects. Each is read and
+    /// written through <see cref="Default"/>, and kept by <c>Save()</c>.
     /// </summary>
     public sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
     {
@@ -990,6 +990,35 @@ namespace CyreNia.Properties
             set
             {
                 this["PointEditorAi"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string ProjectFolder
+        {
+            get
+            {
+                return ((string)(this["ProjectFolder"]));
+            }
+            set
+            {
+                this["ProjectFolder"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public global::System.Collections.Specialized.StringCollection RecentProjects
+        {
+            get
+            {
+                return ((global::System.Collections.Specialized.StringCollection)(this["RecentProjects"]));
+            }
+            set
+            {
+                this["RecentProjects"] = value;
             }
         }
 

@@ -1,0 +1,7 @@
+namespace CyreNia
+{
+    /// <summary>Sent when editing points ends.</summary>
+    public class RecordEditCompleteMessage
+    {
+    }
+}
