@@ -74,7 +74,7 @@ namespace CyreNia.View
 
         public static SplashLook FromSettings()
         {
-            var look = For(CyreNia.Skins.AppTheme.IsLight, CyreNia.Skins.AppTheme.PrimaryColor);
+            var look = For(CyreNia.AppTheme.IsLight, CyreNia.AppTheme.PrimaryColor);
             look.Icon = LargestIcon("SplTapExeIcon.ico");
             look.WeldetoLogo = Picture("Weldeto logo horizontal.png");
             var settings = CyreNia.Properties.Settings.Default;

@@ -8,7 +8,9 @@ using System.Runtime.Serialization;
 
 namespace GalaSoft.MvvmLight
 {
-    [DataContract]
+    // A data contract, so that model classes derived from it are written to project files; its namespace is named,
+    // so that writing them never reads this assembly's attributes (its XAML ones do not load on Linux).
+    [DataContract(Namespace = "")]
     public class ObservableObject : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;

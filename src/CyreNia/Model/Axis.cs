@@ -10,10 +10,9 @@ namespace CyreNia.Model
 {
 	/// <summary>
 	/// One axis of the rig: what it is called and shown in, how its unit maps onto its motor, how
-	/// its motor homes, the program the motor runs, and the motor it is linked to. A project's
-	/// profiles refer to their axis, so the file keeps each axis once.
+	/// its motor homes, the program the motor runs, and the motor it is linked to.
 	/// </summary>
-	[DataContract(Namespace = "", IsReference = true)]
+	[DataContract(Namespace = "")]
 	public class Axis : ObservableObject
 	{
 		[DataMember(Name = "id", IsRequired = true)]

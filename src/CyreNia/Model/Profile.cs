@@ -18,7 +18,7 @@ namespace CyreNia.Model
 		[DataMember(Name = "a", IsRequired = true)]
 		private Guid axisId;
 
-		[DataMember(Name = "ax", IsRequired = false)]
+		/// <summary>The axis of <see cref="axisId"/>, linked when the show is in a project.</summary>
 		private Axis axis;
 
 		[DataMember(Name = "rs", IsRequired = false)]
@@ -38,12 +38,12 @@ namespace CyreNia.Model
 			if (axis == null)
 				throw new ArgumentNullException("axis");
 			id = Guid.NewGuid();
-			this.axis = axis;
 			axisId = axis.Id;
 			recordedSample = new RecordedSample();
 			showSpline = true;
 			AssociatedShow = show;
-			Link();
+			Watch();
+			Link(axis);
 		}
 
 		[OnDeserializing]
@@ -57,15 +57,29 @@ namespace CyreNia.Model
 		{
 			if (recordedSample == null)
 				recordedSample = new RecordedSample();
-			Link();
+			Watch();
 		}
 
-		private void Link()
+		private void Watch()
 		{
 			recordedSample.Parent = this;
 			recordedSample.PropertyChanged += RecordedSample_PropertyChanged;
-			if (axis != null)
-				axis.PropertyChanged += Axis_PropertyChanged;
+		}
+
+		/// <summary>
+		/// Links the profile to its axis, or lets go of it for null.
+		/// </summary>
+		internal void Link(Axis axis)
+		{
+			if (ReferenceEquals(this.axis, axis))
+				return;
+			if (this.axis != null)
+				this.axis.PropertyChanged -= Axis_PropertyChanged;
+			this.axis = axis != null && axis.Id == axisId ? axis : null;
+			if (this.axis != null)
+				this.axis.PropertyChanged += Axis_PropertyChanged;
+			RaisePropertyChanged("Axis");
+			RaisePropertyChanged("Name");
 		}
 
 		/// <summary>
@@ -202,13 +216,5 @@ namespace CyreNia.Model
 				RaisePropertyChanged("Name");
 		}
 
-		/// <summary>
-		/// Lets go of the axis, when the profile is taken out of its show.
-		/// </summary>
-		internal void Unlink()
-		{
-			if (axis != null)
-				axis.PropertyChanged -= Axis_PropertyChanged;
-		}
 	}
 }

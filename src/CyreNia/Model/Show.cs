@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
@@ -119,6 +120,15 @@ namespace CyreNia.Model
 		}
 
 		/// <summary>
+		/// Links each profile to its axis among the project's, as a show read from a file has them by ID.
+		/// </summary>
+		internal void LinkAxes(IEnumerable<Axis> axes)
+		{
+			foreach (Profile profile in profiles)
+				profile.Link(axes.FirstOrDefault(a => a != null && a.Id == profile.AxisId));
+		}
+
+		/// <summary>
 		/// Gives the show an empty profile for a new axis.
 		/// </summary>
 		internal Profile AddProfile(Axis axis)
@@ -152,7 +162,7 @@ namespace CyreNia.Model
 				{
 					if (profile.AssociatedShow == this)
 						profile.AssociatedShow = null;
-					profile.Unlink();
+					profile.Link(null);
 				}
 			}
 		}

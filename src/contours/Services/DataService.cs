@@ -248,6 +248,8 @@ namespace CyreNia.Services
                 error = ErrorStrings.ProjectLoadError;
                 return false;
             }
+            foreach (Show show in project.Shows)
+                show.LinkAxes(project.Axes);
             project.PruneAxisGroups();
             project.PruneModelRig();
             Use(project);

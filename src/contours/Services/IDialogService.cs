@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
+using CyreNia.ViewModel;
 
 namespace CyreNia.Services
 {
@@ -56,5 +58,8 @@ namespace CyreNia.Services
 
         /// <summary>Shows what the application is.</summary>
         void AboutDialog();
+
+        /// <summary>Shows the update window over its owner; true when the update is to be installed.</summary>
+        bool ShowUpdateDialog(UpdateViewModel viewModel, Window owner = null);
     }
 }

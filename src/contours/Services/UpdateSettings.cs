@@ -32,7 +32,7 @@ namespace CyreNia.Services
 
         /// <summary>Whether to look for an update when Contours starts up. The
         /// Options setting.</summary>
-        public bool CheckAtStart { get { return Properties.Default.UpdateCheckAtStart; } }
+        public bool CheckAtStart { get { return Properties.Settings.Default.UpdateCheckAtStart; } }
 
         public DateTime? LastCheckUtc { get { Load(); return lastCheckUtc; } set { Load(); lastCheckUtc = value; } }
         public string Skipped { get { Load(); return skipped; } set { Load(); skipped = value ?? ""; } }
