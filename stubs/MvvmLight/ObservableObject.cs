@@ -8,9 +8,9 @@ using System.Runtime.Serialization;
 
 namespace GalaSoft.MvvmLight
 {
-    // A data contract, so that model classes derived from it are written to project files; its namespace is named,
-    // so that writing them never reads this assembly's attributes (its XAML ones do not load on Linux).
-    [DataContract(Namespace = "")]
+    // The namespace is the one the serializer would work out; said here, it need not read this assembly's
+    // attributes, whose XAML ones do not load where there is no WPF.
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/GalaSoft.MvvmLight")]
     public class ObservableObject : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
