@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using CyreNia.Model;
+using CyreNia.Properties;
 using CyreNia.Services;
+using CyreNia.ViewModel;
 using Xunit;
 
 namespace CyreNia.Tests
@@ -149,6 +151,27 @@ namespace CyreNia.Tests
             data.AxisDelete();
             Assert.Equal(2, project.Axes.Count);
             Assert.DoesNotContain(project.Shows[0].Profiles, p => p.AxisId == copy.Id);
+        }
+
+        [Fact]
+        public void RecentProjectsAreKeptNewestFirstAndOnceEach()
+        {
+            DataService data = Service();
+            string first = Path.Combine(folder, "a.cntp"), second = Path.Combine(folder, "b.cntp");
+            data.AddRecentProject(first);
+            data.AddRecentProject(second);
+            data.AddRecentProject(first.ToUpperInvariant());
+            Settings.Default.Reload();
+            Assert.Equal(new[] { first.ToUpperInvariant(), second }, Settings.Default.RecentProjects.Cast<string>().Take(2));
+            Assert.Single(Settings.Default.RecentProjects.Cast<string>(), f => string.Equals(f, first, StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void ANewGroupIsNamedAfterTheGroupsAlreadyThere()
+        {
+            Project project = Service().SelectedProject;
+            project.AxisGroups.Add(AxisGroup.CreateDefault(project, string.Format(Localization.UIStrings.PathSetupDefaultName, 1)));
+            Assert.Equal("Group 2", new AxisGroupsViewModel(project, null).NextName());
         }
     }
 }

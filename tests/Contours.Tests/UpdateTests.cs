@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using CyreNia.Services;
 using CyreNia.Updates;
 using Xunit;
 
@@ -119,6 +120,57 @@ namespace CyreNia.Tests
             Assert.Equal(quoted, UpdaterProtocol.Quote(value));
         }
 
+        [Fact]
+        public async Task AFailedCheckAtStartIsAFailureAndNoCheck()
+        {
+            var settings = new KeptSettings();
+            var service = new UpdateService(settings, null,
+                () => new UpdateChecker(new Serving(null), "<RSAKeyValue/>", "https://updates.example/latest.json"),
+                Path.GetTempPath(), () => DateTime.UtcNow, new Version(2, 1, 0, 0), "<RSAKeyValue/>");
+            await service.CheckAtStartAsync();
+            Assert.Equal(UpdateState.Failed, service.State);
+            Assert.StartsWith("there is no update information", service.Problem);
+            Assert.Null(settings.LastCheckUtc);
+        }
+
+        [Fact]
+        public void WhatTheUpdaterDidIsReportedOnceAndKeptSkipsSurviveARestart()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "contours-update-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string note = Path.Combine(folder, "last-update.txt");
+                File.WriteAllLines(note, new[] { "version=2.2.0.0", "code=1602", "installed=false" });
+                var running = new Version(2, 1, 0, 0);
+                var service = new UpdateService(new KeptSettings(), null, null, folder, null, running, null);
+                service.ReportLastUpdate();
+                Assert.False(File.Exists(note));
+                Assert.Contains("was cancelled", UpdateService.ResultText(new UpdaterResult { Version = "2.2.0.0", Code = 1602 }, running));
+                Assert.Contains("restart", UpdateService.ResultText(new UpdaterResult { Version = "2.1.0.0", Code = 3010, Installed = true }, running));
+
+                var checkedAt = new DateTime(2026, 12, 1, 8, 30, 0, DateTimeKind.Utc);
+                var state = new UpdateSettings(folder) { Skipped = "2.2.0.0", LastCheckUtc = checkedAt };
+                state.Save();
+                var restarted = new UpdateSettings(folder);
+                Assert.Equal("2.2.0.0", restarted.Skipped);
+                Assert.Equal(checkedAt, restarted.LastCheckUtc);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private sealed class KeptSettings : IUpdateSettings
+        {
+            public bool CheckAtStart { get { return true; } }
+            public DateTime? LastCheckUtc { get; set; }
+            public string Skipped { get; set; }
+            public string Announced { get; set; }
+            public void Save() { }
+        }
+
         private static UpdateManifest ManifestFor(long size, string sha, string version = "2.1.0.7")
         {
             string problem;
@@ -136,7 +188,8 @@ namespace CyreNia.Tests
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
+                return Task.FromResult(body == null ? new HttpResponseMessage(HttpStatusCode.NotFound)
+                    : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
             }
         }
     }
