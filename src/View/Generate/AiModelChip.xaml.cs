@@ -8,5 +8,11 @@ namespace CyreNia.View.Generate
         {
             InitializeComponent();
         }
+
+        // The choice is kept for the window once the chip's list closes.
+        private void Popup_Closed(object sender, System.EventArgs e)
+        {
+            (DataContext as ViewModel.Generate.AiModelChooser)?.Keep();
+        }
     }
 }
