@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CyreNia.Generate;
+using CyreNia.Generate.ModelBuilder;
 using Stubs.AnthropicApi;
 using Xunit;
 
@@ -157,6 +158,15 @@ namespace CyreNia.Tests
 
             Assert.Empty(server.Files);
             Assert.Empty(janitor.Pending());
+        }
+
+        [Fact]
+        public void ThePromptsAndTheToolkitAreInTheProgramUnderTheNamesTheyAreLoadedBy()
+        {
+            Assert.Contains("$OUTPUT_DIR", ShowPrompt.System);
+            Assert.StartsWith("## rig.json", ModelBuilderPrompt.RigFormat());
+            Assert.Contains("check_rig_in_contours", ModelBuilderPrompt.System);
+            Assert.Contains("def copy_point(", Encoding.UTF8.GetString(ModelBuilderPrompt.Toolkit));
         }
     }
 }
