@@ -1,7 +1,13 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CoolMuscle.Communication;
+using CyreNia.Model;
+using CyreNia.Programming;
 using CyreNia.Services;
 using Xunit;
 
@@ -12,10 +18,29 @@ namespace CyreNia.Tests
     {
         private static MotorConnection Motor(string serialNo)
         {
-            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103");
+            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104");
             var motor = MotorConnection.FindMotors().Single(m => m.MotorSerialNo == serialNo);
             Assert.True(motor.Connect());
             return motor;
+        }
+
+        // A project with one axis, selected.
+        private static DataService OneAxis()
+        {
+            var data = new DataService(new DataContractSerializationService());
+            data.AxisNew();
+            data.SelectedAxis = data.SelectedProject.Axes[0];
+            return data;
+        }
+
+        private static void Until(Func<bool> done, Action meanwhile = null)
+        {
+            for (int i = 0; i < 500 && !done(); i++)
+            {
+                if (meanwhile != null) meanwhile();
+                Thread.Sleep(10);
+            }
+            Assert.True(done());
         }
 
         [Fact]
@@ -35,6 +60,91 @@ namespace CyreNia.Tests
             var outcome = await MotorProgram.LoadAsync(new MotorLink(motor), MotorProgram.Prepare("S1=100\n$1\n"), null, 5, 300);
             Assert.Equal(MotorProgramOutcome.NoAnswer, outcome);
             Assert.Equal(MotorProgramOutcome.NotConnected, await MotorProgram.LoadAsync(null, new[] { "S1=1" }));
+        }
+
+        [Fact]
+        public void AProgramIsCompiledAndRefusedOnTheLineThatUsesTheBaseProgramsBank()
+        {
+            string basecml = File.ReadAllText(MotorProgram.DefaultPath);
+            string mine = "// wave\n#define far 1200\nB2\nP3=far\n^3\nEND\n";
+            IList<string> compiled = AxisProgram.CompiledLines(CmpCompiler.Compile(mine));
+            Assert.Equal(new[] { "N1.1=1200", "B2", "P3=N1.1", "^3", "END" }, compiled);
+            Assert.Null(AxisProgram.Check(basecml, compiled, mine));
+
+            string taken = "#define home 500\nB1\nP2=home\n^2\nEND\n";
+            ProgramRefusal refusal = AxisProgram.Check(basecml, AxisProgram.CompiledLines(CmpCompiler.Compile(taken)), taken);
+            Assert.Equal("B1", refusal.Statement);
+            Assert.Equal(2, refusal.CodeLine);
+            Assert.Throws<CompileException>(() => CmpCompiler.Compile("B2\n/* never ends"));
+        }
+
+        [Fact]
+        public async Task TheConnectionServiceFindsAMotorLinksItToAnAxisAndConnectsIt()
+        {
+            Motor("9103").Disconnect();
+            DataService data = OneAxis();
+            Axis axis = data.SelectedProject.Axes[0];
+            var told = new List<string>();
+            var service = new ConnectionService(data, (message, work) => work(new Progress<string>()), told.Add);
+
+            service.Refresh();
+            Until(() => !service.IsSearching);
+            Connection found = service.Connections.Single(c => c.SerialNo == "9103");
+            Assert.False(found.HasAxis);
+
+            service.AddConnectionInfo(axis, "9103");
+            Assert.True(found.HasAxis);
+            Assert.Equal("9103", axis.Motor.MotorSerialNo);
+            await service.ConnectWithProgressAsync(axis);
+            Assert.True(axis.IsConnected);
+            Assert.Empty(told);
+
+            service.RemoveConnectionInfo(found);
+            Assert.False(axis.HasConnectionInfo || axis.IsConnected || found.HasAxis);
+            service.Cleanup();
+        }
+
+        [Fact]
+        public async Task TwoShowsAreLoadedIntoTheMotorAndOneThatDoesNotFitIsRefused()
+        {
+            var motor = Motor("9104");
+            DataService data = OneAxis();
+            Project project = data.SelectedProject;
+            Axis axis = project.Axes[0];
+            foreach (double[] take in new[] { new[] { 0d, 90, 180 }, new[] { 10d, 20 } })
+            {
+                var show = new Show(project, "Show");
+                show.Profiles[0].RecordedSample.Interval = 100;
+                show.Profiles[0].RecordedSample.YValues = take.ToList();
+                project.Shows.Add(show);
+            }
+            List<MotorLoadSpline> splines = MotorLoadPlan.For(project, axis);
+            var percents = new ConcurrentQueue<int>();
+            var progress = new Reports(percents.Enqueue);
+
+            Assert.Equal(MotorShowsOutcome.Sent, await MotorShows.LoadAsync(new MotorLink(motor), splines, progress, CancellationToken.None, 5));
+            Assert.Equal(100, percents.Last());
+            Assert.Equal(new[] { 3, 2 }, motor.Shows.Select(s => s.Pulses.Length));
+            Assert.Equal((int)Math.Round(180 * axis.AxisProperties.PositionMultiple), motor.Shows[0].Pulses[2]);
+
+            motor.ShowRoom = MotorMemory.WordsNeeded(splines) - 1;
+            Assert.Equal(MotorShowsOutcome.Refused, await MotorShows.LoadAsync(new MotorLink(motor), splines, null, CancellationToken.None, 5));
+            Assert.Equal(2, motor.Shows.Count);
+        }
+
+        private sealed class Reports : IProgress<int>
+        {
+            private readonly Action<int> report;
+
+            internal Reports(Action<int> report)
+            {
+                this.report = report;
+            }
+
+            public void Report(int value)
+            {
+                report(value);
+            }
         }
     }
 }

@@ -4,7 +4,6 @@ using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.CommandWpf;
 
 using CyreNia.Model;
-using CyreNia.Mapping;
 
 
 namespace CyreNia.ViewModel

@@ -640,7 +640,7 @@ namespace CyreNia.ViewModel
                MotorProgramOutcome sent = await programs.LoadInto( row.Axis, row.ProgramPlan.Name, row.ProgramPlan.Lines,
                                                                      row.Program.SetPercent );
 
-               bool took = sent == MotorProgramOutcome.Ok || sent == MotorProgramOutcome.Sent;
+               bool took = sent == MotorProgramOutcome.Saved || sent == MotorProgramOutcome.Sent;
 
                row.Program.Set( took ? MotorLoadPartState.Done : MotorLoadPartState.Failed,
                                 AxisMotorViewModel.OutcomeText( sent ) );

@@ -1,0 +1,10 @@
+namespace CyreNia.ViewModel
+{
+    /// <summary>What the connect-all button does when pressed.</summary>
+    public enum ConnectAllAction
+    {
+        None,
+        Connect,
+        Disconnect
+    }
+}
