@@ -69,14 +69,17 @@ namespace CyreNia.Services
             return options;
         }
 
+        /// <summary>The options are asked for on the caller's thread; the motors are started on another.</summary>
         public Task<IList<string>> StartAsync(List<Axis> axes, Func<Axis, FollowOptions> options)
         {
+            var wanted = (axes ?? new List<Axis>()).Select(a => new KeyValuePair<Axis, FollowOptions>(a, options(a))).ToList();
             return Task.Run(() =>
             {
                 IList<string> problems = new List<string>();
-                foreach (Axis axis in axes ?? new List<Axis>())
+                foreach (KeyValuePair<Axis, FollowOptions> one in wanted)
                 {
-                    string problem = Start(axis, options(axis));
+                    Axis axis = one.Key;
+                    string problem = Start(axis, one.Value);
                     if (problem != null)
                     {
                         Log.WarnFormat("Follow: {0} doesn't follow: {1}", axis.Name, problem);
@@ -159,17 +162,21 @@ namespace CyreNia.Services
             var one = new Following(axis.Id, axis.AxisProperties.PositionMultiple,
                 new MotorFollower(new PositionFollower(axis.Motor)), Ended);
             one.Follower.Ended += one.Ended;
-            FollowEndedEventArgs refused;
-            if (!one.Follower.Start(options, out refused))
-            {
-                one.Follower.Ended -= one.Ended;
-                return refused != null ? refused.Reason : string.Empty;
-            }
-            Log.InfoFormat("Follow: {0} follows ({1}, cap {2}, start wait {3} ms)", axis.Name, options.Mode, options.SpeedCap, options.StartWaitMs);
             lock (gate)
             {
                 following[axis.Id] = one;
             }
+            FollowEndedEventArgs refused;
+            if (!one.Follower.Start(options, out refused))
+            {
+                lock (gate)
+                {
+                    following.Remove(axis.Id);
+                }
+                one.Follower.Ended -= one.Ended;
+                return refused != null ? refused.Reason : string.Empty;
+            }
+            Log.InfoFormat("Follow: {0} follows ({1}, cap {2}, start wait {3} ms)", axis.Name, options.Mode, options.SpeedCap, options.StartWaitMs);
             return null;
         }
 
