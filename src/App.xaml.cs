@@ -5,11 +5,14 @@ using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
+using CyreNia.Skins;
+using CyreNia.View;
 
 namespace CyreNia
 {
     /// <summary>
-    /// The program's start: the log first, then the main window; at exit, the work that must not be cut off.
+    /// The program's start: the log first, then the splash, the theme's resources and the main window; at exit, the
+    /// work that must not be cut off.
     /// </summary>
     public partial class App : Application
     {
@@ -19,6 +22,12 @@ namespace CyreNia
         {
             ConfigureLog();
             Log.Info("Contours starting");
+            StartupSplash.Show(SplashLook.FromSettings());
+
+            // The Material Design stand-in has no defaults dictionary to merge: its controls make their own look.
+            // The theme's two dictionaries stand directly in the merged ones, where ThemeSwitch swaps them.
+            Resources.MergedDictionaries.Add(new AppMaterialTheme());
+            Resources.MergedDictionaries.Add(new AppPalette());
         }
 
         private void Application_Exit(object sender, ExitEventArgs e)

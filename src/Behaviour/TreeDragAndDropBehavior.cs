@@ -1,4 +1,5 @@
 using System.Linq;
+using CyreNia.Helpers;
 using CyreNia.Services;
 using CommonServiceLocator;
 

@@ -6,6 +6,7 @@ using System.Windows.Diagnostics;
 using System.Windows.Interop;
 using System.Windows.Media;
 using CyreNia.Behaviour;
+using CyreNia.Helpers;
 using CyreNia.Properties;
 using CyreNia.Push;
 using CyreNia.Services;
