@@ -1,6 +1,7 @@
 using System.Linq;
 using CyreNia.Services;
 using CommonServiceLocator;
+using CyreNia.Helpers;
 
 namespace CyreNia.Behaviour
 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using CyreNia.Model;
 using CyreNia.Properties;
 using CyreNia.Services;
 using log4net;
@@ -47,6 +48,18 @@ namespace CyreNia
             }
             CatmullRomTrack track = new CatmullRomTrack(points, intervalMs);
             return Enumerable.Range(0, track.LengthMs + 1).Select(ms => track.ValueAt(ms)).ToArray();
+        }
+
+        /// <summary>
+        /// The curve a motor runs through a profile's take, a value a millisecond; none for no take.
+        /// </summary>
+        public static double[] CreateSplineData(Profile profile)
+        {
+            if (profile == null || profile.RecordedSample == null)
+            {
+                return new double[0];
+            }
+            return CreateSplineData(profile.RecordedSample.YValues.ToArray(), (int)Math.Round(profile.RecordedSample.Interval));
         }
 
         /// <summary>
@@ -103,6 +116,41 @@ namespace CyreNia
         }
 
         /// <summary>
+        /// The positions that speeds one interval apart lead to from a start: the way back from
+        /// <see cref="SetSpeedFromPosition"/>, the first speed being ignored.
+        /// </summary>
+        public static double[] SetPositionFromSpeed(double[] speeds, double start, double intervalMs)
+        {
+            if (speeds == null || speeds.Length == 0)
+            {
+                return new double[0];
+            }
+            double[] positions = new double[speeds.Length];
+            positions[0] = start;
+            for (int i = 1; i < speeds.Length; i++)
+            {
+                positions[i] = positions[i - 1] + speeds[i] * intervalMs / 1000d;
+            }
+            return positions;
+        }
+
+        /// <summary>
+        /// A colour kept in the settings, as the charts draw it.
+        /// </summary>
+        public static System.Windows.Media.Color ConvertColour(System.Drawing.Color colour)
+        {
+            return System.Windows.Media.Color.FromArgb(colour.A, colour.R, colour.G, colour.B);
+        }
+
+        /// <summary>
+        /// The same colour with another opacity.
+        /// </summary>
+        public static System.Windows.Media.Color SetTransparency(byte alpha, System.Windows.Media.Color colour)
+        {
+            return System.Windows.Media.Color.FromArgb(alpha, colour.R, colour.G, colour.B);
+        }
+
+        /// <summary>
         /// The folder projects are opened from and saved to: the last one used, or the documents folder.
         /// </summary>
         public static string GetProjectDefaultFilePath()
@@ -126,6 +174,14 @@ namespace CyreNia
             }
             Settings.Default.ProjectFolder = folder;
             Settings.Default.Save();
+        }
+
+        /// <summary>
+        /// The folder files of takes are first looked for in: the one projects are kept in.
+        /// </summary>
+        public static string GetProfileDefaultFilePath()
+        {
+            return GetProjectDefaultFilePath();
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using GalaSoft.MvvmLight.Messaging;
 using log4net;
 using CommonServiceLocator;
 using CyreNia.Behaviour;
+using CyreNia.Helpers;
 using CyreNia.Model;
 using CyreNia.Services;
 

@@ -61,5 +61,8 @@ namespace CyreNia.Services
 
         /// <summary>Shows the update window over its owner; true when the update is to be installed.</summary>
         bool ShowUpdateDialog(UpdateViewModel viewModel, Window owner = null);
+
+        /// <summary>Shows the import window; true when the import was made.</summary>
+        bool ShowImportDialog(CyreNia.ViewModel.Import.ImportViewModel viewModel);
     }
 }

@@ -133,7 +133,7 @@ namespace CyreNia.ViewModel
             createChart.SetPanes(positionPane, speedPane);
             createChart.SameScale = sameScale;
             createChart.FitRequested += Chart_FitRequested;
-            CreateChart.SetRanges(null);
+            CreateChart.SetRanges((Show)null);
 
             CreateChart.Chart.ViewXY.LineSeriesCursors[0].SnapToPoints = false;
             CreateChart.Chart.ViewXY.LineSeriesCursors[0].PositionChanged += cursor_PositionChanged;
@@ -564,6 +564,10 @@ namespace CyreNia.ViewModel
                 CreateChart.LoadProfile(dataService.SelectedProfile);
                 CreateChart.SetRanges(selectedShow);
             }
+            else if (SelectedShow != null)
+            {
+                CreateChart.LoadShow(SelectedShow);
+            }
         }
 
         private void AxisPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
@@ -661,9 +665,9 @@ namespace CyreNia.ViewModel
 
         public void StopRecordEditing()
         {
-            CreateChart.Updating = true;
             if (SelectedProfile == null)
                 return;
+            CreateChart.Updating = true;
             CreateChart.ClearEditGraph();
             CreateChart.DeleteEditGraph();
             CreateChart.ShowSpeedAxis = true;

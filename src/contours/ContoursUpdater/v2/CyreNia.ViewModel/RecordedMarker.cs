@@ -2,7 +2,6 @@ using LightningChartLib.WPF.Charting;
 using LightningChartLib.WPF.Charting.EventMarkers;
 using LightningChartLib.WPF.Charting.SeriesXY;
 using CyreNia.Localization;
-using CyreNia.Messenger;
 using CyreNia.Model;
 using CyreNia.Properties;
 using System;
