@@ -1010,6 +1010,36 @@ namespace CyreNia.Properties
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool PushAccepting
+        {
+            get
+            {
+                return ((bool)(this["PushAccepting"]));
+            }
+            set
+            {
+                this["PushAccepting"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool PushAcceptingRuns
+        {
+            get
+            {
+                return ((bool)(this["PushAcceptingRuns"]));
+            }
+            set
+            {
+                this["PushAcceptingRuns"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         public global::System.Collections.Specialized.StringCollection RecentProjects
         {
             get
