@@ -2,6 +2,7 @@ using System.Linq;
 using CyreNia.Helpers;
 using CyreNia.Services;
 using CommonServiceLocator;
+using CyreNia.Helpers;
 
 namespace CyreNia.Behaviour
 {

@@ -9,6 +9,7 @@ using CoolMuscle.Communication;
 using CyreNia.Model;
 using CyreNia.Programming;
 using CyreNia.Services;
+using CyreNia.ViewModel;
 using Xunit;
 
 namespace CyreNia.Tests
@@ -18,7 +19,7 @@ namespace CyreNia.Tests
     {
         private static MotorConnection Motor(string serialNo)
         {
-            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104");
+            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105");
             var motor = MotorConnection.FindMotors().Single(m => m.MotorSerialNo == serialNo);
             Assert.True(motor.Connect());
             return motor;
@@ -130,6 +131,27 @@ namespace CyreNia.Tests
             motor.ShowRoom = MotorMemory.WordsNeeded(splines) - 1;
             Assert.Equal(MotorShowsOutcome.Refused, await MotorShows.LoadAsync(new MotorLink(motor), splines, null, CancellationToken.None, 5));
             Assert.Equal(2, motor.Shows.Count);
+        }
+
+        [Fact]
+        public void TheTerminalSendsATypedLineAndShowsTheMotorsAnswer()
+        {
+            DataService data = OneAxis();
+            data.SelectedAxis.Motor = Motor("9105");
+            var posted = new ConcurrentQueue<Action>();
+            var terminal = new AxisMotorViewModel(data, null, a => a.Motor != null ? new MotorLink(a.Motor) : null,
+                                                  posted.Enqueue, () => MotorProgram.DefaultPath);
+            terminal.TerminalOpen = true;
+            Assert.True(terminal.CanType);
+
+            terminal.Command = "?99";
+            terminal.Send();
+            Action next;
+            Until(() => terminal.Lines.Count >= 2, () => { while (posted.TryDequeue(out next)) next(); });
+            Assert.Equal(new[] { "> ?99", "Ux.1=8" }, terminal.Lines.Select(l => l.Text));
+            Assert.Equal(new[] { TerminalLineKind.Typed, TerminalLineKind.Received }, terminal.Lines.Select(l => l.Kind));
+            Assert.Equal(string.Empty, terminal.Command);
+            terminal.Cleanup();
         }
 
         private sealed class Reports : IProgress<int>

@@ -56,10 +56,16 @@ namespace CyreNia.Services
         /// <summary>Shows the user settings; their dialog result.</summary>
         bool? ShowUserSettings();
 
+        /// <summary>Shows the Load motors window for the view model, until it is closed.</summary>
+        void LoadMotorDialog(MotorLoadViewModel viewModel);
+
         /// <summary>Shows what the application is.</summary>
         void AboutDialog();
 
         /// <summary>Shows the update window over its owner; true when the update is to be installed.</summary>
         bool ShowUpdateDialog(UpdateViewModel viewModel, Window owner = null);
+
+        /// <summary>Shows the import window; true when the import was made.</summary>
+        bool ShowImportDialog(CyreNia.ViewModel.Import.ImportViewModel viewModel);
     }
 }
