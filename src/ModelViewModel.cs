@@ -861,7 +861,7 @@ namespace CyreNia.ViewModel
                 hangFrom = null;
                 RaiseHangFrom();
             }
-            Choose(null);
+            Choose((RigTreeNode)null);
         }
         #endregion
     }

@@ -11,7 +11,6 @@ using System.Windows.Media.Media3D;
 using log4net;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
-using CyreNia.AI;
 using CyreNia.Generate.ModelBuilder;
 using CyreNia.Model;
 
@@ -475,7 +474,8 @@ namespace CyreNia.ViewModel
                 foreach (var pair in joinedMeshes) mateMeshes[pair.Key] = pair.Value;
                 return;
             }
-            foreach (var pair in MatePartMatch.Match(matesSet, scene, Mm, out var unmatched))
+            List<string> unmatched;
+            foreach (var pair in MatePartMatch.Match(matesSet, scene, Mm, out unmatched))
                 mateMeshes[pair.Key] = pair.Value;
             Log.Info(string.Format(
                 "Model mates: {0} of {1} model parts matched to the assembly's parts",
@@ -600,7 +600,7 @@ namespace CyreNia.ViewModel
                 }
             }
             if (generation != checkGeneration) return;
-            SetMatesProblems(found, final: true);
+            SetMatesProblems(found, solvedWithMates: true);
         }
 
     }

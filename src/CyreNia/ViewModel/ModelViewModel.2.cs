@@ -12,9 +12,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Xml;
 using Microsoft.Win32;
-using CyreNia.Ai;
 using CyreNia.Model;
-using ContoursUpdater;
 using log4net;
 
 namespace CyreNia.ViewModel

@@ -12,12 +12,10 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using log4net;
 using Model = CyreNia.Model;
-using CyreNia.Messages;
 using GalaSoft.MvvmLight.Command;
 using System.IO;
 using CyreNia.Generate;
 using CyreNia.Generate.ModelBuilder;
-using CyreNia.Controls;
 using CyreNia.Model;
 using CyreNia.Properties;
 

@@ -8,7 +8,6 @@ using System.Windows.Media.Media3D;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using log4net;
-using CyreNia.Developer;
 using CyreNia.Model;
 using CyreNia.Properties;
 using CyreNia.Services;

@@ -1,4 +1,5 @@
 using CyreNia.Behaviour;
+using CyreNia.Helpers;
 using CyreNia.ViewModel;
 using System;
 using System.Collections.Generic;
@@ -82,7 +83,7 @@ namespace CyreNia.View
       if (this.Vm is not { } Vm) return;
       RigTreeNode Node = RowAt<TreeViewItem>(e.OriginalSource as DependencyObject);
       if (Node is { }) Node.IsSelected = true;
-      Open(Vm.MenuFor(Node, forParts: false), RigTree);
+      Open(Vm.MenuFor(Node, inParts: false), RigTree);
       e.Handled = true;
     }
 
@@ -92,7 +93,7 @@ namespace CyreNia.View
       RigTreeNode Node = RowAt<ListBoxItem>(e.OriginalSource as DependencyObject);
       if (Node is null) return;
       Vm.SelectedListRow = Node;
-      IList<ModelMenuItem> Items = Vm.MenuFor(Node, forParts: true);
+      IList<ModelMenuItem> Items = Vm.MenuFor(Node, inParts: true);
       if (Items.Count > 0) Open(Items, PartsList);
       e.Handled = true;
     }

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight.CommandWpf;
-using CyreNia.Anthropic;
 using CyreNia.Model;
 using CyreNia.View;
 using System.Windows;
@@ -140,7 +139,7 @@ namespace CyreNia.ViewModel
             if (group != null && group.IsUserGroup)
             {
                 items.Add(ModelMenuItem.Separator());
-                UserGroup dissolving = group.UserGroup;
+                RigPartGroup dissolving = group.UserGroup;
                 items.Add(new ModelMenuItem("Ungroup", "Ungroup", () => Ungroup(dissolving)));
             }
             if (model > 0)
@@ -422,7 +421,7 @@ namespace CyreNia.ViewModel
             var node = new BodyNode(this, body, color);
             Add(node, parent);
             foreach (string key in body.Parts)
-                if (nodes.TryGetValue("part:" + key, out RigTreeNode part)) node.Parts.Add((PartNode)part);
+                if (nodes.TryGetValue("part:" + key, out RigTreeNode part)) { node.Parts.Add((PartNode)part); ((PartNode)part).BodyRoot = node; }
             node.MissingCount = loadingFirst ? 0 : body.Parts.Count - node.Parts.Count;
             // The joint rides with the body it moves; its row stays even when that body carries no parts.
             RigJoint moving = rig.JointMoving(body.Id);

@@ -46,6 +46,9 @@ namespace CyreNia.ViewModel
 		public override Brush Dot { get { return new SolidColorBrush(colour); } }
 		public ObservableCollection<PartNode> Parts { get; private set; }
 
+		/// <summary>How deep the body hangs in the chain: its depth in the tree.</summary>
+		public int Depth { get { return TreeDepth; } }
+
 		/// <summary>Parts the body carries through the mates besides its own.</summary>
 		public int CarriedCount { get; internal set; }
 

@@ -67,6 +67,14 @@ namespace CyreNia.ViewModel
 		public override string Identity { get { return "part:" + Row.Key; } }
 		public override string Title { get { return Owner.PartName(Row.Key); } }
 
+		/// <summary>What the parts list sorts the part by: the name it shows.</summary>
+		public string Caption { get { return Title; } }
+
+		/// <summary>
+		/// The row of the body the part sits in, set where the tree's rows are built. Null where it sits in none.
+		/// </summary>
+		public BodyNode BodyRoot { get; internal set; }
+
 		/// <summary>The part's own name, set where it lives. Empty until it gets one.</summary>
 		public string Name { get { return Owner.Rig == null ? string.Empty : Owner.Rig.PartNameOf(Row.Key) ?? string.Empty; } set { if (Owner.Rig != null) Owner.Rig.SetPartName(Row.Key, value); } }
 
