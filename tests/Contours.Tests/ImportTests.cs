@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CyreNia.Import;
+using CyreNia.Localization;
+using CyreNia.Model;
+using CyreNia.Services;
+using CyreNia.ViewModel.Import;
 using Xunit;
 
 namespace CyreNia.Tests
@@ -114,6 +120,95 @@ namespace CyreNia.Tests
             Assert.Equal(new System.Collections.Generic.KeyValuePair<int, MatchKind>(0, MatchKind.ByName), matches[2]);
             Assert.Equal(MatchKind.Skip, matches[3].Value);
             Assert.Equal(3, matches.Where(m => m.Key >= 0).Select(m => m.Key).Distinct().Count());
+
+            // Pan and Tilt find their axes wherever they stand; what is left goes to the axis left, by position.
+            matches = ColumnMatcher.Match(new[] { "Tilt", "Pan", "Jaw open" }, new[] { "Pan", "Tilt", "Mouth" });
+            Assert.Equal(new[] { 1, 0, 2 }, matches.Select(m => m.Key));
+            Assert.Equal(new[] { MatchKind.ByName, MatchKind.ByName, MatchKind.ByPosition }, matches.Select(m => m.Value));
+        }
+
+        private static DataService ProjectWithAxes(int count)
+        {
+            var data = new DataService(new DataContractSerializationService());
+            for (int i = 0; i < count; i++)
+                data.AxisNew();
+            return data;
+        }
+
+        private static ImportedTrack Track(params double[] values)
+        {
+            return new ImportedTrack(20, values, new Placement(0, (values.Length - 1) * 20));
+        }
+
+        [Fact]
+        public void ANewShowHasEveryAxisAndTheSelectedShowLosesOnlyTheMappedTakes()
+        {
+            Project project = ProjectWithAxes(3).SelectedProject;
+            Guid pan = project.Axes[0].Id, tilt = project.Axes[1].Id, jaw = project.Axes[2].Id;
+
+            Show created = ImportWriter.NewShow(project, "Wave", new Dictionary<Guid, ImportedTrack> { { tilt, Track(1, 2, 3) } });
+            Assert.Equal("Wave", created.Name);
+            Assert.Equal(project.Axes.Select(a => a.Id), created.Profiles.Select(p => p.AxisId));
+            Assert.Equal(new[] { 1.0, 2, 3 }, created.Profiles[1].RecordedSample.YValues);
+            Assert.Equal(20, created.Profiles[1].RecordedSample.Interval);
+            Assert.Equal(0, created.Profiles[0].RecordedSample.Count);
+
+            var tracks = new Dictionary<Guid, ImportedTrack> { { pan, Track(5, 6) }, { jaw, Track(7, 8, 9, 10) } };
+            Assert.True(ImportWriter.ReplacesTakes(created, tracks.Keys.Concat(new[] { tilt })));
+            Assert.False(ImportWriter.ReplacesTakes(created, tracks.Keys));
+            ImportWriter.WriteAll(created, tracks);
+            Assert.Equal(new[] { 5.0, 6 }, created.Profiles[0].RecordedSample.YValues);
+            Assert.Equal(new[] { 1.0, 2, 3 }, created.Profiles[1].RecordedSample.YValues);
+            Assert.Equal(new[] { 7.0, 8, 9, 10 }, created.Profiles[2].RecordedSample.YValues);
+        }
+
+        [Fact]
+        public void NewUnitsOnTheFirstFileReachTheFilesTiedToIt()
+        {
+            var import = new ImportViewModel(ProjectWithAxes(0), null, null, null, null) { RunInBackground = false };
+            import.PasteText("t,a\n0,1\n0.02,2\n0.04,3\n");
+            import.PasteText("t,b\n0,4\n0.02,5\n0.04,6\n");
+            Assert.True(import.SameForAll);
+            Assert.Equal(20, import.Files[1].ImportAtMs);
+
+            import.Files[0].Units = ImportFileViewModel.UnitChoices.First(c => c.Value == TimeUnits.Milliseconds);
+            Assert.Equal(TimeUnits.Milliseconds, import.Files[1].Units.Value);
+            Assert.Equal(import.Files[0].ImportAtMs, import.Files[1].ImportAtMs);
+            Assert.NotEqual(20, import.Files[1].ImportAtMs);
+        }
+
+        [Fact]
+        public void AFileWithNoNumbersIsRefusedWithItsReasonAndNothingIsWritten()
+        {
+            DataService data = ProjectWithAxes(2);
+            Project project = data.SelectedProject;
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "contours-" + Guid.NewGuid() + ".csv");
+            System.IO.File.WriteAllText(path, "name,colour\nhead,red\njaw,blue\n");
+            try
+            {
+                var import = new ImportViewModel(data, null, null, null, null) { RunInBackground = false };
+                import.AddPaths(new[] { path });
+
+                ImportFileViewModel file = Assert.Single(import.Files);
+                Assert.True(file.HasTimeProblem);
+                Assert.NotEmpty(file.ProblemMessage);
+                ImportColumnViewModel column = Assert.Single(import.Columns);
+                Assert.True(column.IsMapped);
+                Assert.Equal(CheckKind.Error, column.CheckKind);
+                Assert.Equal(UIStrings.ImportCheckTimeError, column.CheckText);
+                Assert.False(import.CanImport);
+                import.NextCommand.Execute(null);
+                Assert.Equal(ImportStep.Time, import.Step);
+                Assert.False(import.NextCommand.CanExecute(null));
+
+                import.ImportCommand.Execute(null);
+                Assert.Empty(project.Shows);
+                Assert.Null(import.ImportedShow);
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
         }
 
         [Fact]

@@ -780,8 +780,9 @@ namespace CyreNia.ViewModel.Import
       file.RecomputeTimes();
       if (field == TiedField.TimeColumn || field == TiedField.Units)
         file.SetImportAt(Suggestion(file));
+      // A new time column or units bring the leader new units and a new interval too: the tied files take all of them.
       if (sameForAll && Files.Count > 1 && file == Files[0] && field != TiedField.None)
-        CopyLeader(field);
+        CopyLeader(field == TiedField.TimeColumn || field == TiedField.Units ? TiedField.All : field);
       if (field == TiedField.TimeColumn)
         RebuildColumns();
       if (file == SelectedFile)
