@@ -1,5 +1,8 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using CommonServiceLocator;
+using CyreNia.ViewModel;
 
 namespace CyreNia.View
 {
@@ -11,6 +14,10 @@ namespace CyreNia.View
         public VideoPopoutWindow()
         {
             InitializeComponent();
+            if (!DesignerProperties.GetIsInDesignMode(this))
+            {
+                DataContext = ServiceLocator.Current.GetInstance<VideoPlayerViewModel>();
+            }
         }
     }
 }

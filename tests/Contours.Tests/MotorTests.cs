@@ -18,7 +18,7 @@ namespace CyreNia.Tests
     {
         private static MotorConnection Motor(string serialNo)
         {
-            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104");
+            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105");
             var motor = MotorConnection.FindMotors().Single(m => m.MotorSerialNo == serialNo);
             Assert.True(motor.Connect());
             return motor;
@@ -130,6 +130,41 @@ namespace CyreNia.Tests
             motor.ShowRoom = MotorMemory.WordsNeeded(splines) - 1;
             Assert.Equal(MotorShowsOutcome.Refused, await MotorShows.LoadAsync(new MotorLink(motor), splines, null, CancellationToken.None, 5));
             Assert.Equal(2, motor.Shows.Count);
+        }
+
+        [Fact]
+        public void AShowStreamsItsTakesToTheMotorsFromATimeOnAndStopShowStopsThem()
+        {
+            var motor = Motor("9105");
+            DataService data = OneAxis();
+            Project project = data.SelectedProject;
+            Axis axis = project.Axes[0];
+            axis.Motor = motor;
+            double multiple = axis.AxisProperties.PositionMultiple;
+            var show = new Show(project, "Show");
+            Profile profile = show.Profiles[0];
+            profile.RecordedSample.Interval = 50;
+            profile.RecordedSample.YValues = new List<double> { 0, 1, 2, 3 };
+            var reported = new ConcurrentQueue<int>();
+            motor.receivedStream += (time, position, speed, torque, id) => reported.Enqueue(position);
+
+            // The take runs to its end on the motor, its points reported as it goes.
+            show.StartShow(0, null);
+            Assert.True(motor.SplineStreaming);
+            Until(() => !motor.SplineStreaming);
+            Assert.Equal((int)Math.Round(3 * multiple), motor.Position);
+            Assert.Equal((int)Math.Round(3 * multiple), reported.Last());
+
+            // From 300 ms on, the point editor's take in place of the profile's; Stop stops the motor there.
+            var edited = new EditedTake(profile.Id, Enumerable.Range(0, 20).Select(i => (double)i).ToList(), 100);
+            show.StartShow(300, edited);
+            Assert.True(motor.SplineStreaming);
+            show.StopShow();
+            Assert.False(motor.SplineStreaming);
+            int stoppedAt = motor.Position;
+            Thread.Sleep(100);
+            Assert.Equal(stoppedAt, motor.Position);
+            Assert.True(stoppedAt < (int)Math.Round(19 * multiple));
         }
 
         private sealed class Reports : IProgress<int>

@@ -3,7 +3,10 @@ using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using log4net;
 using System.Linq;
+using CyreNia.Generate;
+using CyreNia.Model;
 using CyreNia.Services;
+using CyreNia.ViewModel.Generate;
 
 namespace CyreNia.ViewModel
 {
@@ -43,6 +46,7 @@ namespace CyreNia.ViewModel
             this.recordViewModel = null;
 
             this.RecordCommand = new RelayCommand(Record, () => RecordEnabled);
+            this.RecordEditCommand = new RelayCommand(RecordEdit, () => RecordEditEnabled);
 
             Messenger.Default.Register<ConnectionsChangedMessage>(this, m => RaisePropertyChanged("RecordEnabled"));
             Messenger.Default.Register<RecordingCompleteMessage>(this, m => RecordComplete());
@@ -54,6 +58,8 @@ namespace CyreNia.ViewModel
         #region Commands
 
         public RelayCommand RecordCommand { get; private set; }
+
+        public RelayCommand RecordEditCommand { get; private set; }
 
         #endregion
 
@@ -122,6 +128,18 @@ namespace CyreNia.ViewModel
             }
         }
 
+        // The points of the selected profile's take can be edited from the Create page, with nothing
+        // recorded or edited already.
+        public bool RecordEditEnabled
+        {
+            get
+            {
+                Profile profile = dataService.SelectedProfile;
+                return profile != null && profile.Axis != null && profile.RecordedSample != null && profile.RecordedSample.Count > 0
+                    && !isRecording && recordEditViewModel == null;
+            }
+        }
+
         public int TabIndex
         {
             get
@@ -155,6 +173,40 @@ namespace CyreNia.ViewModel
             }
         }
 
+        // Edits the selected profile's take: its speeds where the chart shows only the speed pane, else
+        // its positions, which its axis's point Ask can change too.
+        private void RecordEdit()
+        {
+            if (!RecordEditEnabled)
+                return;
+
+            Profile profile = dataService.SelectedProfile;
+            bool isSpeed = !createChartManager.PositionPane;
+            AiModelChooser chooser = new AiModelChooser(AiWindow.Ask);
+            PointAsk ask = new PointAsk(AskAxis.Of(profile.Axis, EditScope.OptionsChartRange()), dataService.SelectedShow.Name,
+                () => new ShowModelClient(ApiKeyStore.Load(), () => ModelTask.Show.With(chooser.Choice)),
+                CostLog.DefaultPath, new FileJanitor(FileJanitor.DefaultPath));
+
+            dataService.CreateMode = CreateModes.Edit;
+            RecordEditViewModel edit = new RecordEditViewModel(profile, dataService, dialogService, createChartManager, isSpeed, ask, chooser);
+            if (!edit.Initialize())
+            {
+                Log.WarnFormat("Edit: the points of {0} can't be edited", profile.Name);
+                edit.Cleanup();
+                dataService.CreateMode = CreateModes.Create;
+                return;
+            }
+            Log.InfoFormat("Edit: the {0} of {1}", isSpeed ? "speeds" : "positions", profile.Name);
+            RecordEditViewModel = edit;
+        }
+
+        // The Create page opens on the show, as recording and editing leave it.
+        protected override void ModeChanged()
+        {
+            if (Equals(dataService.Mode, Modes.Create) && Equals(dataService.CreateMode, CreateModes.Normal))
+                dataService.CreateMode = CreateModes.Create;
+        }
+
         protected override void SelectedProjectChanged()
         {
             recordSelections.Clear();
@@ -176,6 +228,7 @@ namespace CyreNia.ViewModel
             dataService.CreateMode = CreateModes.Create;
 
             this.recordEditViewModel = null;
+            RaisePropertyChanged("RecordEditViewModel");
             CreateChartManager.Reset();
         }
 

@@ -10,5 +10,8 @@ namespace CyreNia
             : base(axis)
         {
         }
+
+        /// <summary>Set by the record page when the loss ended the take being recorded.</summary>
+        public bool StoppedTake { get; set; }
     }
 }

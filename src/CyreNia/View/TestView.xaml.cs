@@ -1,5 +1,8 @@
 // CyreNia/View/TestView.xaml.cs
+using System.ComponentModel;
 using System.Windows.Controls;
+using CommonServiceLocator;
+using CyreNia.ViewModel;
 
 namespace CyreNia.View
 {
@@ -8,6 +11,10 @@ namespace CyreNia.View
         public TestView()
         {
             InitializeComponent();
+            if (!DesignerProperties.GetIsInDesignMode(this))
+            {
+                DataContext = ServiceLocator.Current.GetInstance<TestViewModel>();
+            }
         }
     }
 }

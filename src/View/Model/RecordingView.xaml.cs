@@ -12,5 +12,13 @@ public partial class RecordingView : UserControl
   {
   InitializeComponent();
   }
+
+  // The record page takes a new control type once it is chosen.
+  private void ControlType_SelectionChanged(object sender, SelectionChangedEventArgs e)
+  {
+  var record = DataContext as ViewModel.RecordViewModel;
+  if (record != null)
+  record.ControlTypeChangedCommand.Execute(null);
+  }
   }
 }

@@ -1,14 +1,14 @@
 using System.ComponentModel;
 using System.Windows.Controls;
 using CommonServiceLocator;
-using CyreNia.Services;
 using CyreNia.ViewModel;
 
 namespace CyreNia.View
 {
 	/// <summary>
-	/// The Create page: the show tree, the time chart, the path of an axis group and the points of the take
-	/// being edited, each bound to the view model the locator holds for it.
+	/// The Create page: the show tree and the show's video, the time chart with its live update card and zoom bar,
+	/// the path of an axis group, and the take being recorded or edited, each bound to the view model the locator
+	/// holds for it.
 	/// </summary>
 	public partial class CreateView : UserControl
 	{
@@ -25,7 +25,15 @@ namespace CyreNia.View
 			PathBar.DataContext = path;
 			ChartArea.DataContext = path;
 			TimeChart.DataContext = ServiceLocator.Current.GetInstance<CreateChartManager>();
-			Points.ItemsSource = ServiceLocator.Current.GetInstance<IDataService>().RecordedPoints;
+			MainViewModel main = ServiceLocator.Current.GetInstance<MainViewModel>();
+			TakeBar.DataContext = main;
+			Take.DataContext = main;
+			PlayBar.DataContext = ServiceLocator.Current.GetInstance<ShowPlayer>();
+			TimelineViewModel timeline = ServiceLocator.Current.GetInstance<TimelineViewModel>();
+			PaneBar.DataContext = timeline;
+			Timeline.DataContext = timeline;
+			Live.DataContext = ServiceLocator.Current.GetInstance<LiveUpdateViewModel>();
+			Video.DataContext = ServiceLocator.Current.GetInstance<VideoPlayerViewModel>();
 		}
 	}
 }

@@ -1,6 +1,10 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using CommonServiceLocator;
+using CyreNia.Services;
+using CyreNia.ViewModel;
 
 namespace CyreNia.View
 {
@@ -14,6 +18,10 @@ namespace CyreNia.View
 		public RecordEditView()
 		{
 			InitializeComponent();
+			if (!DesignerProperties.GetIsInDesignMode(this))
+			{
+				DataPointDataGrid.ItemsSource = ServiceLocator.Current.GetInstance<IDataService>().RecordedPoints;
+			}
 		}
 
 		#endregion
@@ -32,6 +40,26 @@ namespace CyreNia.View
 						e.Handled = true;
 					}
 				}
+			}
+		}
+
+		// The grid hears the editor's keys first; the editor decides what they do to the points.
+		private void DataPointDataGrid_PreviewKeyDown(object sender, KeyEventArgs e)
+		{
+			var edit = DataContext as RecordEditViewModel;
+			if (edit != null)
+			{
+				edit.GridPreviewKeyDownCommand.Execute(e);
+			}
+		}
+
+		// The chart's selection follows the grid's.
+		private void DataPointDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			var edit = DataContext as RecordEditViewModel;
+			if (edit != null)
+			{
+				edit.SelectionChangedCommand.Execute(e);
 			}
 		}
 	}

@@ -17,6 +17,7 @@ using MaterialDesignThemes.Wpf;
 using GalaSoft.MvvmLight.CommandWpf;
 using CyreNia.ViewModel.Generate;
 using CyreNia.Behaviour;
+using CyreNia.Helpers;
 
 namespace CyreNia.ViewModel
 {
@@ -481,6 +482,7 @@ namespace CyreNia.ViewModel
             Cleanup();
 
             dataService.InEdit = false;
+            MessengerInstance.Send(new RecordEditCompleteMessage());
         }
 
         private void GainApply()

@@ -3,7 +3,6 @@ using LightningChartLib.WPF.Charting.Axes;
 using LightningChartLib.WPF.Charting.ChartManager;
 using LightningChartLib.WPF.Charting.Views.ViewXY;
 using CyreNia.Localization;
-using CyreNia.Messenger;
 using CyreNia.Model;
 using CyreNia.Properties;
 using CyreNia.Services;
