@@ -56,6 +56,9 @@ namespace CyreNia.Services
         /// <summary>Shows the user settings; their dialog result.</summary>
         bool? ShowUserSettings();
 
+        /// <summary>Shows the Load motors window for the view model, until it is closed.</summary>
+        void LoadMotorDialog(MotorLoadViewModel viewModel);
+
         /// <summary>Shows what the application is.</summary>
         void AboutDialog();
 
