@@ -1,11 +1,16 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using CommonServiceLocator;
+using CyreNia.Generate;
+using CyreNia.Localization;
 using CyreNia.Model;
 using CyreNia.Services;
+using CyreNia.ViewModel.Generate;
 using CyreNia.ViewModel.Import;
+using GalaSoft.MvvmLight.CommandWpf;
 using log4net;
 
 namespace CyreNia.ViewModel
@@ -13,7 +18,7 @@ namespace CyreNia.ViewModel
     /// <summary>
     /// The shows of the project and their profiles, as the tree of the Create page shows them. Choosing a row
     /// chooses its show or profile in the data service; dragging a show onto another moves it there; files
-    /// dropped on the tree are imported.
+    /// dropped on the tree are imported; the AI helper opens on the chosen show or profile.
     /// </summary>
     public class ShowsViewModel : MyViewModelBase
     {
@@ -22,6 +27,7 @@ namespace CyreNia.ViewModel
         private readonly ObservableCollection<ShowTreeItem> showTreeItems = new ObservableCollection<ShowTreeItem>();
         private Project project;
         private object selectedItem;
+        private RelayCommand generateCommand;
 
         public ShowsViewModel(IDataService dataService, IDialogService dialogService)
             : base(dataService, dialogService)
@@ -103,6 +109,87 @@ namespace CyreNia.ViewModel
                 ServiceLocator.Current.GetInstance<CreateChartManager>(), profile);
             import.AddPaths(files);
             dialogService.ShowImportDialog(import);
+        }
+
+        /// <summary>Opens the AI helper's window on the chosen show, or on the chosen profile's axis alone in its show.</summary>
+        public RelayCommand GenerateCommand
+        {
+            get { return generateCommand ?? (generateCommand = new RelayCommand(Generate, CanGenerate)); }
+        }
+
+        /// <summary>Whether the AI helper can open now: a show or profile is chosen and nothing is being recorded, edited or run.</summary>
+        private bool CanGenerate()
+        {
+            return project != null
+                && (selectedItem is Show || selectedItem is Profile)
+                && dataService.CreateMode != CreateModes.Record
+                && dataService.CreateMode != CreateModes.Edit
+                && !dataService.InTestRun;
+        }
+
+        /// <summary>
+        /// What the AI helper edits for a row of the tree: for a profile, that profile's axis alone in its show; for a
+        /// show, the whole show over every axis. Null for anything else.
+        /// </summary>
+        internal static EditScope ScopeFor(Project project, object item, Tuple<double, double> chartRange)
+        {
+            Profile profile = item as Profile;
+            Show show = profile != null ? profile.AssociatedShow : item as Show;
+            if (project == null || show == null)
+            {
+                return null;
+            }
+            return EditScope.For(project, show, profile, chartRange);
+        }
+
+        /// <summary>
+        /// Opens the AI helper's window on the chosen show or profile: its versions go into that show, its history is
+        /// kept with it, and the conversation ends, its uploaded files deleted, when the window closes. With no API key
+        /// it says so instead.
+        /// </summary>
+        private async void Generate()
+        {
+            if (!CanGenerate())
+            {
+                return;
+            }
+            if (!ApiKeyStore.HasKey)
+            {
+                dialogService.MessageDialog(UIStrings.GenerateNeedsKey, MessageKind.Information);
+                return;
+            }
+
+            EditScope scope = ScopeFor(project, selectedItem, EditScope.OptionsChartRange());
+            Show show = scope.Show;
+            AiModelChooser chooser = new AiModelChooser(AiWindow.Show);
+            GenerateViewModel generate = new GenerateViewModel(scope,
+                () => new ShowModelClient(ApiKeyStore.Load(), () => ModelTask.Show.With(chooser.Choice)),
+                show.AiHistory, CostLog.DefaultPath, new FileJanitor(FileJanitor.DefaultPath),
+                new VersionWriter(project, show, InChartUpdate), chooser: chooser);
+
+            Log.InfoFormat("Generate: opened on {0}", scope.OnlyProfile != null ? "profile " + scope.OnlyProfile.Name : "show " + show.Name);
+            dialogService.ShowGenerateDialog(generate);
+            await generate.EndAsync();
+        }
+
+        /// <summary>Writes into the show with the time chart held still, so it redraws once the write is done.</summary>
+        private static void InChartUpdate(Action write)
+        {
+            RecordChart chart = ServiceLocator.Current.GetInstance<CreateChartManager>().CreateChart;
+            if (chart == null)
+            {
+                write();
+                return;
+            }
+            chart.Updating = true;
+            try
+            {
+                write();
+            }
+            finally
+            {
+                chart.Updating = false;
+            }
         }
 
         protected override void SelectedProjectChanged()

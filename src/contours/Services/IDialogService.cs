@@ -64,5 +64,8 @@ namespace CyreNia.Services
 
         /// <summary>Shows the import window; true when the import was made.</summary>
         bool ShowImportDialog(CyreNia.ViewModel.Import.ImportViewModel viewModel);
+
+        /// <summary>Shows the AI helper's window, which writes a show with the AI; its dialog result.</summary>
+        bool ShowGenerateDialog(CyreNia.ViewModel.Generate.GenerateViewModel viewModel);
     }
 }
