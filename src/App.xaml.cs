@@ -5,6 +5,7 @@ using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
+using CyreNia.ViewModel;
 using CyreNia.Skins;
 using CyreNia.View;
 
@@ -28,6 +29,11 @@ namespace CyreNia
             // The theme's two dictionaries stand directly in the merged ones, where ThemeSwitch swaps them.
             Resources.MergedDictionaries.Add(new AppMaterialTheme());
             Resources.MergedDictionaries.Add(new AppPalette());
+
+            // The locator registers every service and page; the window reads its view model from it at once.
+            Resources["Locator"] = new ViewModelLocator();
+            MainWindow = new ApplicationWindow();
+            MainWindow.Show();
         }
 
         private void Application_Exit(object sender, ExitEventArgs e)

@@ -1,13 +1,13 @@
 namespace CyreNia.ViewModel
 {
     /// <summary>
-    /// Which page the main window is on, in the order of its tabs: the tab's index is the mode.
+    /// Which page the main window is on, in the order of its tabs: the tab's index is the mode. Normal is no page's.
     /// </summary>
     public enum Modes
     {
-        Normal,
         Create,
         Test,
-        Axes
+        Axes,
+        Normal
     }
 }

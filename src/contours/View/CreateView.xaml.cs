@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows.Controls;
 using CommonServiceLocator;
+using CyreNia.Behaviour;
 using CyreNia.ViewModel;
 
 namespace CyreNia.View
@@ -22,6 +23,7 @@ namespace CyreNia.View
 
 			PathViewModel path = ServiceLocator.Current.GetInstance<PathViewModel>();
 			ShowTree.DataContext = ServiceLocator.Current.GetInstance<ShowsViewModel>();
+			new TreeDragAndDropBehavior().Attach(ShowTree);
 			PathBar.DataContext = path;
 			ChartArea.DataContext = path;
 			TimeChart.DataContext = ServiceLocator.Current.GetInstance<CreateChartManager>();
