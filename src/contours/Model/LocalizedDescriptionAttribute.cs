@@ -1,30 +1,14 @@
 using System;
 using System.ComponentModel;
-using CyreNia.Localization;
 
 namespace CyreNia
 {
 	/// <summary>
-	/// A property's description, read from <see cref="UIStrings"/> by its key.
+	/// A property's description, read from UIStrings by its key.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.All)]
 	public class LocalizedDescriptionAttribute : DescriptionAttribute
 	{
-		private static string Localize(string key)
-		{
-			string returnValue;
-			try
-			{
-				returnValue = UIStrings.ResourceManager.GetString(key);
-			}
-			catch
-			{
-				returnValue = string.Empty;
-			}
-
-			return !string.IsNullOrWhiteSpace(returnValue) ? returnValue : key;
-		}
-
 		private readonly string key;
 
 		public LocalizedDescriptionAttribute(string key)
@@ -34,7 +18,7 @@ namespace CyreNia
 
 		public override string Description
 		{
-			get { return Localize(key); }
+			get { return LocalizedDisplayAttribute.Localize(key); }
 		}
 	}
 }

@@ -10,7 +10,8 @@ namespace CyreNia
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Event)]
 	public class LocalizedDisplayAttribute : DisplayNameAttribute
 	{
-		private static string Localize(string key)
+		/// <summary>The text under the key; the key itself where there is none.</summary>
+		internal static string Localize(string key)
 		{
 			string returnValue;
 			try
