@@ -19,7 +19,7 @@ namespace CyreNia.Tests
     {
         private static MotorConnection Motor(string serialNo)
         {
-            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105,9106");
+            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105,9106,9107");
             var motor = MotorConnection.FindMotors().Single(m => m.MotorSerialNo == serialNo);
             Assert.True(motor.Connect());
             return motor;
@@ -187,6 +187,20 @@ namespace CyreNia.Tests
             Thread.Sleep(100);
             Assert.Equal(stoppedAt, motor.Position);
             Assert.True(stoppedAt < (int)Math.Round(19 * multiple));
+        }
+
+        [Fact]
+        public void GoingToTheCursorRunsEachAxisMotorToItsTarget()
+        {
+            var motor = Motor("9107");
+            DataService data = OneAxis();
+            Axis axis = data.SelectedProject.Axes[0];
+            axis.Motor = motor;
+            var show = new Show(data.SelectedProject, "Show");
+            axis.TargetPosition = 1.5;
+            show.ShowRunToPosition();
+            int target = (int)Math.Round(1.5 * axis.AxisProperties.PositionMultiple);
+            Until(() => motor.Position == target && motor.Status == MotorConnection.StatusInPosition);
         }
 
         private sealed class Reports : IProgress<int>

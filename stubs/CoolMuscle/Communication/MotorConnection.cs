@@ -5,7 +5,8 @@
 //   LineSent(line, Sent) as it leaves, then LineSent(line, Received) when the motor's echo of it comes back,
 //   then the motor's replies, if any, as LineReceived(reply, Received).
 // - It carries out, outside banks (B<n>/L<n> ... END): "$..." saves the program and answers "Saved.";
-//   "K<n>[.id]=<v>" sets K[n], and K37 sets Resolution; "|..." homes to position 0; "?99[.id]" answers
+//   "K<n>[.id]=<v>" sets K[n], and K37 sets Resolution; "|..." homes to position 0; "P<n>[.id]=<v>" sets a
+//   position and "^<n>[.id]" runs to it; "?99[.id]" answers
 //   "Ux.<id>=<status>" and "?96[.id]" answers "Px.<id>=<position>". Answers = false makes it answer nothing.
 // - Status word: 0 while moving, 8 in position, 16 disabled.
 // - While a spline runs (Spline.StreamSpline, or a show from its memory through Spline.EEPSplines_Execute)
@@ -56,6 +57,8 @@ namespace CoolMuscle.Communication
         private static readonly Dictionary<string, MotorConnection> bus = new Dictionary<string, MotorConnection>(StringComparer.Ordinal);
 
         private static readonly Regex KLine = new Regex(@"^K0*(\d+)(?:\.\d+)?=(-?\d+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex PLine = new Regex(@"^P0*(\d+)(?:\.\d+)?=(-?\d+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex RunLine = new Regex(@"^\^0*(\d+)(?:\.\d+)?$", RegexOptions.CultureInvariant);
         private static readonly Regex QueryLine = new Regex(@"^\?0*(\d+)(?:\.(\d+))?$", RegexOptions.CultureInvariant);
         private static readonly Regex BlockStart = new Regex(@"^[BL]\d+(?:\.\d+)?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         private static readonly Regex BlockEnd = new Regex(@"^END(?:\.\d+)?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
@@ -79,6 +82,8 @@ namespace CoolMuscle.Communication
         private int dataPeriodMs = DefaultPeriodMs;
 
         private bool homing;
+        private int goal;
+        private readonly Dictionary<int, int> positions = new Dictionary<int, int>();
         private bool capturing;
         private long captureStart;
         private bool streaming;
@@ -627,7 +632,7 @@ namespace CoolMuscle.Communication
             Changed(wasStreaming ? "SplineStreaming" : null, "Status");
         }
 
-        internal void Home()
+        internal void Home(int to = 0)
         {
             PositionFollower ending;
             bool wasStreaming;
@@ -643,6 +648,7 @@ namespace CoolMuscle.Communication
                 follower = null;
                 followMoving = false;
                 homing = true;
+                goal = to;
                 TimeMotionLocked();
             }
             if (ending != null)
@@ -852,6 +858,7 @@ namespace CoolMuscle.Communication
             var replies = new List<string>();
             var changed = new List<string>();
             bool home = false;
+            int homeTo = 0;
             lock (gate)
             {
                 foreach (string part in text.Split(','))
@@ -881,6 +888,23 @@ namespace CoolMuscle.Communication
                     if (statement.StartsWith("|", StringComparison.Ordinal))
                     {
                         home = true;
+                        homeTo = 0;
+                        continue;
+                    }
+                    Match place = PLine.Match(statement);
+                    int number;
+                    int pulses;
+                    if (place.Success && int.TryParse(place.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out number)
+                        && int.TryParse(place.Groups[2].Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out pulses))
+                    {
+                        positions[number] = pulses;
+                        continue;
+                    }
+                    Match run = RunLine.Match(statement);
+                    if (run.Success && int.TryParse(run.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out number))
+                    {
+                        home = true;
+                        homeTo = positions.TryGetValue(number, out homeTo) ? homeTo : position;
                         continue;
                     }
                     Match set = KLine.Match(statement);
@@ -918,7 +942,7 @@ namespace CoolMuscle.Communication
             }
             if (home)
             {
-                Home();
+                Home(homeTo);
             }
             Changed(changed.ToArray());
             return replies;
@@ -1009,8 +1033,8 @@ namespace CoolMuscle.Communication
                     else if (homing)
                     {
                         int step = (int)Math.Max(1, HomeSpeed * seconds);
-                        position = Math.Abs(position) <= step ? 0 : position - Math.Sign(position) * step;
-                        homing = position != 0;
+                        position = Math.Abs(goal - position) <= step ? goal : position + Math.Sign(goal - position) * step;
+                        homing = position != goal;
                     }
 
                     if (capturing && !sample)
