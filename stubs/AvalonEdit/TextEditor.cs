@@ -1,6 +1,6 @@
 // Stand-in for AvalonEdit's ICSharpCode.AvalonEdit.TextEditor, not the real library.
 // Written from how Contours calls it (AxisMotorView): Document, TextArea, CaretOffset, SyntaxHighlighting,
-// Select, ScrollToLine and TextChanged. It is a plain WPF control around
+// Select, ScrollToLine, TextChanged and IsReadOnly. It is a plain WPF control around
 // a TextBox (inside its TextArea): the text typed there and the text set through Document are the same
 // text, and TextChanged is raised whenever it changes. The syntax highlighting is kept and colours nothing.
 using System;
@@ -61,6 +61,18 @@ namespace ICSharpCode.AvalonEdit
             get
             {
                 return textArea;
+            }
+        }
+
+        public bool IsReadOnly
+        {
+            get
+            {
+                return box.IsReadOnly;
+            }
+            set
+            {
+                box.IsReadOnly = value;
             }
         }
 
