@@ -51,6 +51,7 @@ namespace CyreNia.ViewModel
             Messenger.Default.Register<ConnectionsChangedMessage>(this, m => RaisePropertyChanged("RecordEnabled"));
             Messenger.Default.Register<RecordingCompleteMessage>(this, m => RecordComplete());
             Messenger.Default.Register<RecordEditCompleteMessage>(this, m => RecordEditComplete());
+            ModeChanged();
         }
 
         #endregion
@@ -200,11 +201,16 @@ namespace CyreNia.ViewModel
             RecordEditViewModel = edit;
         }
 
-        // The Create page opens on the show, as recording and editing leave it.
+        // The Create page opens on the show, as recording and editing leave it; the tabs follow a mode set in code.
         protected override void ModeChanged()
         {
             if (Equals(dataService.Mode, Modes.Create) && Equals(dataService.CreateMode, CreateModes.Normal))
                 dataService.CreateMode = CreateModes.Create;
+            if (dataService.Mode != Modes.Normal && tabIndex != (int)dataService.Mode)
+            {
+                tabIndex = (int)dataService.Mode;
+                RaisePropertyChanged("TabIndex");
+            }
         }
 
         protected override void SelectedProjectChanged()

@@ -305,7 +305,10 @@ namespace CyreNia.Services
         {
             if (string.IsNullOrWhiteSpace(fileName))
                 return;
-            StringCollection recent = Settings.Default.RecentProjects ?? new StringCollection();
+            // A new collection, so that what shows the list sees it change.
+            var recent = new StringCollection();
+            if (Settings.Default.RecentProjects != null)
+                recent.AddRange(Settings.Default.RecentProjects.Cast<string>().ToArray());
             foreach (string same in recent.Cast<string>()
                          .Where(f => string.Equals(f, fileName, StringComparison.OrdinalIgnoreCase)).ToList())
                 recent.Remove(same);
