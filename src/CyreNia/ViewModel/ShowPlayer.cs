@@ -89,6 +89,8 @@ namespace CyreNia.ViewModel {
             MessengerInstance.Register<ConnectionsChangedMessage>(this, OnConnectionsChanged);
             MessengerInstance.Register<EditedTakeMessage>(this, OnEditedTake);
             MessengerInstance.Register<PointTypingMessage>(this, OnPointTyping);
+            // A run's music starts when the motors' first report says the show has started.
+            MessengerInstance.Register<ShowStartedMessage>(this, m => { if (running) media.Play(); });
         }
 
         // ---------------------------------------------------------------
