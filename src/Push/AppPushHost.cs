@@ -25,7 +25,6 @@ namespace CyreNia.Push {
     public sealed class AppPushHost : IPushHost {
         private static readonly ILog Log = LogManager.GetLogger(typeof(AppPushHost));
 
-        private ShowModelSource modelInfo;
         private IPushModelHost models;
         private PushRun run;
         private DispatcherTimer runTicker;
@@ -128,12 +127,7 @@ namespace CyreNia.Push {
         }
 
         public Task<ShowModelInfo> ModelInfo() {
-            if (modelInfo == null) {
-                modelInfo = new ShowModelSource(
-                    () => new ShowModelState(Project, ((IModelAiHost)Get<ModelViewModel>()).Scene),
-                    () => Get<ModelViewModel>().ForShowAiAsync(CancellationToken.None));
-            }
-            return modelInfo.Get();
+            return Get<ModelViewModel>().ForShowAi();
         }
 
         public void InChartUpdate(Action write) {

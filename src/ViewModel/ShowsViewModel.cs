@@ -162,10 +162,11 @@ namespace CyreNia.ViewModel
             EditScope scope = ScopeFor(project, selectedItem, EditScope.OptionsChartRange());
             Show show = scope.Show;
             AiModelChooser chooser = new AiModelChooser(AiWindow.Show);
+            ModelViewModel rigged = ServiceLocator.Current.GetInstance<ModelViewModel>();
             GenerateViewModel generate = new GenerateViewModel(scope,
                 () => new ShowModelClient(ApiKeyStore.Load(), () => ModelTask.Show.With(chooser.Choice)),
                 show.AiHistory, CostLog.DefaultPath, new FileJanitor(FileJanitor.DefaultPath),
-                new VersionWriter(project, show, InChartUpdate), chooser: chooser);
+                new VersionWriter(project, show, InChartUpdate), rigged.ForShowAi(), rigged.ForShowAi, chooser: chooser);
 
             Log.InfoFormat("Generate: opened on {0}", scope.OnlyProfile != null ? "profile " + scope.OnlyProfile.Name : "show " + show.Name);
             dialogService.ShowGenerateDialog(generate);

@@ -161,6 +161,23 @@ namespace CyreNia.Tests
         }
 
         [Fact]
+        public async Task AnAskCarriesTheRiggedModelsTravelAndSection()
+        {
+            var project = new CyreNia.Model.Project("Rig");
+            var jaw = new CyreNia.Model.Axis("Jaw", project.AxisProperties);
+            var model = new ShowModelInfo(new Dictionary<Guid, Tuple<double, double>> { { jaw.Id, Tuple.Create(-12.5, 37.5) } },
+                "The rigged model: a jaw hinged under the skull.");
+            // As the point editor makes it: the chart's range for the axis, the model as the Model window sums it up.
+            var ask = new PointAsk(AskAxis.Of(jaw, Tuple.Create(-100d, 100d)), "Show 1", () => new ShowModelClient(Key),
+                null, null, token => Task.FromResult(model));
+
+            await ask.Ask("Open wider", new List<double> { 0, 5, 10 }, null, 100, CancellationToken.None);
+
+            Assert.Contains("| Jaw | deg | -12.5 to 37.5 |", server.Messages[0]);
+            Assert.Contains("The rigged model: a jaw hinged under the skull.", server.Messages[0]);
+        }
+
+        [Fact]
         public void ThePromptsAndTheToolkitAreInTheProgramUnderTheNamesTheyAreLoadedBy()
         {
             Assert.Contains("$OUTPUT_DIR", ShowPrompt.System);

@@ -1,4 +1,5 @@
 using System;
+using CommonServiceLocator;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using log4net;
@@ -186,7 +187,8 @@ namespace CyreNia.ViewModel
             AiModelChooser chooser = new AiModelChooser(AiWindow.Ask);
             PointAsk ask = new PointAsk(AskAxis.Of(profile.Axis, EditScope.OptionsChartRange()), dataService.SelectedShow.Name,
                 () => new ShowModelClient(ApiKeyStore.Load(), () => ModelTask.Show.With(chooser.Choice)),
-                CostLog.DefaultPath, new FileJanitor(FileJanitor.DefaultPath));
+                CostLog.DefaultPath, new FileJanitor(FileJanitor.DefaultPath),
+                token => ServiceLocator.Current.GetInstance<ModelViewModel>().ForShowAi());
 
             dataService.CreateMode = CreateModes.Edit;
             RecordEditViewModel edit = new RecordEditViewModel(profile, dataService, dialogService, createChartManager, isSpeed, ask, chooser);

@@ -218,6 +218,17 @@ namespace CyreNia.ViewModel
             return scene;
         }
 
+        private CyreNia.Generate.ShowModelSource showAi;
+
+        // The model for the show's AI as the push bridge, the Generate window and the point editor's Ask wait for it:
+        // worked out once while the project, its axes, its rig and the loaded model stay as they are.
+        internal Task<CyreNia.Generate.ShowModelInfo> ForShowAi()
+        {
+            showAi = showAi ?? new CyreNia.Generate.ShowModelSource(() => new CyreNia.Generate.ShowModelState(project, scene),
+                () => ForShowAiAsync(CancellationToken.None));
+            return showAi.Get();
+        }
+
         // The model for the show's AI, or null where none has been loaded or no axis drives it.
         internal async Task<CyreNia.Generate.ShowModelInfo> ForShowAiAsync(CancellationToken token)
         {
