@@ -154,6 +154,27 @@ namespace CyreNia.Tests
         }
 
         [Fact]
+        public void AShowsPickedMediaIsSavedRelativeToTheProjectAndFoundWhenBothAreMoved()
+        {
+            string before = Path.Combine(folder, "before"), after = Path.Combine(folder, "after");
+            string shows = Directory.CreateDirectory(Path.Combine(before, "shows")).FullName;
+            string picked = Path.Combine(Directory.CreateDirectory(Path.Combine(before, "media")).FullName, "song.mp3");
+            File.WriteAllText(picked, "");
+            DataService data = Service();
+            Show show = new Show(data.SelectedProject, "Show 1");
+            data.SelectedProject.Shows.Add(show);
+            show.MediaLocation = MediaPaths.MakeRelative(picked, shows);
+            string error;
+            Assert.True(data.ProjectSave(Path.Combine(shows, "a.cntp"), out error), error);
+
+            Directory.Move(before, after);
+            DataService other = Service();
+            Assert.True(other.ProjectLoad(Path.Combine(after, "shows", "a.cntp"), out error), error);
+            string moved = Path.Combine(after, "shows");
+            Assert.Equal(Path.Combine(after, "media", "song.mp3"), MediaPaths.Resolve(other.SelectedProject.Shows[0].MediaLocation, moved, File.Exists));
+        }
+
+        [Fact]
         public void RecentProjectsAreKeptNewestFirstAndOnceEach()
         {
             DataService data = Service();

@@ -2,11 +2,12 @@ using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using System;
 using System.ComponentModel;
+using CyreNia.Localization;
 using CyreNia.Services;
 
 namespace CyreNia.ViewModel {
     /// <summary>
-    /// Backs the video panel: pop-out, and Play / Pause buttons.
+    /// Backs the video panel: the show's video or sound, pop-out, and Play / Pause buttons.
     /// </summary>
     /// <remarks>
     ///     The transport moves only the music (see IMediaService).
@@ -31,6 +32,7 @@ namespace CyreNia.ViewModel {
             PlayCommand = new RelayCommand(Play, CanPlay);
             PauseCommand = new RelayCommand(Pause, CanPause);
             TogglePopoutCommand = new RelayCommand(TogglePopout, CanTogglePopout);
+            ChooseMediaCommand = new RelayCommand(ChooseMedia, CanChooseMedia);
         }
 
         public IMediaService Media { get { return media; } }
@@ -38,6 +40,7 @@ namespace CyreNia.ViewModel {
         public RelayCommand PlayCommand { get; private set; }
         public RelayCommand PauseCommand { get; private set; }
         public RelayCommand TogglePopoutCommand { get; private set; }
+        public RelayCommand ChooseMediaCommand { get; private set; }
 
         /// <summary>
         /// True when the transport may be used: not while Record is armed,
@@ -59,7 +62,21 @@ namespace CyreNia.ViewModel {
         private void TogglePopout() { media.IsPoppedOut = !media.IsPoppedOut; }
         private bool CanTogglePopout() { return media.HasMedia || media.IsPoppedOut; }
 
+        /// <summary>
+        /// The selected show's video or sound, kept relative to the project's folder where it can be.
+        /// </summary>
+        private void ChooseMedia() {
+            string folder = Utilities.GetProjectDefaultFilePath();
+            string file = dialogService.ShowOpenFileDialog(folder, UIStrings.VideoFileFilter);
+            if (string.IsNullOrEmpty(file)) {
+                return;
+            }
+            dataService.SelectedShow.MediaLocation = MediaPaths.MakeRelative(file, folder);
+        }
+        private bool CanChooseMedia() { return dataService.SelectedShow != null && TransportAllowed; }
+
         protected override void ModeChanged() { RaiseAllCanExecuteChanged(); }
+        protected override void SelectedShowChanged() { RaiseAllCanExecuteChanged(); }
         protected override void TestModeChanged() { RaiseAllCanExecuteChanged(); }
 
         private void DataService_PropertyChanged(object sender, PropertyChangedEventArgs e) {
@@ -79,6 +96,7 @@ namespace CyreNia.ViewModel {
             PlayCommand.RaiseCanExecuteChanged();
             PauseCommand.RaiseCanExecuteChanged();
             TogglePopoutCommand.RaiseCanExecuteChanged();
+            ChooseMediaCommand.RaiseCanExecuteChanged();
         }
 
         public override void Cleanup() {

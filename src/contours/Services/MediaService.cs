@@ -24,6 +24,8 @@ namespace CyreNia.Services
         private bool hasMedia;
         private bool isPlaying;
         private bool isPoppedOut;
+        // The next Play starts at dataService.StartTime: it has moved, or the media is new, since the last one
+        private bool fromStartTime;
 
         public MediaService(IDataService dataService)
         {
@@ -69,6 +71,9 @@ namespace CyreNia.Services
         {
             if (!hasMedia)
                 return;
+            if (fromStartTime)
+                player.Position = TimeSpan.FromMilliseconds(dataService.StartTime);
+            fromStartTime = false;
             player.Play();
             IsPlaying = true;
         }
@@ -78,6 +83,7 @@ namespace CyreNia.Services
             if (!hasMedia)
                 return;
             player.Position = TimeSpan.Zero;
+            fromStartTime = false;
             Play();
         }
 
@@ -110,6 +116,8 @@ namespace CyreNia.Services
         {
             if (e.PropertyName == "SelectedShow")
                 Follow(dataService.SelectedShow);
+            else if (e.PropertyName == "StartTime")
+                fromStartTime = true;
         }
 
         private void Show_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -142,6 +150,7 @@ namespace CyreNia.Services
             IsPlaying = false;
             HasMedia = false;
             opened = path;
+            fromStartTime = true;
             if (path == null)
                 return;
 
