@@ -28,6 +28,8 @@ namespace CyreNia.ViewModel
         private Project project;
         private object selectedItem;
         private RelayCommand generateCommand;
+        private RelayCommand newShowCommand;
+        private RelayCommand deleteShowCommand;
 
         public ShowsViewModel(IDataService dataService, IDialogService dialogService)
             : base(dataService, dialogService)
@@ -192,6 +194,43 @@ namespace CyreNia.ViewModel
             }
         }
 
+        /// <summary>Adds a show named as the app names them to the project, and chooses it in the tree.</summary>
+        public RelayCommand NewShowCommand
+        {
+            get { return newShowCommand ?? (newShowCommand = new RelayCommand(NewShow, () => project != null)); }
+        }
+
+        /// <summary>Asks, then takes the chosen show out of the project, or says why it can't.</summary>
+        public RelayCommand DeleteShowCommand
+        {
+            get { return deleteShowCommand ?? (deleteShowCommand = new RelayCommand(DeleteShow, () => project != null && dataService.SelectedShow != null)); }
+        }
+
+        private void NewShow()
+        {
+            dataService.ShowNew();
+            ShowTreeItem item = showTreeItems.FirstOrDefault(x => ReferenceEquals(x.Show, dataService.SelectedShow));
+            if (item != null)
+            {
+                item.IsSelected = true;
+            }
+        }
+
+        private void DeleteShow()
+        {
+            Show show = dataService.SelectedShow;
+            if (show == null || !dialogService.ConfirmDialog(string.Format(UIStrings.CreateDeleteShowQuestion, show.Name),
+                    UIStrings.CreateDeleteShowConfirm, UIStrings.OptionsCancel, MessageKind.Warning))
+            {
+                return;
+            }
+            string error;
+            if (!dataService.ShowDelete(show, out error))
+            {
+                dialogService.MessageDialog(error, MessageKind.Error);
+            }
+        }
+
         protected override void SelectedProjectChanged()
         {
             AttachProject(dataService.SelectedProject);
@@ -258,6 +297,13 @@ namespace CyreNia.ViewModel
                         {
                             item.Dispose();
                             showTreeItems.Remove(item);
+                        }
+                        // The chosen show is no longer there to choose.
+                        if (ReferenceEquals(dataService.SelectedShow, show))
+                        {
+                            SelectedItem = null;
+                            dataService.SelectedProfile = null;
+                            dataService.SelectedShow = null;
                         }
                     }
                     break;

@@ -19,7 +19,7 @@ namespace CyreNia.Tests
     {
         private static MotorConnection Motor(string serialNo)
         {
-            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105,9106,9107");
+            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105,9106,9107,9108,9109");
             var motor = MotorConnection.FindMotors().Single(m => m.MotorSerialNo == serialNo);
             Assert.True(motor.Connect());
             return motor;
@@ -187,6 +187,27 @@ namespace CyreNia.Tests
             Thread.Sleep(100);
             Assert.Equal(stoppedAt, motor.Position);
             Assert.True(stoppedAt < (int)Math.Round(19 * multiple));
+        }
+
+        [Fact]
+        public void AnAxisTheRunLeavesOutStaysStillWhileTheOthersStream()
+        {
+            DataService data = OneAxis();
+            Project project = data.SelectedProject;
+            data.AxisNew();
+            project.Axes[0].Motor = Motor("9108");
+            project.Axes[1].Motor = Motor("9109");
+            var show = new Show(project, "Show");
+            foreach (Profile profile in show.Profiles)
+            {
+                profile.RecordedSample.Interval = 50;
+                profile.RecordedSample.YValues = new List<double> { 0, 1, 2, 3 };
+            }
+
+            show.StartShow(0, null, new List<Axis> { project.Axes[1] });
+            Assert.True(project.Axes[0].Motor.SplineStreaming);
+            Assert.False(project.Axes[1].Motor.SplineStreaming);
+            show.StopShow();
         }
 
         [Fact]

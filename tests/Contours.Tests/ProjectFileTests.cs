@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CyreNia.Tests
 {
-    // The project files through DataService: save, open, refuse, unsaved changes, and the axis commands.
+    // The project files through DataService: save, open, refuse, unsaved changes, and the axis and show commands.
     public class ProjectFileTests : IDisposable
     {
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "contours-" + Guid.NewGuid())).FullName;
@@ -151,6 +151,33 @@ namespace CyreNia.Tests
             data.AxisDelete();
             Assert.Equal(2, project.Axes.Count);
             Assert.DoesNotContain(project.Shows[0].Profiles, p => p.AxisId == copy.Id);
+        }
+
+        [Fact]
+        public void ANewShowTakesTheFirstFreeNumberAndIsChosenAndAShowInUseIsNotDeleted()
+        {
+            DataService data = Service();
+            Project project = data.SelectedProject;
+            data.AxisNew();
+            project.Shows.Add(new Show(project, "Show 1"));
+            project.Shows.Add(new Show(project, "Show 3"));
+
+            data.ShowNew();
+            Show made = data.SelectedShow;
+            Assert.Equal("Show 2", made.Name);
+            Assert.Same(made, project.Shows[2]);
+            Assert.Single(made.Profiles);
+            Assert.True(CyreNia.Generate.VersionWriter.IsDefaultName(made.Name));
+
+            // Not while a take is recorded; then it goes, with its why told.
+            string error;
+            data.CreateMode = CreateModes.Record;
+            Assert.False(data.ShowDelete(made, out error));
+            Assert.StartsWith("Unable to delete show because", error);
+            Assert.Contains(made, project.Shows);
+            data.CreateMode = CreateModes.Create;
+            Assert.True(data.ShowDelete(made, out error), error);
+            Assert.DoesNotContain(made, project.Shows);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using log4net;
 
@@ -12,14 +13,16 @@ namespace CyreNia.Model
 		private static readonly ILog Log = LogManager.GetLogger(typeof(Show));
 
 		/// <summary>
-		/// Streams each take from a time on to its axis's motor, where the motor is connected; an
-		/// edited take is streamed in place of its profile's.
+		/// Streams each take from a time on to its axis's motor, where the motor is connected and the
+		/// axis is not left out; an edited take is streamed in place of its profile's.
 		/// </summary>
 		/// <param name="startMs">Where in the show the run starts, in milliseconds.</param>
 		/// <param name="take">A take being edited, or null.</param>
-		public void StartShow(int startMs, EditedTake take)
+		/// <param name="leftOut">The axes the run leaves out, or null.</param>
+		public void StartShow(int startMs, EditedTake take, ICollection<Axis> leftOut = null)
 		{
-			foreach (Profile profile in profiles.Where(p => p.Axis != null && p.Axis.IsConnected))
+			foreach (Profile profile in profiles.Where(p => p.Axis != null && p.Axis.IsConnected
+				&& (leftOut == null || !leftOut.Contains(p.Axis))))
 			{
 				bool edited = take != null && take.IsFor(profile);
 				double[] values = edited ? take.Positions : profile.RecordedSample.YValues.ToArray();

@@ -295,7 +295,11 @@ namespace CyreNia.ViewModel {
                     substituted.Axis != null ? substituted.Axis.Name : substituted.Name,
                     take.Positions.Length, take.IntervalMs));
             }
-            show.StartShow(start, take);
+            // What was reported left out stays still.
+            show.StartShow(start, take, show.Profiles.Select(p => p.Axis)
+                .Where(a => a != null && connected(a)
+                    && (hasNoProgram(a) || MotorResolutions.StreamRefusal(a) != null))
+                .ToList());
 
             if (leftOut != null) {
                 Log.Info(string.Format("Run show: left out: {0}", leftOut));
@@ -408,6 +412,8 @@ namespace CyreNia.ViewModel {
                 return;
             }
             cursor.GlideCursor = false;
+            // The music stops with the motors, as it does with Stop.
+            media.Pause();
 
             // The cursor goes where the run did.  Recorded here because this
             // is the one way a run stops that the user did not ask for.

@@ -203,6 +203,37 @@ namespace CyreNia.Services
             selectedProject.Shows.Move(from, to);
         }
 
+        public void ShowNew()
+        {
+            // The first of "Show 1", "Show 2", ... no show has yet.
+            string name;
+            int number = 0;
+            do
+                name = UIStrings.DefaultShowPropertyName + " " + ++number;
+            while (selectedProject.Shows.Any(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)));
+            Show show = new Show(selectedProject, name);
+            selectedProject.Shows.Add(show);
+            SelectedShow = show;
+            Log.InfoFormat("Shows: added {0}", name);
+        }
+
+        public bool ShowDelete(Show show, out string error)
+        {
+            error = null;
+            if (show == null || !selectedProject.Shows.Contains(show))
+                return true;
+            // Not while a take is recorded or edited, or a show runs: that work would be left without its show.
+            if (InRecord || InEdit || InTestRun
+                || show.Profiles.Any(p => p.Axis != null && p.Axis.Motor != null && p.Axis.Motor.SplineStreaming))
+            {
+                error = string.Format(ErrorStrings.ShowDeleteError, UIStrings.ShowDeleteBusy);
+                return false;
+            }
+            selectedProject.Shows.Remove(show);
+            Log.InfoFormat("Shows: deleted {0}", show.Name);
+            return true;
+        }
+
         #endregion
 
         #region Project files

@@ -65,6 +65,12 @@ namespace CyreNia.Services
         /// <summary>Puts a show where another stands.</summary>
         void ShowMove(Show target, Show moved);
 
+        /// <summary>Adds a show, named "Show" and the first number no show has, to the project and selects it.</summary>
+        void ShowNew();
+
+        /// <summary>Takes a show out of the project; false, with why, when it can't be.</summary>
+        bool ShowDelete(Show show, out string error);
+
         /// <summary>Puts a project file at the top of the recent projects.</summary>
         void AddRecentProject(string fileName);
 

@@ -1025,11 +1025,11 @@ namespace CyreNia.ViewModel
             RestyleSoon();
         }
 
-        /// <summary>In Normal mode a click on the path moves the time cursor;
+        /// <summary>On the Create page at rest a click on the path moves the time cursor;
         /// otherwise it moves only this chart's cursor.</summary>
         private void Chart_PathClicked(object sender, double ms)
         {
-            if (dataService.Mode == Modes.Normal && dataService.CreateMode == CreateModes.Normal)
+            if (dataService.Mode == Modes.Create && dataService.CreateMode == CreateModes.Create)
             {
                 cursor.MoveCursorTo(ms / 1000.0);
                 return;
@@ -1286,7 +1286,7 @@ namespace CyreNia.ViewModel
         {
             get
             {
-                if (window == null || dataService.Mode != Modes.Normal || window.Length <= 0)
+                if (window == null || dataService.Mode != Modes.Create || window.Length <= 0)
                 {
                     return false;
                 }

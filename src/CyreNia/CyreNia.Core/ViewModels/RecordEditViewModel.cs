@@ -508,7 +508,9 @@ namespace CyreNia.ViewModel
 
         private void Subtract()
         {
-            dataService.RecordedPoints.Subtract(AddSubtractValue);
+            // The shift is already applied as +v: taking it off twice leaves the points at -v, then it is settled as Add does.
+            dataService.RecordedPoints.Subtract(2 * appliedShift);
+            Add();
         }
 
         private void ShiftCancel()
