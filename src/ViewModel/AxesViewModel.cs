@@ -177,6 +177,9 @@ namespace CyreNia.ViewModel {
             set {
                 if (dataService.SelectedAxis != value) {
                     dataService.SelectedAxis = value;
+                    // The grid picks an axis, not its tree item: the items follow, as a tree's did.
+                    if (ati != null)
+                        foreach (AxisTreeItem item in ati) item.IsSelected = item.Axis == value;
                     this.RaisePropertyChanged("SelectedItem");
                     RaiseModelMeaning();
                     WatchResolution();
@@ -201,6 +204,11 @@ namespace CyreNia.ViewModel {
         public ObservableCollection<AxisTreeItem> AxisTreeItems {
             get { return ati; }
             private set { Set(ref ati, value); }
+        }
+
+        /// <summary>The project's axes: the rows of the Axes page's grid.</summary>
+        public ObservableCollection<Axis> Axes {
+            get { return selectedProject?.Axes; }
         }
 
         private Project selectedProject;
@@ -280,6 +288,7 @@ namespace CyreNia.ViewModel {
             UnLoad();
             Load();
             this.RaisePropertyChanged("AxisTreeItems");
+            this.RaisePropertyChanged("Axes");
             this.RaisePropertyChanged("SelectedItem");
             RaiseModelMeaning();
             WatchResolution();
@@ -400,6 +409,11 @@ namespace CyreNia.ViewModel {
                     RaiseResolution();
                     return;
                 case "IsConnected":
+                    // The motor says it on its own thread: the commands are the UI thread's.
+                    if (!dispatcher.CheckAccess()) {
+                        dispatcher.BeginInvoke(new Action(() => Axis_PropertyChanged(sender, e)));
+                        return;
+                    }
                     break;
                 default:
                     return;
@@ -502,6 +516,7 @@ namespace CyreNia.ViewModel {
             cService.Disconnect(SelectedItem, true);
         }
         private readonly IConnectionService cService;
+        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
 
         private void GoHomeAxis() {
             SelectedItem.Motor.Write("|1\r");

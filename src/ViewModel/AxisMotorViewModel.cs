@@ -1342,12 +1342,12 @@ namespace CyreNia.ViewModel
 
          post(AxisDefaultsChanged);
 
-         if (current != null)
-            current.UpdateLink();
-
-         WatchStreams();
-         WatchFirmware();
-         RaiseState();
+         // The motor says it on its own thread: the commands are the UI thread's.
+         post(() =>
+         {
+            if (!cleanedUp)
+               ConnectionsChanged();
+         });
       }
 
       private void RaiseState()

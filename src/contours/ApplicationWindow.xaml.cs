@@ -32,6 +32,7 @@ namespace CyreNia
     public ApplicationWindow()
     {
       InitializeComponent();
+      new ConnectionsGridDragAndDropBehavior().Attach(ConnectionsGrid);
       StartupSplash.Say(Localization.UIStrings.SplashOpeningWindow);
 
       ContentRendered += (s, e) => StartupSplash.Close(new WindowInteropHelper(this).Handle);

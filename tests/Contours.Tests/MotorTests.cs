@@ -19,7 +19,7 @@ namespace CyreNia.Tests
     {
         private static MotorConnection Motor(string serialNo)
         {
-            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105,9106,9107");
+            Environment.SetEnvironmentVariable(MotorConnection.MotorsSetting, "9101,9102,9103,9104,9105,9106,9107,9108");
             var motor = MotorConnection.FindMotors().Single(m => m.MotorSerialNo == serialNo);
             Assert.True(motor.Connect());
             return motor;
@@ -102,6 +102,40 @@ namespace CyreNia.Tests
 
             service.RemoveConnectionInfo(found);
             Assert.False(axis.HasConnectionInfo || axis.IsConnected || found.HasAxis);
+            service.Cleanup();
+        }
+
+        [Fact]
+        public async Task AMotorConnectedOnAPoolThreadReachesTheTerminalsCommandsOnTheUiThread()
+        {
+            Motor("9108").Disconnect();
+            DataService data = OneAxis();
+            Axis axis = data.SelectedAxis;
+            var told = new List<string>();
+            var service = new ConnectionService(data, (message, work) => work(new Progress<string>()), told.Add);
+            service.Refresh();
+            Until(() => !service.IsSearching);
+            service.AddConnectionInfo(axis, "9108");
+            var posted = new ConcurrentQueue<Action>();
+            var terminal = new AxisMotorViewModel(data, null, a => a.Motor != null ? new MotorLink(a.Motor) : null,
+                                                  posted.Enqueue, () => MotorProgram.DefaultPath);
+            terminal.TerminalOpen = true;
+
+            // As a WPF button refuses its command's news off its own thread.
+            int ui = Environment.CurrentManagedThreadId, raised = 0;
+            terminal.SendCommand.CanExecuteChanged += (s, e) =>
+            {
+                if (Environment.CurrentManagedThreadId != ui) throw new InvalidOperationException("not the UI thread");
+                raised++;
+            };
+            await service.ConnectWithProgressAsync(axis);
+            Assert.Empty(told);
+
+            ui = Environment.CurrentManagedThreadId;
+            Action next;
+            while (posted.TryDequeue(out next)) next();
+            Assert.True(raised > 0 && terminal.SendCommand.CanExecute(null));
+            terminal.Cleanup();
             service.Cleanup();
         }
 

@@ -145,8 +145,9 @@ namespace CyreNia.ViewModel
         {
             get { return removeConnectionInfoCommand 
                         ?? (removeConnectionInfoCommand = new RelayCommand<object>(
-                            o => { connectionService.RemoveConnectionInfo(o as Axis); },
-                            o => o is Axis axis && axis.HasConnectionInfo)); }
+                            o => { if (o is Connection row) connectionService.RemoveConnectionInfo(row);
+                                   else connectionService.RemoveConnectionInfo(o as Axis); },
+                            o => o is Axis axis && axis.HasConnectionInfo || o is Connection linked && linked.HasAxis)); }
         }
 
         #region Find Motors Feature

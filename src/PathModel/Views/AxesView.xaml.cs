@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using CyreNia.Behaviour;
 
 namespace CyreNia.View
 {
@@ -10,6 +11,7 @@ public partial class AxesView : UserControl
   public AxesView()
   {
   InitializeComponent();
+  new AxesGridDragAndDropBehaviour().Attach(AxesGrid);
   }
 
   }
