@@ -27,6 +27,8 @@ namespace CyreNia
     private WindowState videoPopoutState;
     private readonly ModelViewModel modelViewModel;
     private ModelWindow modelWindow;
+    // The project named on the command line, opened once the splash has gone so that a refusal shows above it
+    private string commandLineProject;
     private static readonly ILog Log = LogManager.GetLogger(typeof(ApplicationWindow));
 
     public ApplicationWindow()
@@ -97,9 +99,7 @@ namespace CyreNia
         if (projectFileInfo.Exists && string.Equals(projectFileInfo.Extension, Properties.Resources.Application_Ext, StringComparison.OrdinalIgnoreCase))
         {
           StartupSplash.Say(string.Format(Localization.UIStrings.SplashOpeningProject, IO.Path.GetFileNameWithoutExtension(projectFileInfo.Name)));
-          var viewModel = DataContext as ApplicationViewModel;
-          if (viewModel != null)
-            viewModel.ProjectOpenFile(projectFileInfo.FullName);
+          commandLineProject = projectFileInfo.FullName;
           break;
         }
       }
@@ -109,8 +109,9 @@ namespace CyreNia
     {
       ContentRendered -= ApplicationWindow_ContentRendered;
 
-      // the window is up now, so let the view model know
+      // the window is up now and the splash closed, so let the view model know
       var viewModel = DataContext as ApplicationViewModel;
+      if (viewModel != null && commandLineProject != null) viewModel.ProjectOpenFile(commandLineProject);
       if (viewModel != null) viewModel.WindowShown();
 
       try

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -160,6 +162,32 @@ namespace CyreNia.Tests
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void TheInstalledCopyIsComparedWithTheRunningProcesssOwnFileNotItsDll()
+        {
+            // Windows Installer names the executable it installed: here, the one this process runs from.
+            var installed = new InstalledCopy();
+            typeof(InstalledCopy).GetProperty(nameof(InstalledCopy.Exe)).SetValue(installed, Process.GetCurrentProcess().MainModule.FileName);
+            Assert.True(installed.IsRunningFrom(InstalledCopy.RunningExe));
+            Assert.False(installed.IsRunningFrom(Assembly.GetEntryAssembly().Location));
+        }
+
+        [Fact]
+        public async Task TheCheckOnDemandAsksEvenRightAfterACheckAndSaysWhatCameOfIt()
+        {
+            var settings = new KeptSettings { LastCheckUtc = DateTime.UtcNow };
+            var service = new UpdateService(settings, null,
+                () => new UpdateChecker(new Serving(null), "<RSAKeyValue/>", "https://updates.example/latest.json"),
+                Path.Combine(Path.GetTempPath(), "contours-update-" + Guid.NewGuid().ToString("N")), () => DateTime.UtcNow,
+                new Version(2, 1, 0, 0), "<RSAKeyValue/>");
+            await service.CheckAtStartAsync();
+            Assert.Equal(UpdateState.NotChecked, service.State);
+            await service.CheckNowAsync();
+            Assert.Equal(UpdateState.Failed, service.State);
+            Assert.StartsWith("Couldn't check for updates: there is no update information", service.StatusText);
+            Assert.False(service.HasUpdate);
         }
 
         private sealed class KeptSettings : IUpdateSettings

@@ -64,6 +64,7 @@ namespace CyreNia.ViewModel
             ThemeToggleCommand = new RelayCommand(ToggleTheme, () => !Equals(this.dataService.CreateMode, CreateModes.Record) && !this.dataService.InTestRun);
             AppTheme.Changed += AppTheme_Changed;
             UpdateCommand = new RelayCommand(ShowUpdate, () => !Equals(this.dataService.CreateMode, CreateModes.Record) && !this.dataService.InTestRun);
+            CheckUpdatesCommand = new RelayCommand(async () => await Updates.CheckNowAsync());
             ConnectionCommand = new RelayCommand(() => ToggleConnections(), () => !Equals(this.dataService.CreateMode, CreateModes.Record) && !Equals(this.dataService.Mode, Modes.Test));
             ConnectionRefreshCommand = new RelayCommand(() => this.connectionService.Refresh(), () => !Equals(this.dataService.CreateMode, CreateModes.Record) && !Equals(this.dataService.Mode, Modes.Test) && !this.connectionService.IsSearching);
             commands = new List<RelayCommand>
@@ -89,7 +90,9 @@ namespace CyreNia.ViewModel
         public bool IsLightTheme { get { return AppTheme.IsLight; } }
 
         public RelayCommand UpdateCommand { get; private set; }
-        private static UpdateService Updates { get { return CommonServiceLocator.ServiceLocator.Current.GetInstance<UpdateService>(); } }
+        // The About window's "Check for updates"; the window and the download icon read what it found from Updates.
+        public RelayCommand CheckUpdatesCommand { get; private set; }
+        public UpdateService Updates { get { return CommonServiceLocator.ServiceLocator.Current.GetInstance<UpdateService>(); } }
 
         // Runs once the window is actually on screen: the startup check must
         // never delay the window appearing, and a failure in it may not stop
@@ -160,7 +163,7 @@ namespace CyreNia.ViewModel
                 return;
             }
             InstalledCopy install = InstalledCopy.Find();
-            string running = Assembly.GetEntryAssembly() == null ? null : Assembly.GetEntryAssembly().Location;
+            string running = InstalledCopy.RunningExe;
             if (install == null || !install.IsRunningFrom(running))
             {
                 Log.InfoFormat("Updates: this Contours ({0}) isn't the installed one ({1}), so it can't update itself", running, install == null ? "none" : install.Exe);

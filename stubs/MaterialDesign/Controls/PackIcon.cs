@@ -32,6 +32,7 @@ namespace MaterialDesignThemes.Wpf
             { PackIconKind.Plus, "+" },
             { PackIconKind.DeleteOutline, "\u2715" },
             { PackIconKind.ArrowRightBold, "\u2192" },
+            { PackIconKind.Download, "\u2193" },
         };
 
         public PackIconKind Kind

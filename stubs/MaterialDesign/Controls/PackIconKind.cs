@@ -19,6 +19,7 @@ namespace MaterialDesignThemes.Wpf
         CubeOutline,
         CursorSingle,
         DeleteOutline,
+        Download,
         Earth,
         Eye,
         EyeCircleOutline,

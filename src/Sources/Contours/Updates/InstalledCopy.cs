@@ -61,6 +61,9 @@ namespace CyreNia.Updates
         /// <summary>The folder the executable is in.</summary>
         public string Folder { get { return Path.GetDirectoryName(Exe); } }
 
+        /// <summary>The running process's own file: Contours.exe, not the Contours.dll .NET runs in it.</summary>
+        public static string RunningExe { get { return Environment.ProcessPath; } }
+
         public bool IsRunningFrom(string exePath)
         {
             return string.Equals(
