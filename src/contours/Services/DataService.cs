@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
@@ -206,11 +207,7 @@ namespace CyreNia.Services
         public void ShowNew()
         {
             // The first of "Show 1", "Show 2", ... no show has yet.
-            string name;
-            int number = 0;
-            do
-                name = UIStrings.DefaultShowPropertyName + " " + ++number;
-            while (selectedProject.Shows.Any(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)));
+            string name = NextName(UIStrings.DefaultShowPropertyName, 1, selectedProject.Shows.Select(s => s.Name));
             Show show = new Show(selectedProject, name);
             selectedProject.Shows.Add(show);
             SelectedShow = show;
@@ -465,10 +462,16 @@ namespace CyreNia.Services
         private string NextAxisName(string like = null)
         {
             string stem = string.IsNullOrWhiteSpace(like) ? UIStrings.DefaultAxisPropertyName : like.Trim();
-            for (int number = like == null ? 1 : 2; ; number++)
+            return NextName(stem, like == null ? 1 : 2, selectedProject.Axes.Select(a => a.Name));
+        }
+
+        // The stem and the first number from first on that none of the names taken has.
+        private static string NextName(string stem, int first, IEnumerable<string> taken)
+        {
+            for (int number = first; ; number++)
             {
                 string name = stem + " " + number;
-                if (!selectedProject.Axes.Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)))
+                if (!taken.Any(t => string.Equals(t, name, StringComparison.OrdinalIgnoreCase)))
                     return name;
             }
         }
