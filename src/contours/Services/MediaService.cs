@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows.Media;
 using CyreNia.Model;
 using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Messaging;
 using log4net;
 
 namespace CyreNia.Services
@@ -24,7 +25,7 @@ namespace CyreNia.Services
         private bool hasMedia;
         private bool isPlaying;
         private bool isPoppedOut;
-        // The next Play starts at dataService.StartTime: it has moved, or the media is new, since the last one
+        // The next Play starts at dataService.StartTime: it has moved, the media is new, or a run starts
         private bool fromStartTime;
 
         public MediaService(IDataService dataService)
@@ -38,6 +39,8 @@ namespace CyreNia.Services
             player.MediaFailed += Player_MediaFailed;
             player.MediaEnded += Player_MediaEnded;
             dataService.PropertyChanged += DataService_PropertyChanged;
+            // A run's music starts where the run starts, even from a cursor that has not moved
+            Messenger.Default.Register<ShowRunMessage>(this, m => fromStartTime |= m.Running);
             Follow(dataService.SelectedShow);
         }
 
@@ -106,6 +109,7 @@ namespace CyreNia.Services
         public void Cleanup()
         {
             dataService.PropertyChanged -= DataService_PropertyChanged;
+            Messenger.Default.Unregister(this);
             Follow(null);
             player.MediaOpened -= Player_MediaOpened;
             player.MediaFailed -= Player_MediaFailed;
