@@ -907,6 +907,9 @@ namespace CyreNia.Push
 
             if (file != null)
             {
+                if (File.Exists(file))
+                    return PushReply.Error(file + " already exists. Contours never overwrites"
+                                           + " another file for Claude: give another name.");
                 File.WriteAllText(file, csv, new UTF8Encoding(false));
                 lines.Add("Written to " + file + ".");
                 return PushReply.Ok(string.Join("\n", lines));
