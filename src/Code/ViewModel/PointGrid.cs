@@ -30,6 +30,7 @@ namespace CyreNia.ViewModel
         private bool restoreFocus;
         private bool escapePressed;
         private DataGridPoint pendingScroll;
+        private DataGridPoint selectedAtMouseDown;
 
         public PointGrid() : this(ServiceLocator.Current.GetInstance<IDataService>().RecordedPoints)
         {
@@ -417,6 +418,12 @@ namespace CyreNia.ViewModel
             return true;
         }
 
+        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            selectedAtMouseDown = SelectedItems.Count == 1 ? SelectedItem as DataGridPoint : null;
+            base.OnPreviewMouseLeftButtonDown(e);
+        }
+
         protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             base.OnPreviewMouseLeftButtonUp(e);
@@ -429,7 +436,7 @@ namespace CyreNia.ViewModel
             if (cell == null || cell.IsEditing || cell.IsReadOnly || !IsValueColumn(cell.Column))
                 return;
             var point = cell.DataContext as DataGridPoint;
-            if (point == null || SelectedItems.Count != 1 || SelectedItem != point)
+            if (point == null || SelectedItems.Count != 1 || SelectedItem != point || selectedAtMouseDown != point)
                 return;
 
             CurrentCell = new DataGridCellInfo(cell);
