@@ -146,7 +146,8 @@ namespace CyreNia.ViewModel
                     double arcMin = joint.Minimum.HasValue ? joint.Minimum.Value : -FoldSlack;
                     double arcMax = joint.Maximum.HasValue ? joint.Maximum.Value : FoldSlack;
                     chart.ShowArc(slotMotion.Transform(arcCentre),
-                        slotMotion.Transform(worldAxis),
+                        slotMotion.Transform(new Vector3D(
+                            joint.DirectionX, joint.DirectionY, joint.DirectionZ)),
                         slotMotion.Transform(origin - arcCentre), arcMin, arcMax);
                     break;
                 default:
