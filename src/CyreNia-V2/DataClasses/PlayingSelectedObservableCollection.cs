@@ -722,7 +722,7 @@ namespace CyreNia
                 //Clear out the grid, if there are data
                 if (this.Count > 0) { this.Items.Clear(); }
 
-                for (int i = 0; i < rs.Count; i++)
+                for (int i = 0; i < rs.Speed.Count; i++)
                 {
                     this.Items.Add(new Model.DataGridPoint(i * this.interval, rs.Speed.YValues[i], false));
                 }
@@ -1418,6 +1418,8 @@ namespace CyreNia
             this.stretchRegionCount = 0;
             this.stretchWholeTake = false;
             this.UnlockSelectionRange();
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            this.ConnectDataGridPoints();
         }
 
         //Fields for this class
