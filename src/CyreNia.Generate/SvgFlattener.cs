@@ -266,6 +266,7 @@ namespace CyreNia.Generate
                             breakStroke();
                         }
                         current = Copy(start);
+                        points = new List<double[]> { Copy(start) };
                         prior = 'Z';
                         continue;
                     }
