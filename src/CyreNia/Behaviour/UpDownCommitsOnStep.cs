@@ -83,6 +83,27 @@ namespace CyreNia.Behaviour
             control.PreviewTextInput -= OnPreviewTextInput;
             control.PreviewKeyDown -= OnPreviewKeyDown;
             control.Unloaded -= OnUnloaded;
+            control.Loaded -= OnLoaded;
+            control.Loaded += OnLoaded;
+        }
+
+        private static void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            Control control = (Control)sender;
+            control.Loaded -= OnLoaded;
+            DependencyPropertyDescriptor descriptor = ValueDescriptor(control);
+            if (!GetIsEnabled(control) || descriptor == null)
+            {
+                return;
+            }
+            descriptor.RemoveValueChanged(control, OnValueChanged);
+            control.PreviewTextInput -= OnPreviewTextInput;
+            control.PreviewKeyDown -= OnPreviewKeyDown;
+            control.Unloaded -= OnUnloaded;
+            control.PreviewTextInput += OnPreviewTextInput;
+            control.PreviewKeyDown += OnPreviewKeyDown;
+            control.Unloaded += OnUnloaded;
+            descriptor.AddValueChanged(control, OnValueChanged);
         }
 
         private static void OnPreviewTextInput(object sender, TextCompositionEventArgs e)
