@@ -104,7 +104,7 @@ namespace CyreNia.Model
 		internal RigAiVersion MapPaths(System.Func<string, string> map)
 		{
 			RigAiVersion copy = (RigAiVersion) MemberwiseClone();
-			copy.file = file.Length > 0 ? map(file) : file;
+			copy.file = string.IsNullOrEmpty(file) ? file : map(file);
 			copy.matesFrom = string.IsNullOrEmpty(matesFrom) ? matesFrom : map(matesFrom);
 			copy.rig = CopyOf(rig ?? new ModelRig());
 			foreach (RigModel model in copy.rig.Models)
