@@ -187,7 +187,7 @@ namespace CyreNia.ViewModel
 
             editSeries.SeriesEventMarkers.Clear();
             for (int i = 0; i < dataPoints.Count; i++)
-                AddMarker(dataPoints, i, true);
+                AddMarker(dataPoints, i, !(dataPoints.FilterGain > 0));
             UpdateSpline();
             Updating = false;
         }
