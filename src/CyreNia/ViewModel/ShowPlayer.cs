@@ -425,6 +425,7 @@ namespace CyreNia.ViewModel {
             Log.Info(string.Format(
                 "Run show: {0} ran to its end, {1:0.000} s",
                 ended != null ? ended.Name : "?", cursor.CursorSeconds));
+            MessengerInstance.Send(new ShowRunMessage(running: false, streaming: true));
             EndRun();
         }
 
