@@ -69,6 +69,7 @@ namespace CyreNia.ViewModel
         bool arrivedAtStart;
         int runIntervalMs;
         static List<string> _completed = new List<string>();
+        static readonly object _completedLock = new object();
         static readonly DispatcherTimer _dt = new System.Windows.Threading.DispatcherTimer
         {
             Interval = new TimeSpan(0, 0, 1)
@@ -134,7 +135,7 @@ namespace CyreNia.ViewModel
                         break;
                 }
 
-                return 1000d / interval;
+                return interval > 0 ? 1000d / interval : Profile.RecordedSample.Frequency;
             }
         }
 
@@ -995,10 +996,13 @@ namespace CyreNia.ViewModel
                 _dt.Tick -= _dt_Tick;
             }
 
-            if (_completed != null)
+            lock (_completedLock)
             {
-                _completed.Clear();
-                _completed = null;
+                if (_completed != null)
+                {
+                    _completed.Clear();
+                    _completed = null;
+                }
             }
 
             UnLoad(ref recordDataSeries);
@@ -1084,11 +1088,14 @@ namespace CyreNia.ViewModel
         {
             Interlocked.Exchange(ref _motionStarted, 0);
 
-            if (_completed != null)
+            lock (_completedLock)
             {
-                _completed.Clear();
+                if (_completed != null)
+                {
+                    _completed.Clear();
+                }
+                _completed = null;
             }
-            _completed = null;
             if (_dt != null)
             {
                 _dt.Stop();
@@ -1098,7 +1105,10 @@ namespace CyreNia.ViewModel
 
         static void _dt_Tick(object sender, EventArgs e)
         {
-            if (_completed != null && _completed.Count == 0 && _dt != null)
+            bool done;
+            lock (_completedLock)
+                done = _completed != null && _completed.Count == 0;
+            if (done && _dt != null)
             {
                 _dt.Tick -= _dt_Tick;
                 _dt.Stop();
@@ -1115,25 +1125,28 @@ namespace CyreNia.ViewModel
             if (m == null)
                 return;
 
-            if (_completed == null && !m.SplineStreaming)
-                return;
-
-            if (m.SplineStreaming)
+            lock (_completedLock)
             {
-                if (_completed == null)
-                    _completed = new List<string>();
+                if (_completed == null && !m.SplineStreaming)
+                    return;
 
-                if (!_completed.Contains(m.MotorSerialNo))
+                if (m.SplineStreaming)
                 {
-                    _completed.Add(m.MotorSerialNo);
+                    if (_completed == null)
+                        _completed = new List<string>();
+
+                    if (!_completed.Contains(m.MotorSerialNo))
+                    {
+                        _completed.Add(m.MotorSerialNo);
+                    }
                 }
-            }
-            else
-            {
-                if (_completed.Contains(m.MotorSerialNo))
+                else
                 {
-                    _completed.Remove(m.MotorSerialNo);
-                    _dt.Start();
+                    if (_completed.Contains(m.MotorSerialNo))
+                    {
+                        _completed.Remove(m.MotorSerialNo);
+                        _dt.Start();
+                    }
                 }
             }
         }
