@@ -502,6 +502,8 @@ namespace CyreNia
             m.A = PlacedSide(A, partOffset, turn, shift);
             m.B = PlacedSide(B, partOffset, turn, shift);
             if (hasHinge && A.Part < 0) m.hinge = turn.Apply(hinge);
+            if (A.Part < 0) { m.squareA = turn.Apply(squareA); m.from = turn.Apply(from); m.axis = turn.Apply(axis); }
+            if (B.Part < 0) m.squareB = turn.Apply(squareB);
             m.PartsFromSides();
             return m;
         }
