@@ -76,12 +76,18 @@ namespace CyreNia.Push {
                 message = null;
             }
             PushReply reply;
-            string tool = message == null ? null : message["tool"]?.GetValue<string>();
-            if (string.IsNullOrEmpty(tool)) {
-                reply = PushReply.Error("The request names no tool.");
+            try {
+                string tool = message == null ? null : message["tool"]?.GetValue<string>();
+                if (string.IsNullOrEmpty(tool)) {
+                    reply = PushReply.Error("The request names no tool.");
+                }
+                else {
+                    reply = handle(tool, message["arguments"] as JsonObject);
+                }
             }
-            else {
-                reply = handle(tool, message["arguments"] as JsonObject);
+            catch (Exception e) {
+                Log.Warn("Push: the request could not be answered", e);
+                reply = PushReply.Error("The request could not be answered.");
             }
             var images = new JsonArray();
             foreach (PushImage image in reply.Images ?? new List<PushImage>()) {
