@@ -206,7 +206,9 @@ namespace CyreNia.Push
 
             string reply = string.Join("\n", lines);
             return reply.Length > 120000
-                ? PushReply.Error("The model has " + sum.Parts.Count + " parts, too many to list in one answer (" + reply.Length.ToString("N0", CultureInfo.InvariantCulture) + " characters). Ask again with path, a .json file on this PC, and read scene.json from there.")
+                ? file != null
+                    ? PushReply.Ok("The model has " + sum.Parts.Count + " parts, too many to list in one answer (" + reply.Length.ToString("N0", CultureInfo.InvariantCulture) + " characters). scene.json (every part's cylinders and holes) is written to " + file + ": read it from there.")
+                    : PushReply.Error("The model has " + sum.Parts.Count + " parts, too many to list in one answer (" + reply.Length.ToString("N0", CultureInfo.InvariantCulture) + " characters). Ask again with path, a .json file on this PC, and read scene.json from there.")
                 : PushReply.Ok(reply);
         }
 
