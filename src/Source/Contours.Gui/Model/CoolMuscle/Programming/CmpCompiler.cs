@@ -85,7 +85,8 @@ namespace CyreNia.Programming
                                 {
                                     c.Append((char)reader.Read());
                                     ++index;
-                                    if (reader.Peek() == '*')
+                                    bool ended = false;
+                                    while (reader.Peek() == '*')
                                     {
                                         c.Append((char)reader.Read());
                                         ++index;
@@ -95,12 +96,13 @@ namespace CyreNia.Programming
                                             c.Index = index;
                                             tokens.Add(c);
                                             ++index;
+                                            ended = true;
                                             break;
                                         }
-                                        else if (reader.Peek() == -1)
-                                            throw UnendedComment(index);
                                     }
-                                    else if (reader.Peek() == -1)
+                                    if (ended)
+                                        break;
+                                    if (reader.Peek() == -1)
                                         throw UnendedComment(index);
                                 }
                             }
@@ -537,7 +539,7 @@ namespace CyreNia.Programming
         {
             foreach (KeyValuePair<string, int> assignment in assignments)
             {
-                if (assignment.Value == value && assignment.Key.Contains("." + id.ToString(CultureInfo.InvariantCulture)))
+                if (assignment.Value == value && assignment.Key.EndsWith("." + id.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
                     return assignment.Key;
             }
             return null;
