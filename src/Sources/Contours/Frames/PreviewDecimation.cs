@@ -36,6 +36,9 @@ namespace CyreNia.Import
                 if (double.IsNaN(v))
                     continue;
 
+                if (s * intervalMs > endMs)
+                    break;
+
                 var col = (int)(s * intervalMs / msPerColumn);
                 if (col >= columns)
                     col = columns - 1;
