@@ -289,6 +289,21 @@ public class TestChart : ObservableObject, IDisposable
 
             View.YAxes[index].Dispose();
             View.YAxes.RemoveAt(index);
+            // Shift series on later axes down to follow their axis.
+            foreach (SampleDataSeries x in View.SampleDataSeries)
+            {
+                if (x.AssignYAxisIndex > index)
+                {
+                    x.AssignYAxisIndex--;
+                }
+            }
+            foreach (PointLineSeries x in View.PointLineSeries)
+            {
+                if (x.AssignYAxisIndex > index)
+                {
+                    x.AssignYAxisIndex--;
+                }
+            }
             // Re-index all YAxes based on their order in the view.
             for (int i = 0; i < View.YAxes.Count; i++)
             {
