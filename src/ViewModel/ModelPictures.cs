@@ -186,8 +186,7 @@ namespace CyreNia.ViewModel
             {
                 // Screen coordinates are in device-independent units; the
                 // picture is in pixels.
-                double scale = DeviceScale(host);
-                float px = (float)(image.Width / Math.Max(1, host.ActualWidth * scale));
+                float px = (float)(image.Width / Math.Max(1, host.ActualWidth));
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 foreach (var m in marks.Where(x => x.Item1 >= 60).OrderByDescending(x => x.Item1).Take(160))
                 {
@@ -208,12 +207,6 @@ namespace CyreNia.ViewModel
                     return stream.ToArray();
                 }
             }
-        }
-
-        private static double DeviceScale(Window window)
-        {
-            var source = PresentationSource.FromVisual(window);
-            return source?.CompositionTarget != null ? source.CompositionTarget.TransformToDevice.M11 : 1;
         }
 
         private const int GwlExStyle = -20;
