@@ -427,7 +427,7 @@ namespace CyreNia.ViewModel
                 this.timeGlide = new RecordTimeGlide(frequency > 0 ? 1000.0 / frequency : 100.0);
             }
 
-            this.timeGlide.Report(lastIndex / frequency, TimingBurst.NowMs());
+            this.timeGlide.Report(lastIndex / (frequency > 0 ? frequency : 1000.0 / 100.0), TimingBurst.NowMs());
             this.takeSeconds = this.timeGlide.Shown;
 
             if (this.fit != FitTypes.Fit)
