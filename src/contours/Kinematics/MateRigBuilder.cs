@@ -307,7 +307,7 @@ namespace CyreNia
             var d = w - wo;
             if (d.Length * Lever <= Rel * scale) return true;
             d.Normalize();
-            return Math.Abs(Vector3D.DotProduct(w, d)) * Lever <= Rel * scale;
+            return Vector3D.CrossProduct(w, d).Length * Lever <= Rel * scale;
         }
 
         private static bool Touches(Mate m, int cluster, Func<int, int> clusterOf)
