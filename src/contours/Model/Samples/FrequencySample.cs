@@ -31,7 +31,7 @@ namespace CyreNia.Model
 
 			this.frequency = frequency;
 			interval = 1000d / frequency;
-			markerInterval = MarkerIntervals(frequency).Last(i => 1000.0/i >= 100);
+			markerInterval = MarkerIntervals(frequency).Where(i => 1000.0/i >= 100).DefaultIfEmpty(MarkerIntervals(frequency).First()).Last();
 		}
 
 		public FrequencySample(FrequencySample fs) : base(fs)
