@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -55,10 +56,10 @@ namespace CyreNia.Services
 				}
 
 				string[] firstLine = fileData[1].Split(seperators);
-				double timeFirst = Math.Round(double.Parse(firstLine[0]) * 1000d);
+				double timeFirst = Math.Round(double.Parse(firstLine[0], CultureInfo.InvariantCulture) * 1000d);
 				string[] secondLine = fileData[2].Split(seperators);
 				
-				double timeSec = Math.Round(double.Parse(secondLine[0]) * 1000d);
+				double timeSec = Math.Round(double.Parse(secondLine[0], CultureInfo.InvariantCulture) * 1000d);
 				double timeDiff = timeSec - timeFirst;
 				
 				int seriesCount = (firstLine.Length - 1);
@@ -88,7 +89,7 @@ namespace CyreNia.Services
 					string[] splitData = fileData[line].Split(seperators);
 					for (int i = 0; i < returnData.Count; i++)
 					{
-						returnData[i].YValues.Add(double.Parse(splitData[i + 1]));
+						returnData[i].YValues.Add(double.Parse(splitData[i + 1], CultureInfo.InvariantCulture));
 					}
 				}
 				for (int i = 0; i < returnData.Count; i++)
