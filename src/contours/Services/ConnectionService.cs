@@ -327,8 +327,13 @@ namespace CyreNia.Services
             {
                 foreach (MotorConnection motor in found)
                 {
-                    if (!motors.ContainsKey(motor.MotorSerialNo))
+                    MotorConnection known;
+                    if (!motors.TryGetValue(motor.MotorSerialNo, out known) || (!known.IsConnected && !ReferenceEquals(known, motor)))
                     {
+                        if (known != null)
+                        {
+                            known.Lost -= Motor_Lost;
+                        }
                         motors[motor.MotorSerialNo] = motor;
                         motor.Lost += Motor_Lost;
                     }
