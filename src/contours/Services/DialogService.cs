@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -201,6 +202,7 @@ namespace CyreNia.Services
             }
             var view = new Dialogs.ProgressDialog { Message = message };
             var progress = new Progress<string>(m => view.Message = m);
+            Exception failure = null;
             try
             {
                 DialogOpenedEventHandler opened = async (sender, args) =>
@@ -208,6 +210,10 @@ namespace CyreNia.Services
                     try
                     {
                         await work(progress);
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
                     }
                     finally
                     {
@@ -220,6 +226,10 @@ namespace CyreNia.Services
             {
                 Log.Warn("RunWithProgress: no dialog host, running without the overlay", e);
                 await work(progress);
+            }
+            if (failure != null)
+            {
+                ExceptionDispatchInfo.Capture(failure).Throw();
             }
         }
 
@@ -244,6 +254,7 @@ namespace CyreNia.Services
                     view.Message = r.Message;
                     view.CanCancel = r.CanCancel && !cancel.IsCancellationRequested;
                 });
+                Exception failure = null;
                 try
                 {
                     DialogOpenedEventHandler opened = async (sender, args) =>
@@ -251,6 +262,10 @@ namespace CyreNia.Services
                         try
                         {
                             await work(progress, cancel.Token);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
                         }
                         finally
                         {
@@ -263,6 +278,10 @@ namespace CyreNia.Services
                 {
                     Log.Warn("RunWithProgress: no dialog host, running without the overlay", e);
                     await work(progress, cancel.Token);
+                }
+                if (failure != null)
+                {
+                    ExceptionDispatchInfo.Capture(failure).Throw();
                 }
             }
         }
