@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using CoolMuscle.Communication;
@@ -15,6 +16,8 @@ namespace CyreNia.Services
     {
         private readonly MotorConnection motor;
         private EventHandler streamingChanged;
+        private static readonly ConditionalWeakTable<MotorConnection, MotorLink> streamingOwners =
+            new ConditionalWeakTable<MotorConnection, MotorLink>();
 
         public MotorLink(MotorConnection motor)
         {
@@ -33,18 +36,20 @@ namespace CyreNia.Services
         {
             add
             {
-                if (streamingChanged == null)
+                var owner = streamingOwners.GetValue(motor, m => this);
+                if (owner.streamingChanged == null)
                 {
-                    motor.PropertyChanged += Motor_PropertyChanged;
+                    motor.PropertyChanged += owner.Motor_PropertyChanged;
                 }
-                streamingChanged += value;
+                owner.streamingChanged += value;
             }
             remove
             {
-                streamingChanged -= value;
-                if (streamingChanged == null)
+                var owner = streamingOwners.GetValue(motor, m => this);
+                owner.streamingChanged -= value;
+                if (owner.streamingChanged == null)
                 {
-                    motor.PropertyChanged -= Motor_PropertyChanged;
+                    motor.PropertyChanged -= owner.Motor_PropertyChanged;
                 }
             }
         }
