@@ -163,7 +163,7 @@ namespace CyreNia
             foreach (MatesComponent c in doc.Components)
             {
                 if (c.Subassembly || c.Suppressed || c.Transform == null || c.Transform.Length < 12
-                    || index.ContainsKey(c.Name)) continue;
+                    || string.IsNullOrEmpty(c.Name) || index.ContainsKey(c.Name)) continue;
                 if (Suppressed(c, byName)) continue;
 
                 PartPose exported = PoseOf(c.Transform);
