@@ -426,7 +426,7 @@ namespace CyreNia.ViewModel
             Mate baseline = owner.SolidWorksMate(mate.Key);
             if (baseline == null) return;
 
-            double? stored = shown.HasValue ? (double?)In(shown.Value) : null;
+            double? stored = shown.HasValue ? (double?)(mate.IsAngle ? shown.Value * Math.PI / 180 : In(shown.Value)) : null;
             owner.ChangeOverride(baseline, o => { if (lower) o.Minimum = stored; else o.Maximum = stored; });
         }
 
