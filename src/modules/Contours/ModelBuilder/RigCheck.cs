@@ -226,7 +226,7 @@ namespace CyreNia.Generate.ModelBuilder {
 					if (Pose(new Dictionary<Guid, double> { [a.Id] = middle + step }, out from, out values).Unreached.Count > 0) continue;
 					var max = lines();
 					for (int k = 0; k < cables.Count; k++) {
-						if ((max[k][0] - min[k][0]).Length < 1e-6) continue;
+						if (Enumerable.Range(0, max[k].Count).All(i => (max[k][i] - min[k][i]).Length < 1e-6)) continue;
 						var change = CableChange.Of(min[k], max[k], CableStep);
 						if (change.Fails) problems.Add(change.Problem(cables[k].Name, a.Name, a.Unit, range.Item1, range.Item2));
 					}
@@ -410,12 +410,14 @@ namespace CyreNia.Generate.ModelBuilder {
 				double moveMm = (now.Point(pivot) - at.Point(pivot)).Length;
 				// The turn from one reading to the next, summed along the series.
 				var about = new Vector3D();
+				double total = 0;
 				for (int i = 1; i < poses.Count; i++) {
 					Vector3D part;
 					double turn = Turn(poses[i - 1][u], poses[i][u], out part);
 					about += part * turn;
+					total += turn;
 				}
-				double turnDegrees = about.Length;
+				double turnDegrees = total;
 				if (turnDegrees < MotionShown || about.Length < 1e-12) {
 					about = new Vector3D();
 				} else {
