@@ -77,6 +77,7 @@ namespace CyreNia.Tests
             Assert.Equal("B1", refusal.Statement);
             Assert.Equal(2, refusal.CodeLine);
             Assert.Throws<CompileException>(() => CmpCompiler.Compile("B2\n/* never ends"));
+            Assert.Equal(new[] { "B2", "^3", "END" }, AxisProgram.CompiledLines(CmpCompiler.Compile("/* wave **/\nB2\n^3\nEND\n")));
         }
 
         [Fact]

@@ -38,20 +38,36 @@ namespace CyreNia.Tests
         /// <summary>One request and its reply, as the Contours extension sends and reads them.</summary>
         private JsonObject Call(string tool, JsonObject arguments = null)
         {
+            return Calls(Request(tool, arguments))[0];
+        }
+
+        private static JsonObject Request(JsonNode tool, JsonObject arguments = null)
+        {
+            return new JsonObject { ["tool"] = tool, ["arguments"] = arguments ?? new JsonObject() };
+        }
+
+        /// <summary>Requests one after another on one connection, and their replies.</summary>
+        private IList<JsonObject> Calls(params JsonObject[] requests)
+        {
             using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
             {
                 pipe.Connect(5000);
-                byte[] body = Encoding.UTF8.GetBytes(new JsonObject { ["tool"] = tool, ["arguments"] = arguments ?? new JsonObject() }.ToJsonString());
-                var size = new byte[4];
-                BinaryPrimitives.WriteInt32LittleEndian(size, body.Length);
-                pipe.Write(size, 0, 4);
-                pipe.Write(body, 0, body.Length);
-                pipe.Flush();
+                var replies = new List<JsonObject>();
+                foreach (JsonObject request in requests)
+                {
+                    byte[] body = Encoding.UTF8.GetBytes(request.ToJsonString());
+                    var size = new byte[4];
+                    BinaryPrimitives.WriteInt32LittleEndian(size, body.Length);
+                    pipe.Write(size, 0, 4);
+                    pipe.Write(body, 0, body.Length);
+                    pipe.Flush();
 
-                pipe.ReadExactly(size, 0, 4);
-                var reply = new byte[BinaryPrimitives.ReadInt32LittleEndian(size)];
-                pipe.ReadExactly(reply, 0, reply.Length);
-                return (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(reply));
+                    pipe.ReadExactly(size, 0, 4);
+                    var reply = new byte[BinaryPrimitives.ReadInt32LittleEndian(size)];
+                    pipe.ReadExactly(reply, 0, reply.Length);
+                    replies.Add((JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(reply)));
+                }
+                return replies;
             }
         }
 
@@ -75,12 +91,26 @@ namespace CyreNia.Tests
         [Fact]
         public void PushShowAddsTheShowFromItsCsv()
         {
-            JsonObject reply = Call(PushProtocol.PushShow, new JsonObject
+            // Read back into a file that is already there, it is refused and the file kept.
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(file, "mine");
+            IList<JsonObject> replies;
+            try
             {
-                ["name"] = "Wave",
-                ["csv"] = "Time (s),Head,Jaw\n0,0,0\n0.1,10,5\n0.2,20,10\n0.3,10,5\n"
-            });
+                replies = Calls(Request(PushProtocol.PushShow, new JsonObject
+                {
+                    ["name"] = "Wave",
+                    ["csv"] = "Time (s),Head,Jaw\n0,0,0\n0.1,10,5\n0.2,20,10\n0.3,10,5\n"
+                }), Request(PushProtocol.GetShow, new JsonObject { ["show"] = "Wave", ["path"] = file }));
+                Assert.True(IsError(replies[1]));
+                Assert.Equal("mine", File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
 
+            JsonObject reply = replies[0];
             Assert.False(IsError(reply), Text(reply));
             Show show = Assert.Single(host.Project.Shows);
             Assert.Equal("Wave", show.Name);
@@ -120,7 +150,10 @@ namespace CyreNia.Tests
         [Fact]
         public void AnUnknownToolIsRefused()
         {
-            JsonObject reply = Call("make_coffee");
+            // A tool that is no name is refused, and the connection goes on serving.
+            IList<JsonObject> replies = Calls(Request(5), Request("make_coffee"));
+            Assert.True(IsError(replies[0]));
+            JsonObject reply = replies[1];
 
             Assert.True(IsError(reply));
             Assert.StartsWith("Contours test has no tool \"make_coffee\"", Text(reply));
