@@ -72,7 +72,7 @@ namespace CyreNia.Programming
             {
                 while (reader.Peek() != -1)
                 {
-                    int j;
+                    int peeked;
                     switch (reader.Peek())
                     {
                         case '/':
@@ -179,8 +179,8 @@ namespace CyreNia.Programming
                             ++index;
                             while (reader.Peek() != '"')
                             {
-                                j = reader.Peek();
-                                if (j == '\r' || j == '\n' || j == -1)
+                                peeked = reader.Peek();
+                                if (peeked == '\r' || peeked == '\n' || peeked == -1)
                                     throw new CompileException("Missing closing quotation mark.", CompilationError, index);
                                 text.Append((char)reader.Read());
                                 ++index;
@@ -304,48 +304,48 @@ namespace CyreNia.Programming
 
         private void ScanDefines()
         {
-            int index2 = 0;
-            while (index2 < tokens.Count)
+            int position = 0;
+            while (position < tokens.Count)
             {
-                if (!(tokens[index2++].GetType() != typeof(Define)))
+                if (!(tokens[position++].GetType() != typeof(Define)))
                 {
-                    index2 = PastSpacesAndComments(index2);
-                    if (At(index2).GetType() != typeof(UserName))
-                        throw new CompileException("Second statement incorrect. Must be a user defined name consisting of a-z and/or _.", DefineError, At(index2).Index);
-                    string text = tokens[index2++].Text;
-                    index2 = PastSpacesAndComments(index2);
-                    string str = string.Empty;
-                    CmpToken token = At(index2);
+                    position = PastSpacesAndComments(position);
+                    if (At(position).GetType() != typeof(UserName))
+                        throw new CompileException("Second statement incorrect. Must be a user defined name consisting of a-z and/or _.", DefineError, At(position).Index);
+                    string name = tokens[position++].Text;
+                    position = PastSpacesAndComments(position);
+                    string value = string.Empty;
+                    CmpToken token = At(position);
                     if (token.GetType() == typeof(Operator))
                     {
-                        str = str + tokens[index2++].Text;
-                        if ((token = At(index2)).GetType() != typeof(IntegerValue))
+                        value = value + tokens[position++].Text;
+                        if ((token = At(position)).GetType() != typeof(IntegerValue))
                             throw new CompileException("Third statement incorrect", DefineError, token.Index);
-                        str += tokens[index2++].Text;
+                        value += tokens[position++].Text;
                     }
                     else if (token.GetType() == typeof(IntegerValue))
                     {
-                        str = tokens[index2++].Text;
+                        value = tokens[position++].Text;
                     }
                     else
                         throw new CompileException("Third statement incorrect", DefineError, token.Index);
-                    index2 = PastSpacesAndComments(index2);
-                    if (At(index2).GetType() != typeof(Delimiter))
-                        throw new CompileException("Incorrect #define statement", DefineError, At(index2).Index);
-                    if (!defines.Add(text, str, index2))
-                        throw new CompileException("\"" + text + "\"#define statement already used.", CompilationError, tokens[index2].Index);
+                    position = PastSpacesAndComments(position);
+                    if (At(position).GetType() != typeof(Delimiter))
+                        throw new CompileException("Incorrect #define statement", DefineError, At(position).Index);
+                    if (!defines.Add(name, value, position))
+                        throw new CompileException("\"" + name + "\"#define statement already used.", CompilationError, tokens[position].Index);
                 }
             }
             foreach (Declaration declaration in defines.Items)
             {
                 for (int index = 0; index < tokens.Count; ++index)
                 {
-                    CmpToken token1 = tokens[index];
-                    if (!(token1.Text != declaration.Name))
+                    CmpToken token = tokens[index];
+                    if (!(token.Text != declaration.Name))
                     {
                         CmpToken notSpace = NextNotSpace(index);
                         if (notSpace != null && notSpace.GetType() == typeof(EqualsSign))
-                            throw new CompileException(token1.Text + " is readonly (#define).", CompilationError, token1.Index);
+                            throw new CompileException(token.Text + " is readonly (#define).", CompilationError, token.Index);
                     }
                 }
             }
@@ -353,54 +353,54 @@ namespace CyreNia.Programming
 
         private CmpToken NextNotSpace(int index)
         {
-            for (int index1 = index + 1; index1 < tokens.Count; ++index1)
+            for (int next = index + 1; next < tokens.Count; ++next)
             {
-                if (tokens[index1].GetType() != typeof(Space))
-                    return tokens[index1];
+                if (tokens[next].GetType() != typeof(Space))
+                    return tokens[next];
             }
             return null;
         }
 
         private void ScanVars()
         {
-            int index1 = 0;
-            while (index1 < tokens.Count)
+            int position = 0;
+            while (position < tokens.Count)
             {
-                if (!(tokens[index1++].GetType() != typeof(VarKeyword)))
+                if (!(tokens[position++].GetType() != typeof(VarKeyword)))
                 {
-                    index1 = PastSpacesAndComments(index1);
-                    if (At(index1).GetType() != typeof(UserName))
-                        throw new CompileException("Second statement incorrect. Must be a user defined name consisting of a-z and/or _.", VarError, At(index1).Index);
-                    string text = tokens[index1++].Text;
-                    index1 = PastSpacesAndComments(index1);
-                    if (At(index1).GetType() != typeof(Parameter))
-                        throw new CompileException("Third statement incorrect. Must be a CML parameter", VarError, At(index1).Index);
-                    string str = tokens[index1++].Text;
-                    index1 = PastSpacesAndComments(index1);
-                    if (At(index1).GetType() != typeof(Delimiter))
-                        throw new CompileException("Incorrect var statement", VarError, At(index1).Index);
-                    if (!vars.Add(text, str, index1))
-                        throw new CompileException("\"" + text + "\" var statement already used.", VarError, tokens[index1].Index);
+                    position = PastSpacesAndComments(position);
+                    if (At(position).GetType() != typeof(UserName))
+                        throw new CompileException("Second statement incorrect. Must be a user defined name consisting of a-z and/or _.", VarError, At(position).Index);
+                    string name = tokens[position++].Text;
+                    position = PastSpacesAndComments(position);
+                    if (At(position).GetType() != typeof(Parameter))
+                        throw new CompileException("Third statement incorrect. Must be a CML parameter", VarError, At(position).Index);
+                    string parameter = tokens[position++].Text;
+                    position = PastSpacesAndComments(position);
+                    if (At(position).GetType() != typeof(Delimiter))
+                        throw new CompileException("Incorrect var statement", VarError, At(position).Index);
+                    if (!vars.Add(name, parameter, position))
+                        throw new CompileException("\"" + name + "\" var statement already used.", VarError, tokens[position].Index);
                 }
             }
             StringBuilder stringBuilder = new StringBuilder();
-            bool flag = false;
-            for (int index2 = 0; index2 < tokens.Count; ++index2)
+            bool inBank = false;
+            for (int index = 0; index < tokens.Count; ++index)
             {
-                CmpToken token = tokens[index2];
+                CmpToken token = tokens[index];
                 if (!(token.GetType() == typeof(Comment)))
                 {
-                    if (IsBankStart(tokens, index2))
-                        flag = true;
-                    if (!flag)
+                    if (IsBankStart(tokens, index))
+                        inBank = true;
+                    if (!inBank)
                         stringBuilder.Append(token.Text);
                     if (token.GetType() == typeof(EndParameter))
-                        flag = false;
+                        inBank = false;
                 }
             }
             foreach (Declaration declaration in vars.Items)
             {
-                Match match = Regex.Match(stringBuilder.ToString(), string.Format(CultureInfo.InvariantCulture, "=[ \t]*{0}", (object)declaration.Name), RegexOptions.IgnoreCase);
+                Match match = Regex.Match(stringBuilder.ToString(), string.Format(CultureInfo.InvariantCulture, "=[ \t]*{0}", declaration.Name), RegexOptions.IgnoreCase);
                 if (match.Value != string.Empty)
                     throw new CompileException("var definition \"" + declaration.Name + "\" can only be assigned a value outside a bank.", CompilationError, source.IndexOf(match.Value, StringComparison.Ordinal));
             }
@@ -422,79 +422,79 @@ namespace CyreNia.Programming
                     }
                 }
             }
-            int index1 = 0;
-            while (index1 < tokens.Count)
+            int position = 0;
+            while (position < tokens.Count)
             {
-                Type type = tokens[index1].GetType();
+                Type type = tokens[position].GetType();
                 if (type == typeof(VarKeyword) || type == typeof(Define))
                 {
-                    while (tokens[index1].GetType() != typeof(Delimiter))
-                        tokens.RemoveAt(index1);
-                    tokens.RemoveAt(index1);
+                    while (tokens[position].GetType() != typeof(Delimiter))
+                        tokens.RemoveAt(position);
+                    tokens.RemoveAt(position);
                 }
                 else if (type == typeof(UserName))
                 {
-                    string name = tokens[index1].Text;
-                    Declaration declaration1 = defines.Items.FirstOrDefault(d => d.Name == name);
-                    if (declaration1 != null)
+                    string name = tokens[position].Text;
+                    Declaration define = defines.Items.FirstOrDefault(d => d.Name == name);
+                    if (define != null)
                     {
-                        tokens[index1] = new IntegerValue(int.Parse(declaration1.Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture), declaration1.Index);
+                        tokens[position] = new IntegerValue(int.Parse(define.Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture), define.Index);
                     }
                     else
                     {
-                        Declaration declaration2 = vars.Items.FirstOrDefault(d => d.Name == name);
-                        if (declaration2 != null)
-                            tokens[index1] = new Parameter(declaration2.Value, declaration2.Index);
+                        Declaration variable = vars.Items.FirstOrDefault(d => d.Name == name);
+                        if (variable != null)
+                            tokens[position] = new Parameter(variable.Value, variable.Index);
                     }
-                    ++index1;
+                    ++position;
                 }
                 else if (type == typeof(Comment))
-                    tokens.RemoveAt(index1);
+                    tokens.RemoveAt(position);
                 else
-                    ++index1;
+                    ++position;
             }
-            index1 = 0;
+            position = 0;
             int newIndex = 0;
-            bool flag = false;
+            bool inBank = false;
             int motorBank = 0;
             List<CmpToken> assigned = new List<CmpToken>();
             assignments = new Dictionary<string, int>();
-            for (; index1 < tokens.Count; ++index1)
+            for (; position < tokens.Count; ++position)
             {
-                if (IsBankStart(tokens, index1))
+                if (IsBankStart(tokens, position))
                 {
-                    string[] strArray = tokens[index1].Text.Split('.');
-                    motorBank = strArray.Length > 1 && int.TryParse(strArray[1], NumberStyles.None, CultureInfo.InvariantCulture, out int result) ? result : 1;
-                    flag = true;
+                    string[] parts = tokens[position].Text.Split('.');
+                    motorBank = parts.Length > 1 && int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out int result) ? result : 1;
+                    inBank = true;
                 }
-                else if (tokens[index1].GetType() == typeof(EndParameter))
-                    flag = false;
-                CmpToken cmpToken = PreviousNotSpace(index1);
-                bool value = tokens[index1].Text == "-" && cmpToken != null && (cmpToken.GetType() == typeof(EqualsSign) || cmpToken.GetType() == typeof(LessSign) || cmpToken.GetType() == typeof(GreaterSign));
-                if (flag && (value || tokens[index1].GetType() == typeof(IntegerValue)))
+                else if (tokens[position].GetType() == typeof(EndParameter))
+                    inBank = false;
+                CmpToken previous = PreviousNotSpace(position);
+                bool negative = tokens[position].Text == "-" && previous != null && (previous.GetType() == typeof(EqualsSign) || previous.GetType() == typeof(LessSign) || previous.GetType() == typeof(GreaterSign));
+                if (inBank && (negative || tokens[position].GetType() == typeof(IntegerValue)))
                 {
-                    string text = string.Empty;
-                    if (tokens[index1].GetType() == typeof(Operator))
+                    string sign = string.Empty;
+                    if (tokens[position].GetType() == typeof(Operator))
                     {
-                        text = tokens[index1].Text;
-                        tokens.RemoveAt(index1);
+                        sign = tokens[position].Text;
+                        tokens.RemoveAt(position);
                     }
-                    if (index1 >= tokens.Count || !int.TryParse(text + tokens[index1].Text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int result))
-                        throw new CompileException("Invalid operator use within a bank.", CompileError, index1 < tokens.Count ? tokens[index1].Index : -1);
-                    tokens[index1] = new Parameter(RegisterFor(result, motorBank, assigned, ref newIndex), index1);
+                    if (position >= tokens.Count || !int.TryParse(sign + tokens[position].Text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int result))
+                        throw new CompileException("Invalid operator use within a bank.", CompileError, position < tokens.Count ? tokens[position].Index : -1);
+                    tokens[position] = new Parameter(RegisterFor(result, motorBank, assigned, ref newIndex), position);
                 }
-                else if (flag && tokens[index1].GetType() == typeof(UFunction) && Regex.IsMatch(tokens[index1].Text, UFunctionNumber, RegexOptions.IgnoreCase))
+                else if (inBank && tokens[position].GetType() == typeof(UFunction) && Regex.IsMatch(tokens[position].Text, UFunctionNumber, RegexOptions.IgnoreCase))
                 {
-                    if (!int.TryParse(Regex.Match(tokens[index1].Text, UFunctionNumber, RegexOptions.IgnoreCase).Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int result))
-                        throw new CompileException("Invalid U-function use within a bank.", CompileError, tokens[index1].Index);
+                    if (!int.TryParse(Regex.Match(tokens[position].Text, UFunctionNumber, RegexOptions.IgnoreCase).Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int result))
+                        throw new CompileException("Invalid U-function use within a bank.", CompileError, tokens[position].Index);
                     string replacement = RegisterFor(result, motorBank, assigned, ref newIndex);
-                    string input = Regex.Replace(tokens[index1].Text, UFunctionNumber, replacement, RegexOptions.IgnoreCase);
-                    tokens[index1] = new UFunction(input, index1);
+                    string input = Regex.Replace(tokens[position].Text, UFunctionNumber, replacement, RegexOptions.IgnoreCase);
+                    tokens[position] = new UFunction(input, position);
                 }
-                if (flag && tokens[index1].Text == "\n" && index1 < tokens.Count - 1)
+                if (inBank && tokens[position].Text == "\n" && position < tokens.Count - 1)
                 {
-                    while (index1 + 1 < tokens.Count && tokens[index1 + 1].Text == "\n")
-                        tokens.RemoveAt(index1);
+                    while (position + 1 < tokens.Count && tokens[position + 1].Text == "\n")
+                        tokens.RemoveAt(position);
                 }
             }
             assigned.Add(new Delimiter('\r', newIndex));
@@ -526,11 +526,11 @@ namespace CyreNia.Programming
 
         private string FreeRegister(int motorBank)
         {
-            string str = motorBank == 0 ? string.Empty : "." + motorBank.ToString(CultureInfo.InvariantCulture);
+            string suffix = motorBank == 0 ? string.Empty : "." + motorBank.ToString(CultureInfo.InvariantCulture);
             foreach (Parameter parameter in available)
             {
-                if (!assignments.ContainsKey(parameter.Text + str))
-                    return parameter.Text + str;
+                if (!assignments.ContainsKey(parameter.Text + suffix))
+                    return parameter.Text + suffix;
             }
             throw new CompileException(NoRegistersLeft, CompileError, -1);
         }
