@@ -765,8 +765,8 @@ namespace CyreNia
             {
                 if (!chain.Mates.Contains(d.Index)) continue;
                 double unmet = 0, asked;
-                bool free_ = takeCoordinates(d);
-                double[] g = free_ ? Alone(chain, d, n, out asked)
+                bool alone = takeCoordinates(d);
+                double[] g = alone ? Alone(chain, d, n, out asked)
                                    : lin.Ok ? Response(chain, lin, d, n, out unmet, out asked) : null;
                 if (g == null) continue;
 
@@ -780,7 +780,7 @@ namespace CyreNia
                     if (on != null && Largest(on, all.Count, size) >= 1e-9 &&
                         FindFights(chain, lin, d, on, why, n))
                     {
-                        g = on; free_ = true;
+                        g = on; alone = true;
                     }
                     else if (unmet > MaxShare) continue;
                 }
@@ -794,7 +794,7 @@ namespace CyreNia
                 List<int> moved = new List<int>();
                 for (int k = 0; k < all.Count; k++)
                     if (size[k] > 1e-3 * best) moved.Add(all[k]);
-                moved.AddRange(SecondOrder(d, moved, free_));
+                moved.AddRange(SecondOrder(d, moved, alone));
 
                 foreach (int part in moved)
                 {

@@ -68,7 +68,7 @@ namespace CyreNia.ViewModel
                 await Task.Delay(SettleMs, token);
                 var tints = scene.Parts.ToDictionary(p => p.Key, p =>
                     Palette(idOf.TryGetValue(p.Key, out int ident) ? ident : 0));
-                var shots_ = new Tuple<PathCamera, bool>[]
+                var views = new Tuple<PathCamera, bool>[]
                 {
                     Tuple.Create(PathCamera.ThreeD, false),
                     Tuple.Create(PathCamera.ThreeD, true),
@@ -78,7 +78,7 @@ namespace CyreNia.ViewModel
                 // An invisible series for ConvertSeriesPointsToScreenCoords to
                 // project the labels through.
                 var probe = ProjectionSeries(chart.Chart);
-                foreach (var shot in shots_)
+                foreach (var shot in views)
                 {
                     token.ThrowIfCancellationRequested();
                     chart.SetTints(shot.Item2 ? tints : new Dictionary<string, System.Windows.Media.Color>());

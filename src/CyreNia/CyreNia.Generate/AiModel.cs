@@ -45,8 +45,8 @@ namespace CyreNia.Generate
 		public void Price(long input, long cacheWrite, long cacheRead, long output, out double inputUsd, out double outputUsd)
 		{
 			long prompt = input + cacheWrite + cacheRead;
-			bool long_ = prompt > LongAbove && LongInputPerMillion.HasValue;
-			double inputRate = long_ ? LongInputPerMillion.Value : InputPerMillion;
+			bool longPrompt = prompt > LongAbove && LongInputPerMillion.HasValue;
+			double inputRate = longPrompt ? LongInputPerMillion.Value : InputPerMillion;
 			double outputRate = prompt > LongAbove && LongOutputPerMillion.HasValue
 				? LongOutputPerMillion.Value : OutputPerMillion;
 			inputUsd = (input + cacheWrite * 1.25 + cacheRead * CacheReadFactor) * inputRate / 1000000;
