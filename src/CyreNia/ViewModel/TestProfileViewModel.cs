@@ -68,9 +68,9 @@ namespace CyreNia.ViewModel
         // Whether the motor has reached the start of the recording.
         bool arrivedAtStart;
         int runIntervalMs;
-        static List<string> _completed = new List<string>();
-        static readonly object _completedLock = new object();
-        static readonly DispatcherTimer _dt = new System.Windows.Threading.DispatcherTimer
+        static List<string> _streaming = new List<string>();
+        static readonly object _streamingLock = new object();
+        static readonly DispatcherTimer _runEndWatch = new System.Windows.Threading.DispatcherTimer
         {
             Interval = new TimeSpan(0, 0, 1)
         };
@@ -990,18 +990,18 @@ namespace CyreNia.ViewModel
         {
             cm.Updating = true;
 
-            if (_dt != null)
+            if (_runEndWatch != null)
             {
-                _dt.Stop();
-                _dt.Tick -= _dt_Tick;
+                _runEndWatch.Stop();
+                _runEndWatch.Tick -= RunEndWatch_Tick;
             }
 
-            lock (_completedLock)
+            lock (_streamingLock)
             {
-                if (_completed != null)
+                if (_streaming != null)
                 {
-                    _completed.Clear();
-                    _completed = null;
+                    _streaming.Clear();
+                    _streaming = null;
                 }
             }
 
@@ -1088,30 +1088,30 @@ namespace CyreNia.ViewModel
         {
             Interlocked.Exchange(ref _motionStarted, 0);
 
-            lock (_completedLock)
+            lock (_streamingLock)
             {
-                if (_completed != null)
+                if (_streaming != null)
                 {
-                    _completed.Clear();
+                    _streaming.Clear();
                 }
-                _completed = null;
+                _streaming = null;
             }
-            if (_dt != null)
+            if (_runEndWatch != null)
             {
-                _dt.Stop();
-                _dt.Tick += _dt_Tick;
+                _runEndWatch.Stop();
+                _runEndWatch.Tick += RunEndWatch_Tick;
             }
         }
 
-        static void _dt_Tick(object sender, EventArgs e)
+        static void RunEndWatch_Tick(object sender, EventArgs e)
         {
             bool done;
-            lock (_completedLock)
-                done = _completed != null && _completed.Count == 0;
-            if (done && _dt != null)
+            lock (_streamingLock)
+                done = _streaming != null && _streaming.Count == 0;
+            if (done && _runEndWatch != null)
             {
-                _dt.Tick -= _dt_Tick;
-                _dt.Stop();
+                _runEndWatch.Tick -= RunEndWatch_Tick;
+                _runEndWatch.Stop();
 
                 IDataService dataService = ServiceLocator.Current.GetInstance<IDataService>();
                 dataService.TestMode = TestModes.Manage;
@@ -1125,27 +1125,27 @@ namespace CyreNia.ViewModel
             if (m == null)
                 return;
 
-            lock (_completedLock)
+            lock (_streamingLock)
             {
-                if (_completed == null && !m.SplineStreaming)
+                if (_streaming == null && !m.SplineStreaming)
                     return;
 
                 if (m.SplineStreaming)
                 {
-                    if (_completed == null)
-                        _completed = new List<string>();
+                    if (_streaming == null)
+                        _streaming = new List<string>();
 
-                    if (!_completed.Contains(m.MotorSerialNo))
+                    if (!_streaming.Contains(m.MotorSerialNo))
                     {
-                        _completed.Add(m.MotorSerialNo);
+                        _streaming.Add(m.MotorSerialNo);
                     }
                 }
                 else
                 {
-                    if (_completed.Contains(m.MotorSerialNo))
+                    if (_streaming.Contains(m.MotorSerialNo))
                     {
-                        _completed.Remove(m.MotorSerialNo);
-                        _dt.Start();
+                        _streaming.Remove(m.MotorSerialNo);
+                        _runEndWatch.Start();
                     }
                 }
             }
