@@ -178,8 +178,8 @@ namespace CyreNia.ViewModel {
                 if (dataService.SelectedAxis != value) {
                     dataService.SelectedAxis = value;
                     // The grid picks an axis, not its tree item: the items follow, as a tree's did.
-                    if (ati != null)
-                        foreach (AxisTreeItem item in ati) item.IsSelected = item.Axis == value;
+                    if (axisTreeItems != null)
+                        foreach (AxisTreeItem item in axisTreeItems) item.IsSelected = item.Axis == value;
                     this.RaisePropertyChanged("SelectedItem");
                     RaiseModelMeaning();
                     WatchResolution();
@@ -199,11 +199,11 @@ namespace CyreNia.ViewModel {
             }
         }
 
-        private ObservableCollection<AxisTreeItem> ati;
+        private ObservableCollection<AxisTreeItem> axisTreeItems;
 
         public ObservableCollection<AxisTreeItem> AxisTreeItems {
-            get { return ati; }
-            private set { Set(ref ati, value); }
+            get { return axisTreeItems; }
+            private set { Set(ref axisTreeItems, value); }
         }
 
         /// <summary>The project's axes: the rows of the Axes page's grid.</summary>
@@ -219,16 +219,16 @@ namespace CyreNia.ViewModel {
 
             selectedProject.Axes.CollectionChanged += Axes_CollectionChanged;
 
-            ati = new ObservableCollection<AxisTreeItem>();
+            axisTreeItems = new ObservableCollection<AxisTreeItem>();
 
             foreach (Axis axis in selectedProject.Axes) {
                 axis.PropertyChanged += Axis_PropertyChanged;
                 axis.AxisHomingParameters.ErrorsChanged += Homing_ErrorsChanged;
-                ati.Add(new AxisTreeItem(axis, this));
+                axisTreeItems.Add(new AxisTreeItem(axis, this));
             }
 
-            if (ati.Count > 0)
-                ati[0].IsSelected = true;
+            if (axisTreeItems.Count > 0)
+                axisTreeItems[0].IsSelected = true;
         }
 
         private void UnLoad() {
@@ -237,14 +237,14 @@ namespace CyreNia.ViewModel {
                 selectedProject = null;
             }
 
-            if (ati != null) {
-                foreach (AxisTreeItem item in ati) {
+            if (axisTreeItems != null) {
+                foreach (AxisTreeItem item in axisTreeItems) {
                     item.Axis.PropertyChanged -= Axis_PropertyChanged;
                     item.Axis.AxisHomingParameters.ErrorsChanged -= Homing_ErrorsChanged;
                 }
 
-                ati.Clear();
-                ati = null;
+                axisTreeItems.Clear();
+                axisTreeItems = null;
             }
         }
 
@@ -440,25 +440,25 @@ namespace CyreNia.ViewModel {
             switch (e.Action) {
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Add: {
                         int index = e.NewStartingIndex;
-                        AxisTreeItem aTi = null;
+                        AxisTreeItem added = null;
 
                         foreach (Axis axis in e.NewItems) {
                             axis.PropertyChanged += Axis_PropertyChanged;
                             axis.AxisHomingParameters.ErrorsChanged += Homing_ErrorsChanged;
 
-                            aTi = new AxisTreeItem(axis, this);
+                            added = new AxisTreeItem(axis, this);
 
-                            if (index >= 0 && index <= ati.Count)
-                                ati.Insert(index++, aTi);
+                            if (index >= 0 && index <= axisTreeItems.Count)
+                                axisTreeItems.Insert(index++, added);
                             else
-                                ati.Add(aTi);
+                                axisTreeItems.Add(added);
                         }
 
-                        if (aTi != null) {
-                            aTi.IsSelected = true;
+                        if (added != null) {
+                            added.IsSelected = true;
                         }
-                        else if (ati.Count > 0) {
-                            ati[ati.Count - 1].IsSelected = true;
+                        else if (axisTreeItems.Count > 0) {
+                            axisTreeItems[axisTreeItems.Count - 1].IsSelected = true;
                         }
                     }
                     break;
@@ -468,11 +468,11 @@ namespace CyreNia.ViewModel {
 
                             // Remove ALL AxisTreeItems that contain this current project 
                             // (should be only one based on the implementation logic, but more can be removed if necessary)
-                            var axisToRemove = ati.Where(x => x.Axis.Id.Equals(axis.Id)).ToList();
+                            var axisToRemove = axisTreeItems.Where(x => x.Axis.Id.Equals(axis.Id)).ToList();
                             foreach (AxisTreeItem item in axisToRemove) {
                                 // Mark index of
                                 if (item.IsSelected) {
-                                    selectedAxisIndex = Math.Max(0, ati.IndexOf(item) - 1);
+                                    selectedAxisIndex = Math.Max(0, axisTreeItems.IndexOf(item) - 1);
                                 }
 
                                 item.IsSelected = false;
@@ -482,15 +482,15 @@ namespace CyreNia.ViewModel {
                                 axis.AxisHomingParameters.ErrorsChanged -= Homing_ErrorsChanged;
                                 
                                 // Remove from collection
-                                ati.Remove(item);
+                                axisTreeItems.Remove(item);
                             }
 
-                            if (ati.Count == 0) {
+                            if (axisTreeItems.Count == 0) {
                                 SelectedItem = null;
                                 return;
                             }
-                            else if (selectedAxisIndex >= 0 && selectedAxisIndex < ati.Count) {
-                                ati[selectedAxisIndex].IsSelected = true;
+                            else if (selectedAxisIndex >= 0 && selectedAxisIndex < axisTreeItems.Count) {
+                                axisTreeItems[selectedAxisIndex].IsSelected = true;
                             }
                             
                             if (SelectedItem?.Equals(axis) ?? false)
