@@ -68,7 +68,7 @@ namespace CyreNia.ViewModel
                 await Task.Delay(SettleMs, token);
                 var tints = scene.Parts.ToDictionary(p => p.Key, p =>
                     Palette(idOf.TryGetValue(p.Key, out int ident) ? ident : 0));
-                var shots_ = new Tuple<PathCamera, bool>[]
+                var views = new Tuple<PathCamera, bool>[]
                 {
                     Tuple.Create(PathCamera.ThreeD, false),
                     Tuple.Create(PathCamera.ThreeD, true),
@@ -78,7 +78,7 @@ namespace CyreNia.ViewModel
                 // An invisible series for ConvertSeriesPointsToScreenCoords to
                 // project the labels through.
                 var probe = ProjectionSeries(chart.Chart);
-                foreach (var shot in shots_)
+                foreach (var shot in views)
                 {
                     token.ThrowIfCancellationRequested();
                     chart.SetTints(shot.Item2 ? tints : new Dictionary<string, System.Windows.Media.Color>());
@@ -186,8 +186,7 @@ namespace CyreNia.ViewModel
             {
                 // Screen coordinates are in device-independent units; the
                 // picture is in pixels.
-                double scale = DeviceScale(host);
-                float px = (float)(image.Width / Math.Max(1, host.ActualWidth * scale));
+                float px = (float)(image.Width / Math.Max(1, host.ActualWidth));
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 foreach (var m in marks.Where(x => x.Item1 >= 60).OrderByDescending(x => x.Item1).Take(160))
                 {
@@ -208,12 +207,6 @@ namespace CyreNia.ViewModel
                     return stream.ToArray();
                 }
             }
-        }
-
-        private static double DeviceScale(Window window)
-        {
-            var source = PresentationSource.FromVisual(window);
-            return source?.CompositionTarget != null ? source.CompositionTarget.TransformToDevice.M11 : 1;
         }
 
         private const int GwlExStyle = -20;

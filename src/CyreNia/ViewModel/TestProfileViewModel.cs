@@ -68,8 +68,9 @@ namespace CyreNia.ViewModel
         // Whether the motor has reached the start of the recording.
         bool arrivedAtStart;
         int runIntervalMs;
-        static List<string> _completed = new List<string>();
-        static readonly DispatcherTimer _dt = new System.Windows.Threading.DispatcherTimer
+        static List<string> _streaming = new List<string>();
+        static readonly object _streamingLock = new object();
+        static readonly DispatcherTimer _runEndWatch = new System.Windows.Threading.DispatcherTimer
         {
             Interval = new TimeSpan(0, 0, 1)
         };
@@ -134,7 +135,7 @@ namespace CyreNia.ViewModel
                         break;
                 }
 
-                return 1000d / interval;
+                return interval > 0 ? 1000d / interval : Profile.RecordedSample.Frequency;
             }
         }
 
@@ -989,16 +990,19 @@ namespace CyreNia.ViewModel
         {
             cm.Updating = true;
 
-            if (_dt != null)
+            if (_runEndWatch != null)
             {
-                _dt.Stop();
-                _dt.Tick -= _dt_Tick;
+                _runEndWatch.Stop();
+                _runEndWatch.Tick -= RunEndWatch_Tick;
             }
 
-            if (_completed != null)
+            lock (_streamingLock)
             {
-                _completed.Clear();
-                _completed = null;
+                if (_streaming != null)
+                {
+                    _streaming.Clear();
+                    _streaming = null;
+                }
             }
 
             UnLoad(ref recordDataSeries);
@@ -1084,24 +1088,30 @@ namespace CyreNia.ViewModel
         {
             Interlocked.Exchange(ref _motionStarted, 0);
 
-            if (_completed != null)
+            lock (_streamingLock)
             {
-                _completed.Clear();
+                if (_streaming != null)
+                {
+                    _streaming.Clear();
+                }
+                _streaming = null;
             }
-            _completed = null;
-            if (_dt != null)
+            if (_runEndWatch != null)
             {
-                _dt.Stop();
-                _dt.Tick += _dt_Tick;
+                _runEndWatch.Stop();
+                _runEndWatch.Tick += RunEndWatch_Tick;
             }
         }
 
-        static void _dt_Tick(object sender, EventArgs e)
+        static void RunEndWatch_Tick(object sender, EventArgs e)
         {
-            if (_completed != null && _completed.Count == 0 && _dt != null)
+            bool done;
+            lock (_streamingLock)
+                done = _streaming != null && _streaming.Count == 0;
+            if (done && _runEndWatch != null)
             {
-                _dt.Tick -= _dt_Tick;
-                _dt.Stop();
+                _runEndWatch.Tick -= RunEndWatch_Tick;
+                _runEndWatch.Stop();
 
                 IDataService dataService = ServiceLocator.Current.GetInstance<IDataService>();
                 dataService.TestMode = TestModes.Manage;
@@ -1115,25 +1125,28 @@ namespace CyreNia.ViewModel
             if (m == null)
                 return;
 
-            if (_completed == null && !m.SplineStreaming)
-                return;
-
-            if (m.SplineStreaming)
+            lock (_streamingLock)
             {
-                if (_completed == null)
-                    _completed = new List<string>();
+                if (_streaming == null && !m.SplineStreaming)
+                    return;
 
-                if (!_completed.Contains(m.MotorSerialNo))
+                if (m.SplineStreaming)
                 {
-                    _completed.Add(m.MotorSerialNo);
+                    if (_streaming == null)
+                        _streaming = new List<string>();
+
+                    if (!_streaming.Contains(m.MotorSerialNo))
+                    {
+                        _streaming.Add(m.MotorSerialNo);
+                    }
                 }
-            }
-            else
-            {
-                if (_completed.Contains(m.MotorSerialNo))
+                else
                 {
-                    _completed.Remove(m.MotorSerialNo);
-                    _dt.Start();
+                    if (_streaming.Contains(m.MotorSerialNo))
+                    {
+                        _streaming.Remove(m.MotorSerialNo);
+                        _runEndWatch.Start();
+                    }
                 }
             }
         }
